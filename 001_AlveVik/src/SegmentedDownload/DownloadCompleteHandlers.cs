@@ -1,0 +1,7 @@
+/*
+ * Handler signature for a finished game download, given the game's id.
+ */
+namespace AlveVik.SegmentedDownload
+{
+    public delegate void GameDownloadDownloadCompleteEventHandler(object sender, string gameId);
+}
