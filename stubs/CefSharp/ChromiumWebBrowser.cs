@@ -1,0 +1,108 @@
+// Stand-in for the CefSharp browser library (embedded Chromium): the WinForms browser control.
+// It fetches and renders nothing. Load runs the program's handlers and raises the browser's events,
+// in the browser's order, on the calling thread. It paints the current address as text.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace CefSharp.WinForms
+{
+    public class ChromiumWebBrowser : Control, IWebBrowser
+    {
+        private readonly Browser browser;
+        private string initialAddress;
+
+        public ChromiumWebBrowser(string address)
+        {
+            Address = address;
+            initialAddress = address;
+            browser = new Browser(this);
+        }
+
+        public event EventHandler<LoadErrorEventArgs> LoadError;
+        public event EventHandler<FrameLoadStartEventArgs> FrameLoadStart;
+        public event EventHandler<FrameLoadEndEventArgs> FrameLoadEnd;
+        public event EventHandler<AddressChangedEventArgs> AddressChanged;
+        public event EventHandler<LoadingStateChangedEventArgs> LoadingStateChanged;
+        public event EventHandler<IsBrowserInitializedChangedEventArgs> IsBrowserInitializedChanged;
+
+        public string Address { get; private set; }
+        public bool IsLoading { get; private set; }
+        public bool IsBrowserInitialized { get; private set; }
+
+        /// <summary>Every script given to ExecuteScriptAsync/EvaluateScriptAsync, in order (none is run).</summary>
+        public List<string> ExecutedScripts { get; } = new List<string>();
+
+        public JavascriptObjectRepository JavascriptObjectRepository { get; } = new JavascriptObjectRepository();
+        IJavascriptObjectRepository IWebBrowser.JavascriptObjectRepository => JavascriptObjectRepository;
+
+        public BrowserSettings BrowserSettings { get; set; }
+        public IRequestHandler RequestHandler { get; set; }
+        public ILifeSpanHandler LifeSpanHandler { get; set; }
+        public IContextMenuHandler MenuHandler { get; set; }
+        public IDisplayHandler DisplayHandler { get; set; }
+        public IFocusHandler FocusHandler { get; set; }
+        public IKeyboardHandler KeyboardHandler { get; set; }
+        public IJsDialogHandler JsDialogHandler { get; set; }
+
+        public IBrowser GetBrowser()
+        {
+            return browser;
+        }
+
+        public void Load(string url)
+        {
+            initialAddress = null;
+            if (RequestHandler != null && RequestHandler.OnBeforeBrowse(this, browser, browser.MainFrame, new Request(url), false))
+            {
+                return;
+            }
+
+            Address = url;
+            var addressArgs = new AddressChangedEventArgs(browser, url);
+            AddressChanged?.Invoke(this, addressArgs);
+            DisplayHandler?.OnAddressChanged(this, addressArgs);
+
+            SetLoading(true);
+            FrameLoadStart?.Invoke(this, new FrameLoadStartEventArgs(browser, browser.MainFrame, url));
+            FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(browser, browser.MainFrame, url));
+            SetLoading(false);
+
+            if (IsHandleCreated && !InvokeRequired)
+            {
+                Invalidate();
+            }
+        }
+
+        private void SetLoading(bool isLoading)
+        {
+            IsLoading = isLoading;
+            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(browser, isLoading));
+        }
+
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            if (IsBrowserInitialized)
+            {
+                return;
+            }
+
+            IsBrowserInitialized = true;
+            LifeSpanHandler?.OnAfterCreated(this, browser);
+            IsBrowserInitializedChanged?.Invoke(this, new IsBrowserInitializedChangedEventArgs(true));
+
+            if (!string.IsNullOrEmpty(initialAddress))
+            {
+                Load(initialAddress);
+            }
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            TextRenderer.DrawText(e.Graphics, Address ?? string.Empty, Font, new Point(4, 4), ForeColor);
+        }
+    }
+}
