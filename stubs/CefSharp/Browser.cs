@@ -42,7 +42,7 @@ namespace CefSharp
         public Task<JavascriptResponse> EvaluateScriptAsync(string script)
         {
             ExecuteJavaScriptAsync(script);
-            return Task.FromResult(new JavascriptResponse { Success = false, Message = "No script engine in the browser stand-in" });
+            return Task.FromResult(new JavascriptResponse { Success = false });
         }
     }
 

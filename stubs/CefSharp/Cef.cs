@@ -12,15 +12,12 @@ namespace CefSharp
 
         public static string ChromiumVersion => "63.0.0.0";
 
-        public static bool IsInitialized { get; private set; }
-
         public static void EnableHighDPISupport()
         {
         }
 
         public static bool Initialize(CefSettings settings)
         {
-            IsInitialized = true;
             return true;
         }
 
@@ -44,11 +41,8 @@ namespace CefSharp
     {
         private readonly List<KeyValuePair<string, Cookie>> cookies = new List<KeyValuePair<string, Cookie>>();
 
-        public string StoragePath { get; private set; }
-
         public bool SetStoragePath(string path, bool persistSessionCookies, ICompletionCallback callback = null)
         {
-            StoragePath = path;
             return true;
         }
 

@@ -60,13 +60,13 @@ namespace CefSharp.WinForms
             }
 
             Address = url;
-            var addressArgs = new AddressChangedEventArgs(browser, url);
+            var addressArgs = new AddressChangedEventArgs(url);
             AddressChanged?.Invoke(this, addressArgs);
             DisplayHandler?.OnAddressChanged(this, addressArgs);
 
             SetLoading(true);
-            FrameLoadStart?.Invoke(this, new FrameLoadStartEventArgs(browser, browser.MainFrame, url));
-            FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(browser, browser.MainFrame, url));
+            FrameLoadStart?.Invoke(this, new FrameLoadStartEventArgs(browser.MainFrame));
+            FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(browser.MainFrame));
             SetLoading(false);
 
             if (IsHandleCreated && !InvokeRequired)
@@ -78,7 +78,7 @@ namespace CefSharp.WinForms
         private void SetLoading(bool isLoading)
         {
             IsLoading = isLoading;
-            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(browser, isLoading));
+            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(isLoading));
         }
 
         protected override void OnHandleCreated(EventArgs e)

@@ -5,71 +5,55 @@ namespace CefSharp
 {
     public class AddressChangedEventArgs : EventArgs
     {
-        public AddressChangedEventArgs(IBrowser browser, string address)
+        public AddressChangedEventArgs(string address)
         {
-            Browser = browser;
             Address = address;
         }
 
-        public IBrowser Browser { get; }
         public string Address { get; }
     }
 
     public class LoadingStateChangedEventArgs : EventArgs
     {
-        public LoadingStateChangedEventArgs(IBrowser browser, bool isLoading)
+        public LoadingStateChangedEventArgs(bool isLoading)
         {
-            Browser = browser;
             IsLoading = isLoading;
         }
 
-        public IBrowser Browser { get; }
         public bool IsLoading { get; }
     }
 
     public class FrameLoadStartEventArgs : EventArgs
     {
-        public FrameLoadStartEventArgs(IBrowser browser, IFrame frame, string url)
+        public FrameLoadStartEventArgs(IFrame frame)
         {
-            Browser = browser;
             Frame = frame;
-            Url = url;
         }
 
-        public IBrowser Browser { get; }
         public IFrame Frame { get; }
-        public string Url { get; }
     }
 
     public class FrameLoadEndEventArgs : EventArgs
     {
-        public FrameLoadEndEventArgs(IBrowser browser, IFrame frame, string url)
+        public FrameLoadEndEventArgs(IFrame frame)
         {
-            Browser = browser;
             Frame = frame;
-            Url = url;
         }
 
-        public IBrowser Browser { get; }
         public IFrame Frame { get; }
-        public string Url { get; }
     }
 
     public class LoadErrorEventArgs : EventArgs
     {
-        public LoadErrorEventArgs(IBrowser browser, IFrame frame, CefErrorCode errorCode, string errorText, string failedUrl)
+        public LoadErrorEventArgs(IFrame frame, CefErrorCode errorCode, string failedUrl)
         {
-            Browser = browser;
             Frame = frame;
             ErrorCode = errorCode;
-            ErrorText = errorText;
             FailedUrl = failedUrl;
         }
 
-        public IBrowser Browser { get; }
         public IFrame Frame { get; }
         public CefErrorCode ErrorCode { get; }
-        public string ErrorText { get; }
         public string FailedUrl { get; }
     }
 
