@@ -39,7 +39,7 @@ namespace AlveVik
             var urlString = uri.ToString();
             try
             {
-                var req = (HttpWebRequest)WebRequest.Create(uri);
+                var req = (HttpWebRequest)System.Net.WebRequest.Create(uri);
                 req.AllowAutoRedirect = true;
                 var response = (HttpWebResponse)req.GetResponse();
                 urlString = response.ResponseUri.ToString();

@@ -1,0 +1,17 @@
+using System;
+
+namespace AlveVik
+{
+    public class IntEventArgs : EventArgs
+    {
+        public IntEventArgs(int value)
+        {
+            Value = value;
+        }
+
+        public int Value
+        {
+            get;
+        }
+    }
+}
