@@ -182,10 +182,10 @@ namespace AlveVik
 
         public List<string> GetDownloadingJobsOfType(DownloadType type)
         {
-            var downloadingBitsJobs = GetDownloadingJobs();
+            var downloadingBitsJobs = GetDownloadingBitsJobsOfType(type);
             if (downloadingBitsJobs == null) return null;
             return downloadingBitsJobs.Where(
-                job => BITSDownloadJob.GetDownloadType(job) == type).ToList();
+                job => job.State != JobState.Suspended && job.State != JobState.Error && job.State != JobState.Transferred).Select(job => BITSDownloadJob.GetDownloadName(job.DisplayName)).ToList();
         }
 
         static bool IsOurBitsJob(BitsJob job)

@@ -195,7 +195,8 @@ namespace AlveVik
                 }
 
                 if (type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(object)
-                    || type == typeof(decimal) || type == typeof(DateTime) || type == typeof(TimeSpan) || type == typeof(Guid))
+                    || type == typeof(decimal) || type == typeof(DateTime) || type == typeof(TimeSpan) || type == typeof(Guid)
+                    || type == typeof(System.Drawing.Size) || type == typeof(System.Drawing.Point))
                 {
                     return true;
                 }

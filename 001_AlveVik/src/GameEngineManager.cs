@@ -262,7 +262,7 @@ namespace AlveVik
         }
         catch (Exception e)
         {
-          SingletonBase<LoggingManager>.Instance.LogException(e, isCritical: true);
+          SingletonBase<LoggingManager>.Instance.LogException(e, caught: true);
         }
       }
     }
@@ -325,7 +325,7 @@ namespace AlveVik
         }
         catch (Exception e)
         {
-          SingletonBase<LoggingManager>.Instance.LogException(e, isCritical: true);
+          SingletonBase<LoggingManager>.Instance.LogException(e, caught: true);
         }
 
         SingletonBase<WindowFocusObserver>.Instance.WindowShapeChanged -= OnWindowShapeChanged;
@@ -533,7 +533,7 @@ namespace AlveVik
           }
           catch (Exception e)
           {
-            SingletonBase<LoggingManager>.Instance.LogException(e, isCritical: true);
+            SingletonBase<LoggingManager>.Instance.LogException(e, caught: true);
           }
         }
 
@@ -548,7 +548,7 @@ namespace AlveVik
             }
             catch (Exception e)
             {
-              SingletonBase<LoggingManager>.Instance.LogException(e, isCritical: true);
+              SingletonBase<LoggingManager>.Instance.LogException(e, caught: true);
             }
           }
         }
@@ -667,7 +667,7 @@ namespace AlveVik
       }
       catch (Exception e)
       {
-        SingletonBase<LoggingManager>.Instance.LogException(e, isCritical: true);
+        SingletonBase<LoggingManager>.Instance.LogException(e, caught: true);
       }
 
     }
@@ -693,7 +693,7 @@ namespace AlveVik
         }
         catch (Exception e)
         {
-          SingletonBase<LoggingManager>.Instance.LogException(e, isCritical: true);
+          SingletonBase<LoggingManager>.Instance.LogException(e, caught: true);
         }
       });
     }
@@ -726,7 +726,7 @@ namespace AlveVik
           }
           catch (Exception e)
           {
-            SingletonBase<LoggingManager>.Instance.LogException(new Exception($"Failed to delete target Data directory after downloading {gameId} and before extracting, caused by: {e.Message}"), isCritical: true);
+            SingletonBase<LoggingManager>.Instance.LogException(new Exception($"Failed to delete target Data directory after downloading {gameId} and before extracting, caused by: {e.Message}"), caught: true);
           }
 
           Thread.Sleep(100);
@@ -743,7 +743,7 @@ namespace AlveVik
         }
         catch (Exception e)
         {
-          SingletonBase<LoggingManager>.Instance.LogException(e, isCritical: true);
+          SingletonBase<LoggingManager>.Instance.LogException(e, caught: true);
         }
 
         SingletonBase<LoggingManager>.Instance.LogNativeGameState("unity_game_extracted", gameId);
@@ -759,13 +759,13 @@ namespace AlveVik
         }
         catch (Exception ex)
         {
-          SingletonBase<LoggingManager>.Instance.LogException(new Exception($"Failed to delete target Data directory before forcing redownload, caused by: {ex.Message}"), isCritical: true);
+          SingletonBase<LoggingManager>.Instance.LogException(new Exception($"Failed to delete target Data directory before forcing redownload, caused by: {ex.Message}"), caught: true);
         }
 
         Thread.Sleep(100);
 
         GameDownloadFailed?.Invoke(this, EventArgs.Empty);
-        SingletonBase<LoggingManager>.Instance.LogException(new Exception($"Forcing a redownload of {gameId} due to this issue: " + e.Message), isCritical: true);
+        SingletonBase<LoggingManager>.Instance.LogException(new Exception($"Forcing a redownload of {gameId} due to this issue: " + e.Message), caught: true);
 
         return;
       }
@@ -792,7 +792,7 @@ namespace AlveVik
         }
         catch (Exception e)
         {
-          SingletonBase<LoggingManager>.Instance.LogException(e, isCritical: true);
+          SingletonBase<LoggingManager>.Instance.LogException(e, caught: true);
         }
 
         return false;
@@ -813,7 +813,7 @@ namespace AlveVik
       }
       catch (Exception e)
       {
-        SingletonBase<LoggingManager>.Instance.LogException(new Exception(string.Format("Failed to stop process by name: {0} because {1}", gameId + GetExecutableExtension(), e.Message)), isCritical: true);
+        SingletonBase<LoggingManager>.Instance.LogException(new Exception(string.Format("Failed to stop process by name: {0} because {1}", gameId + GetExecutableExtension(), e.Message)), caught: true);
       }
       callback.Invoke();
     }
@@ -865,7 +865,7 @@ namespace AlveVik
         }
         catch (Exception e)
         {
-          SingletonBase<LoggingManager>.Instance.LogException(e, isCritical: true);
+          SingletonBase<LoggingManager>.Instance.LogException(e, caught: true);
           return false;
         }
       }
@@ -922,7 +922,7 @@ namespace AlveVik
       }
       catch (Exception e)
       {
-        SingletonBase<LoggingManager>.Instance.LogException(e, isCritical: true);
+        SingletonBase<LoggingManager>.Instance.LogException(e, caught: true);
       }
     }
 

@@ -6,9 +6,7 @@ using System.Windows.Forms;
 using CefSharp;
 using Newtonsoft.Json;
 using AlveVik;
-using AlveVik.Components;
 using AlveVik.Controls;
-using AlveVik.Localization;
 using System.IO;
 
 using Microsoft.Win32;

@@ -22,6 +22,7 @@ using SharpBits.Base;
 using Microsoft.Win32;
 using System.Linq;
 using AlveVik.Properties;
+using AlveVik.Arcade.AutoUpdate;
 using System.Net.NetworkInformation;
 using static AlveVik.FileHelper;
 using System.Diagnostics.CodeAnalysis;

@@ -210,7 +210,7 @@ namespace AlveVik
                 }
                 catch (Exception e)
                 {
-                    SingletonBase<LoggingManager>.Instance.LogException(e, writeToEventLog: true);
+                    SingletonBase<LoggingManager>.Instance.LogException(e, caught: true);
                 }
             }
         }

@@ -1,4 +1,3 @@
-using AlveVik.Utils;
 using SharpBits.Base;
 using System;
 using System.Net;

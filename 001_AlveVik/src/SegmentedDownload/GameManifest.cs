@@ -2,7 +2,6 @@ namespace AlveVik.SegmentedDownload
 {
     using System;
     using System.IO;
-    using ValraRo.Common.Shared.Logging;
     using AlveVik.Network.FileDownloader;
     using Newtonsoft.Json;
 
