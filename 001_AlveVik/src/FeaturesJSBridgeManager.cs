@@ -100,9 +100,15 @@ namespace AlveVik
       }
     }
 
-    public void openRecommendations(IDictionary<string, object> data = null) { }
+    public void openRecommendations(IDictionary<string, object> data = null)
+    {
+      FeaturePanelsToggled?.Invoke(this, new FeaturePanelEventArgs(FeaturePanels.Recommendations));
+    }
 
-    public void openGoLivePanel(IDictionary<string, object> data = null) { }
+    public void openGoLivePanel(IDictionary<string, object> data = null)
+    {
+      FeaturePanelsToggled?.Invoke(this, new FeaturePanelEventArgs(FeaturePanels.GoLive));
+    }
 
     public void provideOpenNotifTrayCallback(object callback)
     {

@@ -182,6 +182,10 @@ namespace AlveVik
 
             Activated += MainFormActivated;
             Deactivate += MainFormDeactivate;
+            SystemEvents.PowerModeChanged += OnPowerChange;
+            // Wired once here: featuresJSBridgeManager outlives the views, so a handler added in
+            // SetupBrowserView would open one more box after each reopening.
+            featuresJSBridgeManager.OpenFeedbackBoxRequested += (sender, e) => this.SafeBeginInvoke(OpenFeedbackBox);
 
             // Runs off the UI thread so that scanning download jobs and starting update polling
             // don't delay window creation.
@@ -479,6 +483,7 @@ namespace AlveVik
             featuresJSBridgeManager.AppUpdateForced += (sender, e) => this.SafeBeginInvoke(ForceAppUpdate);
             featuresJSBridgeManager.SwitchedToSandbox += (sender, e) => this.SafeBeginInvoke(() => SwitchToSandbox(e.Value));
             featuresJSBridgeManager.TierChanged += (sender, e) => this.SafeBeginInvoke(() => SwitchTier(e.Value));
+            systemBridge.DownloadAndScheduleInstall += (sender, e) => this.SafeBeginInvoke(DownloadAndScheduleInstall);
         }
 
         private void InitializeNotifyIconContextMenu()
