@@ -4,11 +4,14 @@
 // It serves the files of its folder's files/ under /files/, and records every request it receives, one
 // JSON line each, to requests.log in its folder.
 //
-//   mono bin/server/AlveVikServer.exe PORT [--blocked "message"] [--toast "text"]... [--log FILE] [--stdin]
+//   mono bin/server/AlveVikServer.exe PORT [--blocked "message"] [--toast "text"]... [--update VERSION]
+//       [--local-launch] [--log FILE] [--stdin]
 //
 // PORT 0 picks a free port. The first line printed is ALVEVIK_SERVER_URL=http://127.0.0.1:PORT.
 // --blocked makes the version check answer "blocked" with that message; --toast queues a notification;
-// --stdin ends the server when its standard input closes. A run can also change both while it runs:
+// --update offers that client version (the installer stand-in files/AlveVikSetup.exe) to the update check,
+// which otherwise answers with the version it was sent (no update); --local-launch allows launch_local
+// links (refused otherwise); --stdin ends the server when its standard input closes. A run can also change both while it runs:
 // POST /_server/blocked (message=..., caption=...; no message = allowed) and
 // POST /_server/toast (content_text=..., profile_pic=..., app_id=..., app_request_ids=...).
 
@@ -40,12 +43,13 @@ namespace AlveVikServer
         private static string blockedMessage;
         private static string blockedCaption;
         private static int lastId = 1000;
+        private static string updateVersion;
+        private static bool localLaunchAllowed;
         private static readonly Queue<Dictionary<string, string>> Toasts = new Queue<Dictionary<string, string>>();
 
         /// <summary>
         /// Path (a pattern for the whole path, without its trailing slash) to handler; the method is not
-        /// looked at. Other paths answer 404. Not here yet, so 404: the update checks
-        /// /canvas_frame/updates and /arcade/update/fenix, and the local-launch check of SchemeHelper.
+        /// looked at. Other paths answer 404.
         /// </summary>
         private static readonly List<KeyValuePair<Regex, Func<Call, Answer>>> Routes = new List<KeyValuePair<Regex, Func<Call, Answer>>>
         {
@@ -62,6 +66,9 @@ namespace AlveVikServer
             Route("(/v[0-9.]+)?/[^/]+/activities", call => Json(new { success = true })),
             Route("(/v[0-9.]+)?/[^/]+/bugs", call => Json(new { id = NextId() })),
             Route("(/v[0-9.]+)?/[^/]+/purchases", NoPurchases),
+            Route("/canvas_frame/updates", call => LatestVersion(call, updateVersion, "/files/AlveVikSetup.exe")),
+            Route("/arcade/update/fenix", call => LatestVersion(call, null, null)),
+            Route("/async/games/desktop/can_user_use_local_launch", call => Async(new { can_use = localLaunchAllowed })),
             Route("/files/.+", ServeFile),
             Route("/_server/blocked", SetBlocked),
             Route("/_server/toast", QueueToast),
@@ -100,6 +107,8 @@ namespace AlveVikServer
                     case "--toast": Toasts.Enqueue(Toast(args[++i], null, null)); break;
                     case "--log": logPath = Path.GetFullPath(args[++i]); break;
                     case "--stdin": exitOnStdinClose = true; break;
+                    case "--update": updateVersion = args[++i]; break;
+                    case "--local-launch": localLaunchAllowed = true; break;
                 }
             }
             File.WriteAllText(logPath, string.Empty);
@@ -240,6 +249,17 @@ namespace AlveVikServer
         private static Answer NoPurchases(Call call)
         {
             return Json(new { data = new object[0] });
+        }
+
+        // The latest version and its package: the offered one, or else the version the client sent, which
+        // the client takes as "no update" (no package named).
+        private static Answer LatestVersion(Call call, string offeredVersion, string packagePath)
+        {
+            if (offeredVersion == null)
+            {
+                return Json(new Dictionary<string, string> { { "version", call.Query["version"] }, { "download_url", null } });
+            }
+            return Json(new Dictionary<string, string> { { "version", offeredVersion }, { "download_url", baseUrl + packagePath } });
         }
 
         private static Answer ServeFile(Call call)
