@@ -141,7 +141,7 @@ namespace AlveVik.Arcade.AutoUpdate
             Directory.CreateDirectory(Path.GetDirectoryName(installerPath));
 
             bool started = SingletonBase<DownloadClient>.Instance.Download(false, DownloadClient.DownloadType.AppUpdate,
-                version.ToString(), latest.Item2, installerPath, JobPriority.ForeGround,
+                version.ToString(), latest.Item2, installerPath, JobPriority.Normal,
                 (bytes, total, phase) => { },
                 name => UpdateDownloadCompleted(version, installerPath),
                 name => availableVersion = null);
@@ -192,7 +192,7 @@ namespace AlveVik.Arcade.AutoUpdate
 
             Directory.CreateDirectory(Path.GetDirectoryName(fenixPath));
             SingletonBase<DownloadClient>.Instance.Download(false, DownloadClient.DownloadType.FenixUpdate,
-                FenixFinder.FenixDllPrefix + latest.Item1, latest.Item2, fenixPath, JobPriority.ForeGround,
+                FenixFinder.FenixDllPrefix + latest.Item1, latest.Item2, fenixPath, JobPriority.Normal,
                 (bytes, total, phase) => { },
                 name => { });
         }
