@@ -620,6 +620,9 @@ namespace AlveVik
         NativeHelpers.CancelSynchronousIo(NamedPipeThreadId);
         NamedPipeThreadId = 0;
       }
+      // Closing the pipe ends a read that CancelSynchronousIo cannot reach (e.g. under Mono).
+      NamedPipeServer?.Dispose();
+      NamedPipeServer = null;
     }
 
     public bool HasLicenseForRunningGame()
