@@ -9,9 +9,9 @@ using Newtonsoft.Json.Linq;
 namespace AlveVik
 {
     /// <summary>
-    /// The named pipe a running game talks to (the game gets "/pn PipeName"). One game at a time: the
-    /// server waits for it to connect, then answers its requests one by one until it disconnects, and
-    /// then waits again, until it is disposed.
+    /// The named pipe a running game talks to (the game gets "/pn PipeName"). One client at a time: the
+    /// server waits for it to connect, answers its requests one by one until it disconnects, and then
+    /// waits for the next connection, until it is disposed.
     ///
     /// Protocol: UTF-8 text, one JSON object per line in each direction. A request carries "Type", the
     /// name of a PipePacketRequest class (e.g. {"Type":"LoginRequest","AppId":"123","Permissions":"email"}),
@@ -49,55 +49,65 @@ namespace AlveVik
         {
             PipeName = "alvevik_" + Guid.NewGuid().ToString("N");
             // The pipe exists as soon as its name is known, so a game started right away can connect.
-            pipe = CreatePipe();
+            pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.None);
         }
 
         /// <summary>
-        /// Serves until Dispose. With lowIntegrity the pipe is labelled so that a game running at low
-        /// integrity may write to it.
+        /// Serves until Dispose (or until the pipe fails). With lowIntegrity the pipe is labelled so that
+        /// a game running at low integrity may write to it.
         /// </summary>
         public void RunServer(bool lowIntegrity)
         {
-            while (!disposed)
+            NamedPipeServerStream stream;
+            lock (sync)
             {
-                NamedPipeServerStream stream;
-                lock (sync)
+                stream = pipe;
+            }
+            if (stream == null)
+            {
+                return;
+            }
+
+            try
+            {
+                if (lowIntegrity)
                 {
-                    if (disposed)
-                    {
-                        return;
-                    }
-                    stream = pipe = pipe ?? CreatePipe();
+                    AllowLowIntegrityClients(stream);
                 }
 
-                try
+                while (!disposed)
                 {
-                    if (lowIntegrity)
-                    {
-                        AllowLowIntegrityClients(stream);
-                    }
                     stream.WaitForConnection();
-                    Serve(stream);
-                }
-                catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException)
-                {
-                    // The game went away, or Dispose closed the pipe under a blocked wait or read.
-                    if (!disposed)
+                    try
                     {
-                        SingletonBase<LoggingManager>.Instance.LogException(e);
+                        Serve(stream);
                     }
-                }
-                finally
-                {
-                    lock (sync)
+                    catch (IOException e)
                     {
-                        stream.Dispose();
-                        if (pipe == stream)
+                        // The game went away in the middle of a request.
+                        if (!disposed)
                         {
-                            pipe = null;
+                            SingletonBase<LoggingManager>.Instance.LogException(e);
                         }
                     }
+
+                    if (!disposed)
+                    {
+                        stream.Disconnect();
+                    }
                 }
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException)
+            {
+                // Dispose closed the pipe under a blocked wait or read.
+                if (!disposed)
+                {
+                    SingletonBase<LoggingManager>.Instance.LogException(e);
+                }
+            }
+            finally
+            {
+                Dispose();
             }
         }
 
@@ -117,11 +127,6 @@ namespace AlveVik
 
         /// <summary>Answers one request; runs on the server's thread.</summary>
         protected abstract PipePacketResponse HandleRequest(PipePacketRequest request);
-
-        private NamedPipeServerStream CreatePipe()
-        {
-            return new NamedPipeServerStream(PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.None);
-        }
 
         private void Serve(Stream stream)
         {
