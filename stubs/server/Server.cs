@@ -13,7 +13,9 @@
 // which otherwise answers with the version it was sent (no update); --local-launch allows launch_local
 // links (refused otherwise); --stdin ends the server when its standard input closes. A run can also change both while it runs:
 // POST /_server/blocked (message=..., caption=...; no message = allowed) and
-// POST /_server/toast (content_text=..., profile_pic=..., app_id=..., app_request_ids=...).
+// POST /_server/toast (content_text=..., profile_pic=..., app_id=..., app_request_ids=...). A run can record
+// a purchase for the Graph licence check with POST /_server/purchase (app_id=..., product_id=...,
+// payment_action_type=... defaulting to charge); without one, a game has no purchases.
 
 using System;
 using System.Collections.Generic;
@@ -46,6 +48,7 @@ namespace AlveVikServer
         private static string updateVersion;
         private static bool localLaunchAllowed;
         private static readonly Queue<Dictionary<string, string>> Toasts = new Queue<Dictionary<string, string>>();
+        private static readonly Dictionary<string, List<Dictionary<string, string>>> PurchasesByApp = new Dictionary<string, List<Dictionary<string, string>>>();
 
         /// <summary>
         /// Path (a pattern for the whole path, without its trailing slash) to handler; the method is not
@@ -65,13 +68,14 @@ namespace AlveVikServer
             // Graph: /{id}/edge, with or without a version segment such as /v2.5.
             Route("(/v[0-9.]+)?/[^/]+/activities", call => Json(new { success = true })),
             Route("(/v[0-9.]+)?/[^/]+/bugs", call => Json(new { id = NextId() })),
-            Route("(/v[0-9.]+)?/[^/]+/purchases", NoPurchases),
+            Route("(/v[0-9.]+)?/[^/]+/purchases", Purchases),
             Route("/canvas_frame/updates", call => LatestVersion(call, updateVersion, "/files/AlveVikSetup.exe")),
             Route("/arcade/update/fenix", call => LatestVersion(call, null, null)),
             Route("/async/games/desktop/can_user_use_local_launch", call => Async(new { can_use = localLaunchAllowed })),
             Route("/files/.+", ServeFile),
             Route("/_server/blocked", SetBlocked),
             Route("/_server/toast", QueueToast),
+            Route("/_server/purchase", RecordPurchase),
         };
 
         private static KeyValuePair<Regex, Func<Call, Answer>> Route(string pattern, Func<Call, Answer> handler)
@@ -245,10 +249,41 @@ namespace AlveVikServer
             return Async(new { photo_id = photoId, session_id = sessionId });
         }
 
-        // The licence check stays in force: this stand-in never lists a purchase.
-        private static Answer NoPurchases(Call call)
+        // The licence check stays in force: a game's purchases are only those a run recorded for it
+        // (POST /_server/purchase), newest first; none otherwise.
+        private static Answer Purchases(Call call)
         {
-            return Json(new { data = new object[0] });
+            var segments = call.Path.Split('/');
+            var appId = segments[segments.Length - 2];
+            lock (Sync)
+            {
+                PurchasesByApp.TryGetValue(appId, out var purchases);
+                var list = purchases == null ? new List<Dictionary<string, string>>() : Enumerable.Reverse(purchases).ToList();
+                return Json(new { data = list });
+            }
+        }
+
+        private static Answer RecordPurchase(Call call)
+        {
+            if (!call.Form.TryGetValue("app_id", out var appId) || !call.Form.TryGetValue("product_id", out var productId))
+            {
+                return new Answer(400, "text/plain", "app_id and product_id needed");
+            }
+            if (!call.Form.TryGetValue("payment_action_type", out var actionType)) actionType = "charge";
+            var purchase = new Dictionary<string, string>
+            {
+                { "product_id", productId },
+                { "payment_action_type", actionType },
+            };
+            lock (Sync)
+            {
+                if (!PurchasesByApp.TryGetValue(appId, out var purchases))
+                {
+                    PurchasesByApp[appId] = purchases = new List<Dictionary<string, string>>();
+                }
+                purchases.Add(purchase);
+                return Json(new { app_id = appId, purchases = purchases.Count });
+            }
         }
 
         // The latest version and its package: the offered one, or else the version the client sent, which
