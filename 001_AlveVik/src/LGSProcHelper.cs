@@ -41,7 +41,7 @@ namespace AlveVik
             {
                 Arguments = string.Format("{0} {1}", QuoteArgument(streamUrl), Process.GetCurrentProcess().Id),
                 CreateNoWindow = true,
-                FileName = "GameroomLivestreamHelper",
+                FileName = Path.Combine(FileHelper.ExecutableDirectory, "GameroomLivestreamHelper.exe"),
                 UseShellExecute = false,
                 WorkingDirectory = FileHelper.ExecutableDirectory
             });
