@@ -607,7 +607,7 @@ namespace AlveVik
 
         using (var server = NamedPipeServer = new MainFormNamedPipeServer(MainForm, this))
         {
-          NamedPipeServer.RunServer(lowIntegrity);
+          server.RunServer(lowIntegrity);
         }
       });
       runPipeThread.Start();
