@@ -607,7 +607,7 @@ namespace AlveVik
 
         using (var server = NamedPipeServer = new MainFormNamedPipeServer(MainForm, this))
         {
-          NamedPipeServer.RunServer(lowIntegrity);
+          server.RunServer(lowIntegrity);
         }
       });
       runPipeThread.Start();
@@ -620,6 +620,9 @@ namespace AlveVik
         NativeHelpers.CancelSynchronousIo(NamedPipeThreadId);
         NamedPipeThreadId = 0;
       }
+      // Closing the pipe ends a read that CancelSynchronousIo cannot reach (e.g. under Mono).
+      NamedPipeServer?.Dispose();
+      NamedPipeServer = null;
     }
 
     public bool HasLicenseForRunningGame()
