@@ -72,7 +72,7 @@ namespace AlveVik
     private static string FindPepperFlash(string startDirectory)
     {
       string[] versionDirs = Directory.GetDirectories(startDirectory);
-      foreach (var versionDir in Enumerable.Reverse(versionDirs))
+      foreach (var versionDir in versionDirs.Reverse())
       {
         string pepperFlash = Path.Combine(versionDir, "PepperFlash");
         string pepper = FindPepperFlashInDirectory(pepperFlash);
