@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using CefSharp;
 using Newtonsoft.Json;
 using AlveVik;
-using AlveVik.Controls;
 using System.IO;
 
 using Microsoft.Win32;
