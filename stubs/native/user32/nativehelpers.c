@@ -4,8 +4,9 @@
    answers plainly so the code goes on:
    - RegisterHotKey, MoveWindow, AppendMenuW, PostMessageW: success (1), nothing happens;
      no WM_HOTKEY or WM_ARCADESCHEME ever arrives from here.
-   - ShowWindow, SetForegroundWindow: 0; SetParent, GetForegroundWindow, GetSystemMenu: NULL;
-     GetWindowLongW, SetWindowLongW, SendMessageW: 0.
+   - ShowWindow: 0; SetParent, GetSystemMenu: NULL; GetWindowLongW, SetWindowLongW, SendMessageW: 0.
+   - SetForegroundWindow: 1, and the window is kept; GetForegroundWindow answers the window last
+     brought to the foreground that way (NULL before), so the fullscreen game keeps the focus.
    - EnumWindows, EnumChildWindows: 1 with no window enumerated (the callback is never called).
    - GetWindowRect: the real screen rectangle when the handle is an X11 window on $DISPLAY
      (the handle of a Mono control), read through libX11 loaded at run time; otherwise 0 and an
@@ -26,8 +27,9 @@ void *SetParent(void *child, void *new_parent) { return NULL; }
 int MoveWindow(void *hwnd, int x, int y, int width, int height, int repaint) { return 1; }
 int EnumChildWindows(void *parent, WNDENUMPROC proc, intptr_t lparam) { return 1; }
 int EnumWindows(WNDENUMPROC proc, intptr_t lparam) { return 1; }
-void *GetForegroundWindow(void) { return NULL; }
-int SetForegroundWindow(void *hwnd) { return 0; }
+static void *volatile foreground;
+void *GetForegroundWindow(void) { return foreground; }
+int SetForegroundWindow(void *hwnd) { foreground = hwnd; return 1; }
 void *GetSystemMenu(void *hwnd, int revert) { return NULL; }
 int AppendMenuW(void *menu, unsigned flags, uintptr_t id, const uint16_t *text) { return 1; }
 int PostMessageW(void *hwnd, unsigned msg, uintptr_t wparam, intptr_t lparam) { return 1; }
