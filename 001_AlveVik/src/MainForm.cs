@@ -501,6 +501,7 @@ namespace AlveVik
             {
                 notifyIcon.Dispose();
                 SaveWindowState(false);
+                AllowHideOnClose = false;
                 Application.Exit();
             });
             SingletonBase<FBTManager>.Instance.FBT("Exit", (string translated) => { exitMenuItem.Text = translated; });
@@ -996,6 +997,7 @@ namespace AlveVik
                     if (UpdateManager.InstallLatestUpdateDownloadedIfNewer())
                     {
                         // clean up so that we can restart
+                        AllowHideOnClose = false;
                         Application.Exit();
                     }
 

@@ -135,7 +135,15 @@ namespace AlveVik.Tests
             });
         }
 
-        public void Exit() => OnUi(() => { Application.Exit(); return true; });
+        // Clicks an item of the tray icon's menu ("Open", "Exit").
+        public void ClickTray(string item) => OnUi(() =>
+        {
+            var tray = (NotifyIcon)typeof(MainForm).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+            tray.ContextMenu.MenuItems.Cast<MenuItem>().Single(i => i.Text == item).PerformClick();
+            return true;
+        });
+
+        public void Exit() => ClickTray("Exit");
     }
 
     // A function handed to the program by the page; records its calls.

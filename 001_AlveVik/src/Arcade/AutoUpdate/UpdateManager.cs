@@ -59,6 +59,7 @@ namespace AlveVik.Arcade.AutoUpdate
         {
             if (InstallLatestUpdateDownloadedIfNewer())
             {
+                MainForm.AllowHideOnClose = false;
                 Application.Exit();
                 return;
             }
@@ -166,6 +167,7 @@ namespace AlveVik.Arcade.AutoUpdate
                 {
                     if (InstallLatestUpdateDownloadedIfNewer())
                     {
+                        MainForm.AllowHideOnClose = false;
                         Application.Exit();
                     }
                 });
