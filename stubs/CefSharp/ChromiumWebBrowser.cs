@@ -102,7 +102,7 @@ namespace CefSharp.WinForms
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            TextRenderer.DrawText(e.Graphics, Address ?? string.Empty, Font, new Point(4, 4), ForeColor);
+            TextRenderer.DrawText(e.Graphics, Address ?? string.Empty, Font, new Point(4, 4), ForeColor, TextFormatFlags.NoPrefix);
         }
     }
 }
