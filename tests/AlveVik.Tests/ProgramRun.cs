@@ -38,10 +38,13 @@ namespace AlveVik.Tests
         // Runs a static or non-capturing lambda in the program's domain (Driver.Current is there).
         public void Do(CrossAppDomainDelegate action) => domain.DoCallBack(action);
 
+        // Waits for the program's Main to return by itself.
+        public bool WaitForExit(int milliseconds) => main.Join(milliseconds);
+
         // Ends the program the way its tray Exit does, and waits for its Main to return.
         public void Dispose()
         {
-            try { Driver.Exit(); } catch (AppDomainUnloadedException) { }
+            if (!main.Join(0)) try { Driver.Exit(); } catch (AppDomainUnloadedException) { }
             main.Join(30000);
             try { AppDomain.Unload(domain); } catch (CannotUnloadAppDomainException) { }
         }
