@@ -21,6 +21,15 @@ namespace AlveVik.Tests
     {
         static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;
         static readonly string Installer = Path.Combine(Output, "server", "files", "AlveVikSetup.exe");
+        // The program's own folder as it sees it: in a test, Application.ExecutablePath is the test host's.
+        static readonly string Exe = Path.GetDirectoryName(Application.ExecutablePath);
+
+        static ProgramRun Start(LocalServer server)
+        {
+            var run = Start(server);
+            Driver.Until(() => run.Driver.Address != null, "the start URL");
+            return run;
+        }
 
         static Dictionary<string, object> Data(params string[] pairs)
         {
@@ -40,18 +49,14 @@ namespace AlveVik.Tests
 
         static string Body(JObject request) => Uri.UnescapeDataString(((string)request["body"] ?? "").Replace('+', ' '));
 
-        // Installer stand-ins the program started ("<package> /silent /relaunch <AlveVik.exe>").
-        static int[] Installers() => Directory.GetDirectories("/proc").Select(d => Path.GetFileName(d))
-            .Where(p => p.All(char.IsDigit)).Where(p =>
-            {
-                try { string c = File.ReadAllText("/proc/" + p + "/cmdline"); return c.Contains("AlveVikSetup.exe") && c.Contains("/relaunch"); }
-                catch (IOException) { return false; }
-            }).Select(int.Parse).ToArray();
+        // The installer stand-in ran as "<package> /silent /relaunch <program>" and wrote so beside it.
+        static bool Installed() => File.Exists(Path.Combine(Exe, "install.log"))
+            && File.ReadAllText(Path.Combine(Exe, "install.log")).Contains(Path.Combine("updates", "99.0.0.0", "AlveVikSetup.exe") + " /silent /relaunch");
 
         static void EndUpdate()
         {
-            foreach (int pid in Installers()) try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
-            if (Directory.Exists(Path.Combine(Output, "updates"))) Directory.Delete(Path.Combine(Output, "updates"), true);
+            if (Directory.Exists(Path.Combine(Exe, "updates"))) Directory.Delete(Path.Combine(Exe, "updates"), true);
+            File.Delete(Path.Combine(Exe, "install.log"));
         }
 
         static object Singleton(string type) =>
@@ -68,18 +73,18 @@ namespace AlveVik.Tests
             EndUpdate();
             using (var server = new LocalServer("--update", "99.0.0.0"))
             {
-                var run = new ProgramRun(server);
+                var run = Start(server);
                 try
                 {
                     server.WaitFor("/canvas_frame/updates");
                     run.Driver.CallPage("provideUpdatePanelCallback", "function:updatePanel");
                     Until(() => run.Driver.CallsOf("updatePanel").Length == 1, "the update panel callback");
                     server.WaitFor("/files/AlveVikSetup.exe");
-                    Until(() => File.Exists(Path.Combine(Output, "updates", "99.0.0.0", "AlveVikSetup.exe")), "the downloaded installer");
+                    Until(() => File.Exists(Path.Combine(Exe, "updates", "99.0.0.0", "AlveVikSetup.exe")), "the downloaded installer");
                     Thread.Sleep(500);
 
                     run.Driver.CallPage("forceUpdate");
-                    Until(() => Installers().Length == 1, "the installer");
+                    Until(Installed, "the installer");
                     Assert.True(run.WaitForExit(20000));
                     Assert.Contains("update_initiated", Body(server.WaitFor("/gamesdesktoplogging.php", r => Body(r).Contains("update_initiated"))));
                 }
@@ -100,7 +105,7 @@ namespace AlveVik.Tests
             File.Move(Installer, Installer + ".away");
             using (var server = new LocalServer("--update", "99.0.0.0"))
             {
-                var run = new ProgramRun(server);
+                var run = Start(server);
                 try
                 {
                     server.WaitFor("/files/AlveVikSetup.exe", r => (int)r["status"] == 404);
@@ -115,7 +120,7 @@ namespace AlveVik.Tests
                     server.WaitFor("/games/desktop/app-update-available");
 
                     run.Driver.ClickTray("Open");
-                    Until(() => Installers().Length == 1, "the installer");
+                    Until(Installed, "the installer");
                     Assert.True(run.WaitForExit(20000));
                 }
                 finally
@@ -166,7 +171,7 @@ namespace AlveVik.Tests
         public void FetchedToastShowsBottomRightAndItsClickOpensTheGameOrTheTray()
         {
             using (var server = new LocalServer("--toast", "Tray news"))
-            using (var run = new ProgramRun(server))
+            using (var run = Start(server))
             {
                 run.Driver.CallPage("provideOpenNotifTrayCallback", "function:tray");
                 run.Driver.CallPage("fetchSystemNotification", Data());
@@ -208,9 +213,161 @@ namespace AlveVik.Tests
         public void NotificationPollingBacksOffOnClosesAndResetsOnClick()
         {
             using (var server = new LocalServer())
-            using (var run = new ProgramRun(server))
+            using (var run = Start(server))
             {
                 Assert.Equal("600000,1200000,3600000,86400000,86400000", Out(run, Backoff));
+            }
+        }
+            // J9: events are queued and posted together; a crash is posted at once; /debuglog also
+        // writes each event to a local log file beside the program.
+        [Fact]
+        public void EventsArePostedInBatchesCrashesAtOnceAndDebugLogLocally()
+        {
+            using (var server = new LocalServer())
+            using (var run = Start(server))
+            {
+                run.Driver.CallPage("flashNotInstalled");
+                Thread.Sleep(1500);
+                Assert.DoesNotContain(server.Requests(), r => Body(r).Contains("flash_not_installed"));
+                for (int i = 0; i < 9; i++) run.Driver.CallPage("flashNotInstalled");
+                var batch = JArray.Parse(Body(server.WaitFor("/gamesdesktoplogging.php", r => Body(r).Contains("flash_not_installed"))).Substring("events=".Length));
+                Assert.True(batch.Count >= 10, batch.ToString());
+
+                run.Do(Crash);
+                Assert.StartsWith("event=games_desktop_uncaught_exception", Body(server.WaitFor("/gamesdesktoplogging.php", r => Body(r).Contains("svc crash"))));
+
+                foreach (var old in Directory.GetFiles(Output, "local*.log")) File.Delete(old);
+                run.Do(DebugLogged);
+                Assert.Contains("games_desktop_control_used", File.ReadAllText(Directory.GetFiles(Output, "local*.log").Single()));
+            }
+        }
+
+        static void Crash()
+        {
+            var handler = typeof(AlveVik.MainForm).Assembly.GetType("AlveVik.Program").GetMethod("HandleUnhandledException");
+            handler.Invoke(null, new object[] { AppDomain.CurrentDomain, new UnhandledExceptionEventArgs(new InvalidOperationException("svc crash"), true) });
+        }
+
+        static void DebugLogged()
+        {
+            ArgumentHelper.Initialize(new[] { "AlveVik.exe", "/debuglog" });
+            try { LoggingManager.Instance.LogHomeClicked(); }
+            finally { ArgumentHelper.Initialize(Environment.GetCommandLineArgs()); }
+        }
+
+        // J12: openFeedbackDialog opens the feedback box; submitFeedback posts the feedback with the
+        // recent log to the signed-in user's bugs edge.
+        [Fact]
+        public void FeedbackDialogOpensAndSubmittedFeedbackIsPostedWithTheRecentLog()
+        {
+            using (var server = new LocalServer())
+            using (var run = Start(server))
+            {
+                run.Driver.CallPage("openFeedbackDialog");
+                run.Do(CloseFeedbackBox);
+
+                run.Driver.CallPage("setAccessToken", "svc-token");
+                run.Driver.CallPage("provideProfileInformation", Data("user_id", "4242"));
+                run.Driver.CallPage("flashNotInstalled");
+                run.Driver.CallPage("submitFeedback", Data("feedbackType", "Bug", "feedback", " The game froze "));
+                var post = server.WaitFor("/4242/bugs");
+                Assert.Contains("access_token=svc-token", (string)post["url"]);
+                string body = Body(post);
+                Assert.Contains("\"description\":\"The game froze\"", body);
+                string log = body.Substring(body.IndexOf("base64,") + 7).Split('"')[0];
+                Assert.Contains("games_desktop_flash_not_installed", Encoding.UTF8.GetString(Convert.FromBase64String(log)));
+            }
+        }
+
+        static void CloseFeedbackBox()
+        {
+            Driver.Until(() => Application.OpenForms.OfType<FeedbackBox>().Any(f => f.Visible), "the feedback box");
+            Driver.Current.OnUi(() => { Application.OpenForms.OfType<FeedbackBox>().First().Close(); return true; });
+        }
+
+        // J15: the profile, access token and security token the page gives are used: later posts carry
+        // fb_dtsg, a login after the login page is logged; logout loads the logout URL, and the login
+        // page it leads to clears the profile.
+        [Fact]
+        public void SessionTokensAreSentAndLogoutClearsTheProfileAtTheLoginPage()
+        {
+            using (var server = new LocalServer())
+            {
+                using (var run = Start(server))
+                {
+                    run.Driver.CallPage("visitedLoginPage");
+                    run.Driver.CallPage("setSecurityData", Data("csrf_token", "svc-dtsg"));
+                    run.Driver.CallPage("provideProfileInformation", Data("user_id", "4242", "logout_url", "https://www.facebook.com/logout.php?h=svc"));
+                    run.Driver.CallPage("setCurrentGameID", Data("app_id", "555", "app_name", "Svc Game"));
+                    Assert.Contains("fb_dtsg=svc-dtsg", Body(server.WaitFor("/games/desktop/create_session")));
+
+                    run.Driver.CallPage("logout");
+                    Until(() => run.Driver.Address == "https://www.facebook.com/logout.php?h=svc", "the logout URL");
+                    Assert.Equal("4242", Out(run, UserId));
+                    run.Do(LoginPage);
+                    Assert.Null(Out(run, UserId));
+                }
+                Assert.Contains(server.Requests(), r => Body(r).StartsWith("events=") && Body(r).Contains("games_desktop_logged_in") && Body(r).Contains("fb_dtsg=svc-dtsg"));
+            }
+        }
+
+        static void UserId() => Environment.SetEnvironmentVariable("SVC_OUT", ProfileInformation.UserId);
+
+        static void LoginPage() => Driver.Current.OnUi(() =>
+        {
+            var browser = (ChromiumWebBrowser)Find(Driver.Current.Form, c => c is ChromiumWebBrowser b && b.JavascriptObjectRepository.IsBound("MelvaLixDesktop"));
+            browser.Load("https://www.facebook.com/login.php?next=x");
+            return true;
+        });
+
+        static string TrayOpen(ProgramRun run) => Out(run, () => Driver.Current.OnUi(() =>
+        {
+            var tray = (NotifyIcon)typeof(MainForm).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Driver.Current.Form);
+            Environment.SetEnvironmentVariable("SVC_OUT", tray.ContextMenu.MenuItems[0].Text);
+            return true;
+        }));
+
+        static string[] OldVersion()
+        {
+            string game = Path.Combine(Exe, "Games", "svc-9001");
+            Directory.CreateDirectory(Path.Combine(game, "1.0"));
+            Directory.CreateDirectory(Path.Combine(game, "2.0"));
+            return new[] { Path.Combine(game, "1.0"), Path.Combine(game, "2.0") };
+        }
+
+        // J16: provideFBT relabels the tray; setGK runs the gate's waiting callback (the clean-up of
+        // old game versions); provideLocalFBT and setLocalGK are kept for the next run.
+        [Fact]
+        public void TranslationsRelabelTheTrayAndGatesRunTheirCallbacksLocalOnesNextRunToo()
+        {
+            using (var server = new LocalServer())
+            {
+                try
+                {
+                    using (var run = Start(server))
+                    {
+                        run.Driver.CallPage("provideFBT", Data("Open", "Apne"));
+                        Assert.Equal("Apne", TrayOpen(run));
+                        string[] versions = OldVersion();
+                        run.Driver.CallPage("setGK", new Dictionary<string, object> { { "arcade_cleanup_old_native_game_versions", true } });
+                        Until(() => !Directory.Exists(versions[0]), "the old version's deletion");
+                        Assert.True(Directory.Exists(versions[1]));
+                        run.Driver.CallPage("provideLocalFBT", Data("Open", "Apne lokalt"));
+                        run.Driver.CallPage("setLocalGK", new Dictionary<string, object> { { "arcade_cleanup_old_native_game_versions", true } });
+                    }
+                    string[] again = OldVersion();
+                    using (var run = Start(server))
+                    {
+                        Assert.Equal("Apne lokalt", TrayOpen(run));
+                        Until(() => !Directory.Exists(again[0]), "the old version's deletion at start");
+                        run.Driver.CallPage("provideLocalFBT", Data("Open", "Open"));
+                        run.Driver.CallPage("setLocalGK", new Dictionary<string, object> { { "arcade_cleanup_old_native_game_versions", false } });
+                    }
+                }
+                finally
+                {
+                    if (Directory.Exists(Path.Combine(Exe, "Games", "svc-9001"))) Directory.Delete(Path.Combine(Exe, "Games", "svc-9001"), true);
+                }
             }
         }
     }
