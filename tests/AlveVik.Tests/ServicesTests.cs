@@ -236,9 +236,9 @@ namespace AlveVik.Tests
                 run.Do(Crash);
                 Assert.StartsWith("event=games_desktop_uncaught_exception", Body(server.WaitFor("/gamesdesktoplogging.php", r => Body(r).Contains("svc crash"))));
 
-                foreach (var old in Directory.GetFiles(Output, "local*.log")) File.Delete(old);
+                foreach (var old in Directory.GetFiles(Exe, "local*.log")) File.Delete(old);
                 run.Do(DebugLogged);
-                Assert.Contains("games_desktop_control_used", File.ReadAllText(Directory.GetFiles(Output, "local*.log").Single()));
+                Assert.Contains("games_desktop_control_used", File.ReadAllText(Directory.GetFiles(Exe, "local*.log").Single()));
             }
         }
 
@@ -369,6 +369,29 @@ namespace AlveVik.Tests
                     if (Directory.Exists(Path.Combine(Exe, "Games", "svc-9001"))) Directory.Delete(Path.Combine(Exe, "Games", "svc-9001"), true);
                 }
             }
+        }
+            // J29: the game-time posts go out only behind the gameroom_send_heartbeat gate, each naming its
+        // step and game (a running native game sends start, then a heartbeat each minute).
+        [Fact]
+        public void GameTimeIsPostedOnlyBehindItsGate()
+        {
+            using (var server = new LocalServer())
+            using (var run = Start(server))
+            {
+                run.Do(Heartbeat);
+                run.Driver.CallPage("setGK", new Dictionary<string, object> { { "gameroom_send_heartbeat", true } });
+                run.Do(Heartbeat);
+                var posts = server.Requests().Where(r => ((string)r["url"]).Contains("/async/games/gametime")).ToList();
+                Assert.Single(posts);
+                Assert.Contains("type=heartbeat&app_id=555", Body(posts[0]));
+            }
+        }
+
+        static void Heartbeat()
+        {
+            var view = Driver.Current.OnUi(() => (MainView)Find(Driver.Current.Form, c => c is MainView));
+            typeof(GameEngineManager).GetMethod("SendGameTimeAsyncRequest", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(view.GameEngine.Value, new object[] { "heartbeat", "555" });
         }
     }
 }
