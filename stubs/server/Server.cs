@@ -73,6 +73,8 @@ namespace AlveVikServer
             Route("/arcade/update/fenix", call => LatestVersion(call, null, null)),
             Route("/async/games/desktop/can_user_use_local_launch", call => Async(new { can_use = localLaunchAllowed })),
             Route("/files/.+", ServeFile),
+            // The link shim (l.php): redirects to its u parameter, as a crawl of a shimmed link finds it.
+            Route("/l\\.php", call => new Answer(302, "text/plain", "") { Location = call.Query["u"] }),
             Route("/_server/blocked", SetBlocked),
             Route("/_server/toast", QueueToast),
             Route("/_server/purchase", RecordPurchase),
@@ -158,6 +160,7 @@ namespace AlveVikServer
             response.StatusCode = answer.Status;
             response.ContentType = answer.ContentType;
             response.ContentLength64 = answer.Body.Length;
+            if (answer.Location != null) response.RedirectLocation = answer.Location;
             if (call.Method != "HEAD")
             {
                 response.OutputStream.Write(answer.Body, 0, answer.Body.Length);
@@ -374,6 +377,7 @@ namespace AlveVikServer
             public readonly int Status;
             public readonly string ContentType;
             public readonly byte[] Body;
+            public string Location;
 
             public Answer(int status, string contentType, byte[] body)
             {
