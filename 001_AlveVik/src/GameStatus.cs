@@ -69,11 +69,7 @@ namespace AlveVik
 
     private System.Collections.Generic.IEnumerable<string> GetVersionIds()
     {
-      return FileHelper.GetChildDirectories(GetGameDirectoryPath()).Select((string versionPath) =>
-      {
-        int startIndex = versionPath.LastIndexOf("\\", StringComparison.Ordinal) + 1;
-        return versionPath.Substring(startIndex, versionPath.Length - startIndex);
-      });
+      return FileHelper.GetChildDirectories(GetGameDirectoryPath()).Select(Path.GetFileName);
     }
 
     public void PrepareGame(string versionNumber, string downloadUrl, BundleType desktopBundleType, GameEngineManager engineManager, IGameLauncher gameLauncher)

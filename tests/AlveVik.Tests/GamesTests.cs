@@ -1,0 +1,146 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Microsoft.CSharp;
+using Xunit;
+
+namespace AlveVik.Tests
+{
+    // Native games (J23-J26, J33, J34): the page asks to play, the program downloads, unpacks,
+    // installs, launches and hosts a small program served by the LocalServer.
+    [Collection("program")]
+    public class GamesTests : IDisposable
+    {
+        static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;
+        static readonly string Games = Path.Combine(Output, "Games");
+        static readonly string Files = Path.Combine(Output, "server", "files");
+        readonly string bits = Path.Combine(Path.GetTempPath(), "alvevik-games-" + Guid.NewGuid().ToString("N"));
+
+        // The "game": records its arguments in ran.txt beside itself, then waits for a file "exit"
+        // there and exits with the code it holds. Run with /quiet it is a dependency installer.
+        const string GameSource = @"
+using System; using System.IO; using System.Threading;
+static class Game {
+  static int Main(string[] args) {
+    string dir = AppDomain.CurrentDomain.BaseDirectory, all = string.Join("" "", args);
+    if (all.Contains(""/quiet"")) { File.WriteAllText(Path.Combine(dir, ""installed.txt""), all); return 0; }
+    File.AppendAllText(Path.Combine(dir, ""ran.txt""), all + ""\n"");
+    string exit = Path.Combine(dir, ""exit"");
+    for (int i = 0; i < 600 && !File.Exists(exit); i++) Thread.Sleep(100);
+    int code = File.Exists(exit) ? int.Parse(File.ReadAllText(exit)) : 0;
+    File.Delete(exit);
+    return code;
+  }
+}";
+
+        public GamesTests()
+        {
+            // The BITS stand-in's job file lives under LocalApplicationData: one of its own per test.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", bits);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+            try { Directory.Delete(bits, true); } catch (IOException) { }
+        }
+
+        static Dictionary<string, object> Data(params string[] pairs)
+        {
+            var data = new Dictionary<string, object>();
+            for (int i = 0; i < pairs.Length; i += 2) data[pairs[i]] = pairs[i + 1];
+            return data;
+        }
+
+        static void Compile(string exePath)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(exePath));
+            var result = new CSharpCodeProvider().CompileAssemblyFromSource(
+                new CompilerParameters { GenerateExecutable = true, OutputAssembly = exePath }, GameSource);
+            Assert.False(result.Errors.HasErrors, string.Join("\n", result.Errors.Cast<CompilerError>()));
+        }
+
+        static void Zip(string folder, string zipPath)
+        {
+            File.Delete(zipPath);
+            Type.GetType("System.IO.Compression.ZipFile, System.IO.Compression.FileSystem, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089", true)
+                .GetMethod("CreateFromDirectory", new[] { typeof(string), typeof(string) }).Invoke(null, new object[] { folder, zipPath });
+        }
+
+        // A game zip in the server's files: game.exe, and with a dependency Gameroom/config.json
+        // naming an msvc installer the zip carries. Returns its URL path.
+        static string ServeGameZip(string name, bool withDependency)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "alvevik-zip-" + Guid.NewGuid().ToString("N"));
+            Compile(Path.Combine(folder, "game.exe"));
+            if (withDependency)
+            {
+                Compile(Path.Combine(folder, "Gameroom", "msvc", "vcredist.exe"));
+                File.WriteAllText(Path.Combine(folder, "Gameroom", "config.json"),
+                    "{\"dependencies\":[{\"type\":\"msvc\",\"folder\":\"msvc\",\"installer\":\"vcredist\"}]}");
+            }
+            Directory.CreateDirectory(Files);
+            Zip(folder, Path.Combine(Files, name));
+            Directory.Delete(folder, true);
+            return "/files/" + name;
+        }
+
+        static string[] Ran(string versionFolder)
+        {
+            string ran = Path.Combine(versionFolder, "ran.txt");
+            return File.Exists(ran) ? File.ReadAllLines(ran) : new string[0];
+        }
+
+        static void ExitGame(string versionFolder, int code) => File.WriteAllText(Path.Combine(versionFolder, "exit"), code.ToString());
+
+        // J23: the page plays a game that is not on disk: BITS downloads it with progress to the
+        // page, it is unzipped, its msvc dependency installed, the Unity launcher starts and hosts
+        // it, and the page hears it runs. A crash loads the crash page; played again (now on disk)
+        // and ended normally, home loads.
+        [Fact]
+        public void PlayDownloadsInstallsLaunchesAndEndsAGame()
+        {
+            string id = "7023", version = Path.Combine(Games, id, "3");
+            try
+            {
+                using (var server = new LocalServer())
+                using (var run = new ProgramRun(server))
+                {
+                    string zip = ServeGameZip("g7023.zip", withDependency: true);
+                    long zipLength = new FileInfo(Path.Combine(Files, "g7023.zip")).Length;
+                    Driver.Until(() => run.Driver.Address != null, "the start URL");
+                    string home = run.Driver.Address;
+                    run.Driver.CallPage("setCurrentGameID", Data("app_id", id));
+                    run.Driver.CallPage("provideGameDownloadProgressCallback", "function:progress");
+                    run.Driver.CallPage("provideGameIsRunningCallback", "function:running");
+                    var play = Data("app_id", id, "version", "3", "download_url", server.Url + zip, "engine", "unity");
+                    run.Driver.CallPage("playCampfireStandaloneGame", play);
+
+                    Driver.Until(() => Ran(version).Length == 1, "the game to start", 60000);
+                    Assert.True(File.Exists(Path.Combine(version, "Gameroom", "msvc", "installed.txt")));
+                    Assert.False(File.Exists(Path.Combine(version, "Gameroom", "msvc", "vcredist.exe")));
+                    Assert.False(File.Exists(Path.Combine(version, id + ".zip")));
+                    Assert.Contains("/pn ", Ran(version)[0]);
+                    Assert.Contains("-parentHWND", Ran(version)[0]);
+                    Assert.Contains(run.Driver.CallsOf("progress"), c => c == $"[\"{id}\",{zipLength},{zipLength},null]");
+                    Driver.Until(() => run.Driver.CallsOf("running").Contains($"[\"{id}\",true]"), "the page to hear the game runs");
+
+                    ExitGame(version, 3);
+                    Driver.Until(() => run.Driver.Address.Contains("app_crashed") && run.Driver.Address.Contains(id), "the crash page");
+
+                    run.Driver.CallPage("playCampfireStandaloneGame", play);
+                    Driver.Until(() => Ran(version).Length == 2, "the game to start again", 30000);
+                    ExitGame(version, 0);
+                    Driver.Until(() => run.Driver.Address == home, "home");
+                    Assert.Equal($"[\"\",false]", run.Driver.CallsOf("running").Last());
+                }
+            }
+            finally
+            {
+                if (Directory.Exists(Path.Combine(Games, id))) Directory.Delete(Path.Combine(Games, id), true);
+            }
+        }
+    }
+}
