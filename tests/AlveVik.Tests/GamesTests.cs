@@ -143,5 +143,93 @@ static class Game {
                 if (Directory.Exists(Path.Combine(Games, id))) Directory.Delete(Path.Combine(Games, id), true);
             }
         }
+
+        // J23, the rules under it: without BITS (its job file unreadable) a WebClient job downloads;
+        // the low-integrity and user-sandbox models start the game through CreateProcessAsUser and
+        // the generic launcher starts it with "-game"; none of them can find the game's window here,
+        // so each launch ends with the page told that no game runs.
+        [Fact]
+        public void WithoutBitsTheGameDownloadsAndEachLaunchStartsIt()
+        {
+            string id = "7123", version = Path.Combine(Games, id, "1");
+            Directory.CreateDirectory(Path.Combine(bits, "SharpBits"));
+            File.WriteAllText(Path.Combine(bits, "SharpBits", "jobs.json"), "not json");
+            try
+            {
+                using (var server = new LocalServer())
+                using (var run = new ProgramRun(server))
+                {
+                    string zip = ServeGameZip("g7123.zip", withDependency: false);
+                    long zipLength = new FileInfo(Path.Combine(Files, "g7123.zip")).Length;
+                    run.Driver.CallPage("setCurrentGameID", Data("app_id", id));
+                    run.Driver.CallPage("provideGameDownloadProgressCallback", "function:progress");
+                    run.Driver.CallPage("provideGameIsRunningCallback", "function:running");
+                    var play = Data("app_id", id, "version", "1", "download_url", server.Url + zip, "engine", "unity");
+                    var launches = new[] { ("low_integrity", "-parentHWND delayed -runWithLowIntegritylevel"), ("user_sandbox", "-parentHWND delayed"), ("none", "-game /pn ") };
+                    for (int i = 0; i < launches.Length; i++)
+                    {
+                        run.Driver.CallPage("setCampfireStandaloneSecurityModel", launches[i].Item1);
+                        if (i == 2) play.Remove("engine");
+                        run.Driver.CallPage("playCampfireStandaloneGame", play);
+                        Driver.Until(() => Ran(version).Length == i + 1, "launch " + i, 60000);
+                        Assert.Contains(launches[i].Item2, Ran(version)[i]);
+                        Driver.Until(() => run.Driver.CallsOf("running").Length == i + 1, "the page told of launch " + i, 30000);
+                        Assert.Equal("[\"\",false]", run.Driver.CallsOf("running")[i]);
+                    }
+                    Assert.Contains(run.Driver.CallsOf("progress"), c => c == $"[\"{id}\",{zipLength},{zipLength},null]");
+                }
+            }
+            finally
+            {
+                StopGames(version);
+            }
+        }
+
+        static void StopGames(string version)
+        {
+            for (int i = 0; i < 5 && Directory.Exists(version); i++) { ExitGame(version, 0); System.Threading.Thread.Sleep(300); }
+            if (Directory.Exists(Path.GetDirectoryName(version))) Directory.Delete(Path.GetDirectoryName(version), true);
+        }
+
+        // J24: a segmented game: manifest.zip (manifest.json listing the files, addressed relative
+        // to it), then the files into the version folder, then the launch.
+        [Fact]
+        public void SegmentedGameDownloadsItsManifestThenItsFilesThenLaunches()
+        {
+            string id = "7024", version = Path.Combine(Games, id, "6"), served = Path.Combine(Files, "seg7024");
+            try
+            {
+                Compile(Path.Combine(served, "bin", "game.exe"));
+                File.WriteAllText(Path.Combine(served, "readme.txt"), "segments");
+                string listing = Path.Combine(Path.GetTempPath(), "alvevik-manifest-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(listing);
+                File.WriteAllText(Path.Combine(listing, "manifest.json"), "{\"files\":[" +
+                    $"{{\"path\":\"game.exe\",\"url\":\"bin/game.exe\",\"size\":{new FileInfo(Path.Combine(served, "bin", "game.exe")).Length}}}," +
+                    "{\"path\":\"docs\\\\readme.txt\",\"url\":\"readme.txt\",\"size\":8}]}");
+                Zip(listing, Path.Combine(served, "manifest.zip"));
+                Directory.Delete(listing, true);
+                using (var server = new LocalServer())
+                using (var run = new ProgramRun(server))
+                {
+                    run.Driver.CallPage("setCurrentGameID", Data("app_id", id));
+                    run.Driver.CallPage("provideGameDownloadProgressCallback", "function:progress");
+                    run.Driver.CallPage("playCampfireStandaloneGame", Data("app_id", id, "version", "6", "type", "segmented", "engine", "unity",
+                        "download_url", server.Url + "/files/seg7024/manifest.zip"));
+                    Driver.Until(() => Ran(version).Length == 1, "the game to start", 60000);
+                    Assert.Equal("segments", File.ReadAllText(Path.Combine(version, "docs", "readme.txt")));
+                    Assert.True(File.Exists(Path.Combine(version, "manifest.json")));
+                    Assert.Equal("6", File.ReadAllText(Path.Combine(Games, id, "segmented.version")));
+                    var progress = run.Driver.CallsOf("progress");
+                    Assert.Contains(progress, c => c.EndsWith(",\"manifest\"]"));
+                    Assert.Contains(progress, c => c.EndsWith(",\"files\"]"));
+                    server.WaitFor("/files/seg7024/bin/game.exe");
+                }
+            }
+            finally
+            {
+                StopGames(version);
+                Directory.Delete(served, true);
+            }
+        }
     }
 }
