@@ -87,7 +87,7 @@ namespace AlveVik
           break;
         case GameState.ReadyToExtract:
           engineManager.HandleGameDownloadCompleted(GameId, versionNumber, gameLauncher, true);
-          State = GameState.Extracting;
+          State = GameState.Ready;
           break;
         case GameState.None:
           PrepareGameForDownload(versionNumber, engineManager, desktopBundleType);

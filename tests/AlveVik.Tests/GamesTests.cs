@@ -233,5 +233,86 @@ static class Game {
                 Directory.Delete(served, true);
             }
         }
+
+        // The ids in the JSON array a library query calls back with.
+        static string[] Ids(string call) =>
+            Newtonsoft.Json.Linq.JArray.Parse((string)Newtonsoft.Json.Linq.JArray.Parse(call)[0]).Select(t => (string)t).OrderBy(t => t).ToArray();
+
+        const string JobPrefix = "2989B882-F4CD-4AD7-B95F-9CA1A2929AD6/GameDownload/";
+
+        // J25: BITS jobs made before the start: the suspended one is cancelled, the transferred one
+        // completed (the page's play then unpacks it), the running one goes on and is unpacked into
+        // its version folder when done. The page's library: downloaded items, disk usage, and
+        // deleting a game's data, which the library-change callback reports.
+        [Fact]
+        public void JobsFoundAtStartAreCancelledCompletedOrFollowedAndTheLibraryShowsThem()
+        {
+            string[] ids = { "7251", "7252", "7253" };
+            try
+            {
+                using (var server = new LocalServer())
+                {
+                    string small = server.Url + ServeGameZip("g7252.zip", withDependency: false);
+                    string big = Path.Combine(Path.GetTempPath(), "alvevik-big-" + Guid.NewGuid().ToString("N"));
+                    Compile(Path.Combine(big, "game.exe"));
+                    var bytes = new byte[20 << 20];
+                    new Random(1).NextBytes(bytes);
+                    File.WriteAllBytes(Path.Combine(big, "data.bin"), bytes);
+                    Zip(big, Path.Combine(Files, "g7253.zip"));
+                    Directory.Delete(big, true);
+
+                    var manager = new SharpBits.Base.BitsManager();
+                    SharpBits.Base.BitsJob Job(string id, string version, string url)
+                    {
+                        Directory.CreateDirectory(Path.Combine(Games, id, version));
+                        var job = manager.CreateJob(JobPrefix + id, SharpBits.Base.JobType.Download);
+                        job.AddFile(url, Path.Combine(Games, id, version, id + ".zip"));
+                        return job;
+                    }
+                    Job("7251", "2", small);
+                    Directory.Delete(Path.Combine(Games, "7251"), true);
+                    var transferred = Job("7252", "4", small);
+                    transferred.Resume();
+                    Driver.Until(() => transferred.State == SharpBits.Base.JobState.Transferred, "the transfer before the start");
+                    Job("7253", "8", server.Url + "/files/g7253.zip");
+                    // The third job was under way when the earlier process ended.
+                    string state = Path.Combine(bits, "SharpBits", "jobs.json");
+                    var jobs = Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(state));
+                    jobs.Single(j => ((string)j["displayName"]).EndsWith("7253"))["state"] = (int)SharpBits.Base.JobState.Transferring;
+                    File.WriteAllText(state, jobs.ToString());
+
+                    using (var run = new ProgramRun(server))
+                    {
+                        Driver.Until(() => File.Exists(Path.Combine(Games, "7253", "8", "game.exe")), "the running job's game unpacked", 30000);
+                        Assert.False(File.Exists(Path.Combine(Games, "7253", "8", "7253.zip")));
+                        Assert.DoesNotContain("7251", File.ReadAllText(state));
+                        Assert.True(File.Exists(Path.Combine(Games, "7252", "4", "7252.zip")));
+
+                        run.Driver.CallPage("provideGameDownloadFinishedCallback", "function:finished");
+                        run.Driver.CallPage("playCampfireStandaloneGame", Data("app_id", "7252", "version", "4", "download_url", small));
+                        Driver.Until(() => run.Driver.CallsOf("finished").Contains("[\"7252\"]"), "the completed job's game unpacked");
+                        Assert.True(File.Exists(Path.Combine(Games, "7252", "4", "game.exe")));
+
+                        run.Driver.CallPage("callbackOnLibraryChange", "function:library", null);
+                        run.Driver.CallPage("getDownloadedItems", "function:downloaded", null);
+                        Assert.Equal(new[] { "7252", "7253" }, Ids(run.Driver.CallsOf("downloaded").Single()));
+                        run.Driver.CallPage("getDiskUsage", "function:usage", Data("gameId", "7253"));
+                        var usage = Newtonsoft.Json.Linq.JArray.Parse(run.Driver.CallsOf("usage").Single());
+                        Assert.Equal("7253", (string)usage[0]);
+                        Assert.InRange((double)usage[1], 20.0, 20.1);
+
+                        run.Driver.CallPage("deleteGameData", Data("gameId", "7253"));
+                        Driver.Until(() => run.Driver.CallsOf("library").Length > 0 && !Directory.Exists(Path.Combine(Games, "7253")), "the game's data deleted");
+                        run.Driver.CallPage("getDownloadedItems", "function:downloaded", null);
+                        Assert.Equal(new[] { "7252" }, Ids(run.Driver.CallsOf("downloaded").Last()));
+                    }
+                }
+            }
+            finally
+            {
+                foreach (string id in ids) if (Directory.Exists(Path.Combine(Games, id))) Directory.Delete(Path.Combine(Games, id), true);
+                File.Delete(Path.Combine(Files, "g7253.zip"));
+            }
+        }
     }
 }
