@@ -314,5 +314,28 @@ static class Game {
                 File.Delete(Path.Combine(Files, "g7253.zip"));
             }
         }
+
+        // J33: the page's gate arcade_cleanup_old_native_game_versions deletes every version folder
+        // of a game but the highest by number.
+        [Fact]
+        public void CleanupGateDeletesOldGameVersions()
+        {
+            string game = Path.Combine(Games, "7330");
+            try
+            {
+                foreach (string version in new[] { "2", "10", "9" }) Directory.CreateDirectory(Path.Combine(game, version));
+                using (var server = new LocalServer())
+                using (var run = new ProgramRun(server))
+                {
+                    run.Driver.CallPage("setGK", new Dictionary<string, object> { { "arcade_cleanup_old_native_game_versions", true } });
+                    Driver.Until(() => Directory.GetDirectories(game).Length == 1, "the old versions deleted");
+                    Assert.Equal("10", Path.GetFileName(Directory.GetDirectories(game).Single()));
+                }
+            }
+            finally
+            {
+                Directory.Delete(game, true);
+            }
+        }
     }
 }
