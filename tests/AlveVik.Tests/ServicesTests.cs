@@ -26,7 +26,7 @@ namespace AlveVik.Tests
 
         static ProgramRun Start(LocalServer server)
         {
-            var run = Start(server);
+            var run = new ProgramRun(server);
             Driver.Until(() => run.Driver.Address != null, "the start URL");
             return run;
         }
