@@ -12,7 +12,7 @@ namespace AlveVik
     /// </summary>
     public static class FileHelper
     {
-        public static string ExecutableDirectory => Path.GetDirectoryName(Application.ExecutablePath);
+        public static string ExecutableDirectory => AppDomain.CurrentDomain.BaseDirectory;
 
         public static string GamesDirectory => Path.Combine(ExecutableDirectory, "Games");
 

@@ -14,8 +14,7 @@ namespace AlveVik.Tests
     public class GamesTests : IDisposable
     {
         static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;
-        // The program keeps games beside Application.ExecutablePath: in a ProgramRun, the test host's.
-        static readonly string Games = Path.Combine(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), "Games");
+        static readonly string Games = Path.Combine(Output, "Games");
         static readonly string Files = Path.Combine(Output, "server", "files");
         readonly string bits = Path.Combine(Path.GetTempPath(), "alvevik-games-" + Guid.NewGuid().ToString("N"));
 

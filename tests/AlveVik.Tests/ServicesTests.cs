@@ -21,8 +21,7 @@ namespace AlveVik.Tests
     {
         static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;
         static readonly string Installer = Path.Combine(Output, "server", "files", "AlveVikSetup.exe");
-        // The program's own folder as it sees it: in a test, Application.ExecutablePath is the test host's.
-        static readonly string Exe = Path.GetDirectoryName(Application.ExecutablePath);
+        static readonly string Exe = Output;
 
         static ProgramRun Start(LocalServer server)
         {

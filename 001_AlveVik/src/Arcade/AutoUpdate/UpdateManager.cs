@@ -95,7 +95,7 @@ namespace AlveVik.Arcade.AutoUpdate
             try
             {
                 SingletonBase<LoggingManager>.Instance.LogUpdateInitiated();
-                Process.Start(installerPath, string.Format("/silent /relaunch \"{0}\"", Application.ExecutablePath));
+                Process.Start(installerPath, string.Format("/silent /relaunch \"{0}\"", System.Reflection.Assembly.GetEntryAssembly().Location));
                 return true;
             }
             catch (Exception e)
