@@ -858,7 +858,7 @@ namespace AlveVik
             }));
           }
           if(!includedGameroomArguments){
-            launchFileArgumentsString = gameroomArguments + launchFileArgumentsString;
+            launchFileArgumentsString = (gameroomArguments + " " + launchFileArgumentsString).TrimEnd();
           }
 
           SubscribeToGameLauncher(gameLauncher);

@@ -1,5 +1,7 @@
 // Stand-in for the CefSharp browser library (embedded Chromium): the global Cef entry points and
 // the cookie manager. No Chromium is started; the cookie manager holds only cookies set on it.
+// Initialize keeps the settings it was given (InitializedSettings), so a run can show what the
+// program passed to Chromium.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -16,8 +18,11 @@ namespace CefSharp
         {
         }
 
+        public static CefSettings InitializedSettings { get; private set; }
+
         public static bool Initialize(CefSettings settings)
         {
+            InitializedSettings = settings;
             return true;
         }
 

@@ -1,5 +1,6 @@
 // Stand-in for the CefSharp browser library (embedded Chromium): settings and binding options.
-// They only hold what the program sets; nothing reads them, as no Chromium is started.
+// They only hold what the program sets; no Chromium is started to read them (Cef.InitializedSettings
+// keeps the ones given to Cef.Initialize).
 using System.Collections.Generic;
 
 namespace CefSharp
