@@ -1055,8 +1055,6 @@ namespace AlveVik
         Cleanup();
       }
 
-      SubscribeToGameLauncher(gameLauncher);
-
       var runFileLocation = path;
       var arguments = new List<string>();
       if (FileHelper.GetFileExtension(path) != GetExecutableExtension())

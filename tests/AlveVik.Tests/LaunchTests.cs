@@ -3,6 +3,7 @@ using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.CSharp;
 using Xunit;
@@ -41,17 +42,16 @@ static class Game {
             Directory.Delete(dir, true);
         }
 
-        // Compiles the game source (or a class library) to the path; x86 and a file version for a plug-in.
-        static void Compile(string path, string source = GameSource, string fileVersion = null, bool x86 = false)
+        // Compiles the game, or with a file version a plug-in DLL for the platform (x86: a 32-bit DLL).
+        static void Compile(string path, string fileVersion = null, string platform = "x86")
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            if (fileVersion != null) source = $"[assembly: System.Reflection.AssemblyFileVersion(\"{fileVersion}\")] class Plugin {{}}";
             var result = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters
             {
                 GenerateExecutable = fileVersion == null,
                 OutputAssembly = path,
-                CompilerOptions = x86 ? "/platform:x86" : null,
-            }, source);
+                CompilerOptions = "/platform:" + platform,
+            }, fileVersion == null ? GameSource : $"[assembly: System.Reflection.AssemblyFileVersion(\"{fileVersion}\")] class Plugin {{}}");
             Assert.False(result.Errors.HasErrors, string.Join("\n", result.Errors.Cast<CompilerError>()));
         }
 
@@ -112,6 +112,7 @@ static class Game {
             {
                 Driver.Until(() => run.Driver.Address != null, "the start URL");
                 string home = run.Driver.Address;
+                run.Driver.CallPage("provideGameIsRunningCallback", "function:running");
                 SendLink(run, "melvalix://launch_local/" + game);
                 server.WaitFor("/can_user_use_local_launch");
 
@@ -128,6 +129,7 @@ static class Game {
                 Answer(run, "Open", "Open", game);
                 Driver.Until(() => Ran().Length == 2, "the game to start again", 30000);
                 Assert.Matches("^-game /pn \\S+ /app_request_ids 11,12$", Ran()[1]);
+                Assert.Equal(new[] { "[\"\",false]" }, run.Driver.CallsOf("running"));
                 Exit(0);
                 Driver.Until(() => run.Driver.Address == home, "home");
                 Assert.Equal(2, Ran().Length);
@@ -157,6 +159,58 @@ static class Game {
                 File.WriteAllText(Path.Combine(dir, "bin", "exit"), "4");
                 Driver.Until(() => run.Driver.Address.Contains("render_crashed"), "the crash page");
             }
+        }
+    
+        // J34: Chromium gets the Flash plug-in found beside Chrome (LocalApplicationData, Google\Chrome,
+        // a version folder, PepperFlash: the 32-bit pepflashplayer*.dll, one folder deeper when the
+        // one there is 64-bit), or with /debugflash the one in the system's Macromed\Flash. A
+        // plugins/fenix*.dll must carry the maker's certificate: an unsigned one is never taken.
+        [Fact]
+        public void FlashPluginFoundIsPassedToTheBrowserSettings()
+        {
+            string data = Path.Combine(dir, "data"), plugins = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "plugins");
+            string debug = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "Macromed\\Flash");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            try
+            {
+                string pepper = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Google\Chrome", "61.0.3163.100", "PepperFlash");
+                Compile(Path.Combine(pepper, "pepflashplayer.dll"), "31.0.0.1", "x64");
+                Compile(Path.Combine(pepper, "32.0.0.101", "pepflashplayer.dll"), "32.0.0.101");
+                Compile(Path.Combine(debug, "pepflashplayer64_33.dll"), "33.0.0.1");
+                using (var server = new LocalServer())
+                using (var run = new ProgramRun(server))
+                {
+                    Assert.Equal(Path.Combine(pepper, "32.0.0.101", "pepflashplayer.dll") + " 32.0.0.101", Flash(run, null));
+                    Assert.Equal(Path.Combine(debug, "pepflashplayer64_33.dll") + " 33.0.0.1", Flash(run, "/debugflash"));
+                    Compile(Path.Combine(plugins, "fenix40.0.0.1.dll"), "40.0.0.1");
+                    Assert.DoesNotContain("fenix", Flash(run, ""));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+                if (Directory.Exists(debug)) Directory.Delete(debug, true);
+                if (Directory.Exists(plugins)) Directory.Delete(plugins, true);
+            }
+        }
+
+        // The plug-in path and version in the settings given to Cef.Initialize ("path version"); with
+        // an argument, after Program.InitializeCefSettings ran again with it on the command line.
+        static string Flash(ProgramRun run, string argument)
+        {
+            ShellTests.Domain(run).SetData("argument", argument);
+            run.Do(() =>
+            {
+                var domain = AppDomain.CurrentDomain;
+                if (domain.GetData("argument") is string argument)
+                {
+                    ArgumentHelper.Initialize(new[] { "AlveVik.exe", argument });
+                    typeof(MainForm).Assembly.GetType("AlveVik.Program").GetMethod("InitializeCefSettings", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+                }
+                var args = CefSharp.Cef.InitializedSettings.CefCommandLineArgs;
+                domain.SetData("flash", args.TryGetValue("ppapi-flash-path", out string path) ? path + " " + args["ppapi-flash-version"] : "none");
+            });
+            return (string)ShellTests.Domain(run).GetData("flash");
         }
     }
 }
