@@ -133,6 +133,8 @@ static class Game {
                 Exit(0);
                 Driver.Until(() => run.Driver.Address == home, "home");
                 Assert.Equal(2, Ran().Length);
+                run.Do(() => AppDomain.CurrentDomain.SetData("confirm", Application.OpenForms.Cast<Form>().Any(f => f.Text == "Confirm File Launch")));
+                Assert.False((bool)ShellTests.Domain(run).GetData("confirm"));
             }
         }
 
