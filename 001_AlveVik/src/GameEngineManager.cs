@@ -858,7 +858,7 @@ namespace AlveVik
             }));
           }
           if(!includedGameroomArguments){
-            launchFileArgumentsString = gameroomArguments + launchFileArgumentsString;
+            launchFileArgumentsString = (gameroomArguments + " " + launchFileArgumentsString).TrimEnd();
           }
 
           SubscribeToGameLauncher(gameLauncher);
@@ -1054,8 +1054,6 @@ namespace AlveVik
       {
         Cleanup();
       }
-
-      SubscribeToGameLauncher(gameLauncher);
 
       var runFileLocation = path;
       var arguments = new List<string>();
