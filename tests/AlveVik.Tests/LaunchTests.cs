@@ -166,7 +166,7 @@ static class Game {
         // J34: Chromium gets the Flash plug-in found beside Chrome (LocalApplicationData, Google\Chrome,
         // a version folder, PepperFlash: the 32-bit pepflashplayer*.dll, one folder deeper when the
         // one there is 64-bit), or with /debugflash the one in the system's Macromed\Flash. A
-        // plugins/fenix*.dll must carry the maker's certificate: an unsigned one is never taken.
+        // plugins/fenix*.dll must carry the maker's signature: an unsigned one is passed over.
         [Fact]
         public void FlashPluginFoundIsPassedToTheBrowserSettings()
         {
@@ -185,7 +185,7 @@ static class Game {
                     Assert.Equal(Path.Combine(pepper, "32.0.0.101", "pepflashplayer.dll") + " 32.0.0.101", Flash(run, null));
                     Assert.Equal(Path.Combine(debug, "pepflashplayer64_33.dll") + " 33.0.0.1", Flash(run, "/debugflash"));
                     Compile(Path.Combine(plugins, "fenix40.0.0.1.dll"), "40.0.0.1");
-                    Assert.DoesNotContain("fenix", Flash(run, ""));
+                    Assert.Equal(Path.Combine(pepper, "32.0.0.101", "pepflashplayer.dll") + " 32.0.0.101", Flash(run, ""));
                 }
             }
             finally
