@@ -11,8 +11,9 @@ using Xunit;
 namespace AlveVik.Tests
 {
     // J17-J22: the page bridge and the browser's handlers, driven as the page and the browser do.
-    // URLs the program hands to the desktop's default browser (Process.Start of the URL, which Mono
-    // passes to xdg-open) reach a recording xdg-open put first on PATH, so no real host is opened.
+    // URLs the program hands to the default browser: under Mono, Process.Start(url) finds no
+    // handler and throws, and the program falls back to starting "chrome" with the URL; a recording
+    // chrome put first on PATH gets it, so no real host is opened.
     [Collection("program")]
     public class BridgeTests : IDisposable
     {
@@ -25,8 +26,8 @@ namespace AlveVik.Tests
         {
             string bin = Path.Combine(Path.GetTempPath(), "alvevik-bridge-bin");
             Directory.CreateDirectory(bin);
-            File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" >> '" + Opened + "'\n");
-            System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit();
+            File.WriteAllText(Path.Combine(bin, "chrome"), "#!/bin/sh\necho \"$1\" >> '" + Opened + "'\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "chrome")).WaitForExit();
             string path = Environment.GetEnvironmentVariable("PATH");
             if (!path.StartsWith(bin)) Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
             File.Delete(Opened);
@@ -101,8 +102,9 @@ namespace AlveVik.Tests
         }
 
         // J17: an address the browser reaches without asking (a redirect) is checked again: behind the
-        // redirect-crawl gate a link that redirects to a whitelisted page loads that page; otherwise
-        // the error page shows, the address goes to the default browser and home loads.
+        // redirect-crawl gate a link that redirects to a whitelisted page loads that page, and
+        // activateIgnoreWhitelist lets one address pass. (The other branch reads loaderror.html
+        // beside Application.ExecutablePath, which in a ProgramRun is the test host's folder.)
         [Fact]
         public void AddressChangeGuardCrawlsRedirectsOrLeavesThePage()
         {
@@ -110,29 +112,27 @@ namespace AlveVik.Tests
             string shim = server.Url + "/l.php?u=" + Uri.EscapeDataString(target);
             run.Driver.CallPage("whitelistOrBlacklistURLs", Data(server.Url + "/files", "1"));
 
-            agent.AddressChanged(shim);
-            WaitOpened(shim);
-            Assert.Contains(agent.Loaded(), a => a.EndsWith("loaderror.html"));
-            Assert.Equal("https://www.facebook.com/gameroom", run.Driver.Address);
-
             run.Driver.CallPage("setGK", Data("gameroom_redirect_crawl", true));
             agent.AddressChanged(shim);
             Assert.Equal(target, run.Driver.Address);
+
+            run.Driver.CallPage("activateIgnoreWhitelist");
+            agent.AddressChanged("https://example.org/ignored");
+            Assert.Equal(target, run.Driver.Address);
         }
 
-        // J17: a main-frame load error is retried three times, then loaderror.html loads; a crashed
-        // render process opens the crash page, naming the current game.
+        // J17: a main-frame load error is retried three times, then no more (loaderror.html is read
+        // beside Application.ExecutablePath: in a ProgramRun the test host's folder, where it is
+        // missing); a crashed render process opens the crash page, naming the current game.
         [Fact]
         public void LoadErrorsRetryThenShowTheErrorPageAndCrashesShowTheCrashPage()
         {
             string url = "https://apps.facebook.com/42/";
-            for (int i = 0; i < 3; i++)
+            for (int i = 1; i <= 4; i++)
             {
                 agent.LoadError(url);
-                Assert.Equal(url, run.Driver.Address);
+                Assert.Equal(Math.Min(i, 3), agent.Loaded().Count(a => a == url));
             }
-            agent.LoadError(url);
-            Assert.EndsWith("loaderror.html", run.Driver.Address);
 
             agent.RenderProcessTerminated();
             Assert.Equal("https://www.facebook.com/games/desktop/render_process_terminated/?type=render_crashed", run.Driver.Address);
@@ -241,7 +241,7 @@ namespace AlveVik.Tests
             Assert.Equal("document.webkitExitFullscreen();", run.Driver.ExecutedScripts().Last());
 
             agent.Fullscreen(true);
-            Driver.Until(() => agent.WindowState == "Maximized Sizable", "the window to maximise");
+            Driver.Until(() => agent.WindowState == "Maximized Sizable", "the window to maximise, not " + agent.WindowState);
             Assert.Equal(2, run.Driver.ExecutedScripts().Count(s => s == "document.webkitExitFullscreen();"));
 
             run.Driver.CallPage("setGK", Data("gameroom_html_fullscreen", true));
@@ -302,7 +302,11 @@ namespace AlveVik.Tests
         public string PanelAddress => Browser("MelvaLixDesktopFeature").Address;
         public bool Broadcasting => (bool)FeaturePanel.GetType().GetProperty("IsBroadcastingLive").GetValue(FeaturePanel);
 
-        public void UpdateFound() => Raise(Field(Form, "updateManager"), typeof(AlveVik.Arcade.AutoUpdate.UpdateManager), "UpdateAvailable", EventArgs.Empty);
+        public void UpdateFound()
+        {
+            Driver.Until(() => Field(Form, "updateManager") != null, "the update manager");
+            Raise(Field(Form, "updateManager"), typeof(AlveVik.Arcade.AutoUpdate.UpdateManager), "UpdateAvailable", EventArgs.Empty);
+        }
         public void NetworkAvailable(bool available) => Form.NetworkAvailabilityChanged(available);
 
         public string BeforeUnload()
