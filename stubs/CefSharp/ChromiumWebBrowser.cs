@@ -51,12 +51,25 @@ namespace CefSharp.WinForms
             return browser;
         }
 
+        /// <summary>Server redirects (from URL, to URL) that Load follows, as the browser follows the
+        /// server's answer; the stand-in fetches nothing, so a run names them.</summary>
+        public static Dictionary<string, string> Redirects { get; } = new Dictionary<string, string>();
+
         public void Load(string url)
         {
             initialAddress = null;
             if (RequestHandler != null && RequestHandler.OnBeforeBrowse(this, browser, browser.MainFrame, new Request(url), false))
             {
                 return;
+            }
+
+            if (Redirects.TryGetValue(url, out string target))
+            {
+                url = target;
+                if (RequestHandler != null && RequestHandler.OnBeforeBrowse(this, browser, browser.MainFrame, new Request(url), true))
+                {
+                    return;
+                }
             }
 
             Address = url;
