@@ -191,6 +191,7 @@ namespace AlveVik
 
         public void DownloadError(BitsJob job)
         {
+            SingletonBase<DownloadClient>.Instance.RemoveDownloadJob(name);
             CancelBITSJob(job);
         }
 

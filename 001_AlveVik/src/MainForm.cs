@@ -999,11 +999,13 @@ namespace AlveVik
                         // clean up so that we can restart
                         AllowHideOnClose = false;
                         Application.Exit();
+                        return;
                     }
 
                     SetupViews(url ?? RequestHelper.HomeUrl);
                 }
             });
+            if (IsDisposed) return;
 
             // Captured before Show, which changes Visible: true when the window was hidden or
             // minimised.

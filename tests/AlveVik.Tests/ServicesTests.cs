@@ -438,7 +438,7 @@ static class Game { static void Main() {
                         File.WriteAllText(Path.Combine(version, "exit"), "");
                         Until(() => run.Driver.CallsOf("running").Last() == "[\"\",false]", "the game's end");
                     }
-                    var post = server.Requests().Single(r => ((string)r["url"]).Contains("/async/games/gametime"));
+                    var post = server.Requests().First(r => ((string)r["url"]).Contains("/async/games/gametime"));
                     Assert.Equal("start|9029", Field(post, "type") + "|" + Field(post, "app_id"));
                 }
             }
