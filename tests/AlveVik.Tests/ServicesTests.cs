@@ -372,6 +372,8 @@ namespace AlveVik.Tests
         [Fact]
         public void TranslationsRelabelTheTrayAndGatesRunTheirCallbacksLocalOnesNextRunToo()
         {
+            string settings = Path.Combine(Exe, "melvalix.settings");
+            byte[] saved = File.Exists(settings) ? File.ReadAllBytes(settings) : null;
             using (var server = new LocalServer())
             {
                 try
@@ -392,12 +394,11 @@ namespace AlveVik.Tests
                     {
                         Assert.Equal("Apne lokalt", TrayOpen(run));
                         Until(() => !Directory.Exists(again[0]), "the old version's deletion at start");
-                        run.Driver.CallPage("provideLocalFBT", Data("Open", "Open"));
-                        run.Driver.CallPage("setLocalGK", new Dictionary<string, object> { { "arcade_cleanup_old_native_game_versions", false } });
                     }
                 }
                 finally
                 {
+                    if (saved != null) File.WriteAllBytes(settings, saved); else File.Delete(settings);
                     if (Directory.Exists(Path.Combine(Exe, "Games", "9016"))) Directory.Delete(Path.Combine(Exe, "Games", "9016"), true);
                 }
             }
