@@ -174,7 +174,7 @@ namespace AlveVik.Tests
         }
 
         // J19: the feature panels, the panel browser's endpoint rule and its bridge.
-        [Fact(Skip = "hangs: the chat panel opens, then a later step blocks the UI thread (undiagnosed)")]
+        [Fact]
         public void FeaturePanelsToggleAndTalkToTheirPage()
         {
             run.Driver.CallPage("openGamerChat", Data());
