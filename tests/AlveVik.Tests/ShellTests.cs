@@ -34,6 +34,13 @@ namespace AlveVik.Tests
             run.Do(() => Driver.Current.OnUi(() => { ((CrossAppDomainDelegate)AppDomain.CurrentDomain.GetData("action"))(); return true; }));
         }
 
+        static object FormField(ProgramRun run, string name)
+        {
+            Domain(run).SetData("field", name);
+            run.Do(() => AppDomain.CurrentDomain.SetData("value", typeof(MainForm).GetField((string)AppDomain.CurrentDomain.GetData("field"), BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Driver.Current.Form)));
+            return Domain(run).GetData("value");
+        }
+
         static void WaitForStart(ProgramRun run) => Driver.Until(() => run.Driver.Address != null, "the start URL");
 
         // J2: the server blocks this version; the program shows its message and exits with code 1.
@@ -133,11 +140,13 @@ namespace AlveVik.Tests
 
         static void SendHotKey(ProgramRun run, int modifier, int key)
         {
+            // The window manager's part: this window is the active one.
+            long window = (long)run.Driver.OnUi(() => Driver.Current.Form.Handle);
+            Process.Start("xprop", "-root -f _NET_ACTIVE_WINDOW 32x -set _NET_ACTIVE_WINDOW 0x" + window.ToString("x")).WaitForExit();
             Domain(run).SetData("lParam", (IntPtr)((key << 16) | modifier));
             OnUi(run, () =>
             {
                 MainForm form = Driver.Current.Form;
-                form.Activate();
                 Message m = Message.Create(form.Handle, NativeHelpers.WM_HOTKEY, (IntPtr)1, (IntPtr)AppDomain.CurrentDomain.GetData("lParam"));
                 typeof(MainForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { m });
             });
@@ -228,12 +237,16 @@ namespace AlveVik.Tests
             using (var run = new ProgramRun(server))
             {
                 WaitForStart(run);
-                run.Do(() => Driver.Current.Form.NetworkAvailabilityChanged(false));
-                Driver.Until(() => run.Driver.Address.EndsWith("loaderror.html"), "the error page");
-
                 run.Driver.CallPage("provideConnectionErrorCallback", "function:connection");
                 run.Do(() => Driver.Current.Form.NetworkAvailabilityChanged(false));
                 Assert.Equal(new[] { "[true]" }, run.Driver.CallsOf("connection"));
+                Assert.True((bool)FormField(run, "splashScreenVisible"));
+
+                // Without a callback: the error page, with the splash hidden. (In a ProgramRun,
+                // Application.ExecutablePath is the test host's, so loaderror.html is not found there.)
+                run.Driver.CallPage("provideConnectionErrorCallback", new object[] { null });
+                run.Do(() => Driver.Current.Form.NetworkAvailabilityChanged(false));
+                Driver.Until(() => !(bool)FormField(run, "splashScreenVisible"), "the splash hidden");
 
                 OnUi(run, () => Driver.Current.Form.OnPowerChange(null, new PowerModeChangedEventArgs(PowerModes.Resume)));
                 Assert.Equal("https://www.facebook.com/gameroom?initialize=true", run.Driver.Address);
