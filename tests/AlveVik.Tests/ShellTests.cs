@@ -140,13 +140,14 @@ namespace AlveVik.Tests
 
         static void SendHotKey(ProgramRun run, int modifier, int key)
         {
-            // The window manager's part: this window is the active one.
-            long window = (long)run.Driver.OnUi(() => Driver.Current.Form.Handle);
-            Process.Start("xprop", "-root -f _NET_ACTIVE_WINDOW 32x -set _NET_ACTIVE_WINDOW 0x" + window.ToString("x")).WaitForExit();
             Domain(run).SetData("lParam", (IntPtr)((key << 16) | modifier));
             OnUi(run, () =>
             {
                 MainForm form = Driver.Current.Form;
+                // The user's part: the game's window has the focus (the user32 stand-in's foreground window).
+                object view = typeof(MainForm).GetField("mainView", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                object engine = ((MainView)view).GameEngine.Value;
+                NativeHelpers.SetForegroundWindow((IntPtr)typeof(GameEngineManager).GetField("HostPanelHandle", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(engine));
                 Message m = Message.Create(form.Handle, NativeHelpers.WM_HOTKEY, (IntPtr)1, (IntPtr)AppDomain.CurrentDomain.GetData("lParam"));
                 typeof(MainForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { m });
             });
@@ -234,22 +235,24 @@ namespace AlveVik.Tests
         public void NetworkLossAndPowerResume()
         {
             using (var server = new LocalServer())
-            using (var run = new ProgramRun(server))
             {
-                WaitForStart(run);
-                run.Driver.CallPage("provideConnectionErrorCallback", "function:connection");
-                run.Do(() => Driver.Current.Form.NetworkAvailabilityChanged(false));
-                Assert.Equal(new[] { "[true]" }, run.Driver.CallsOf("connection"));
-                Assert.True((bool)FormField(run, "splashScreenVisible"));
+                using (var run = new ProgramRun(server))
+                {
+                    WaitForStart(run);
+                    run.Do(() => Driver.Current.Form.NetworkAvailabilityChanged(false));
+                    run.Driver.CallPage("provideConnectionErrorCallback", "function:connection");
+                    run.Do(() => Driver.Current.Form.NetworkAvailabilityChanged(false));
+                    run.Do(() => Driver.Current.Form.NetworkAvailabilityChanged(true));
+                    Assert.Equal(new[] { "[true]", "[false]" }, run.Driver.CallsOf("connection"));
 
-                // Without a callback: the error page, with the splash hidden. (In a ProgramRun,
-                // Application.ExecutablePath is the test host's, so loaderror.html is not found there.)
-                run.Driver.CallPage("provideConnectionErrorCallback", new object[] { null });
-                run.Do(() => Driver.Current.Form.NetworkAvailabilityChanged(false));
-                Driver.Until(() => !(bool)FormField(run, "splashScreenVisible"), "the splash hidden");
-
-                OnUi(run, () => Driver.Current.Form.OnPowerChange(null, new PowerModeChangedEventArgs(PowerModes.Resume)));
-                Assert.Equal("https://www.facebook.com/gameroom?initialize=true", run.Driver.Address);
+                    OnUi(run, () => Driver.Current.Form.LoadGame("55"));
+                    OnUi(run, () => Driver.Current.Form.OnPowerChange(null, new PowerModeChangedEventArgs(PowerModes.Resume)));
+                    Assert.Equal("https://www.facebook.com/gameroom?initialize=true", run.Driver.Address);
+                }
+                // The first loss, with no callback, went for the error page. In a ProgramRun the
+                // program's Application.ExecutablePath is the test host's, where loaderror.html is
+                // missing: the load's error, logged and posted at exit, shows the attempt.
+                Assert.Contains(server.Requests(), r => ((string)r["body"] ?? "").Contains("loaderror.html"));
             }
         }
 
@@ -278,25 +281,30 @@ namespace AlveVik.Tests
             }
         }
 
-        // J13 (the protocol key under ~/.mono/registry) and J14 (activate/deactivate app events).
+        // J13 (the protocol key, in Mono's registry under ~/.mono/registry) and J14 (activate and
+        // deactivate app events).
         [Fact]
         public void ProtocolRegisteredAndAppEventsPostedOnActivation()
         {
-            string key = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mono", "registry", "CurrentUser", "software", "classes", "melvalix");
-            if (Directory.Exists(key)) Directory.Delete(key, true);
+            // Windows always has HKCU\Software\Classes; a fresh Mono registry does not.
+            Registry.CurrentUser.CreateSubKey(@"Software\Classes").Close();
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\melvalix", false);
             using (var server = new LocalServer())
-            using (var run = new ProgramRun(server))
             {
-                WaitForStart(run);
-                Driver.Until(() => File.Exists(Path.Combine(key, "shell", "open", "command", "values.xml")), "the protocol key");
-                Assert.Contains("AlveVik.exe\" %1", File.ReadAllText(Path.Combine(key, "shell", "open", "command", "values.xml")));
-                Assert.Contains("URL Protocol", File.ReadAllText(Path.Combine(key, "values.xml")));
-
-                run.Driver.CallPage("setAccessToken", "token-1");
-                run.Driver.SendMessage(0x0006, 1);
-                server.WaitFor("/activities", r => ((string)r["body"]).Contains("fb_mobile_activate_app"));
-                run.Driver.SendMessage(0x0006, 0);
-                server.WaitFor("/activities", r => ((string)r["body"]).Contains("fb_mobile_deactivate_app"));
+                using (var run = new ProgramRun(server))
+                {
+                    WaitForStart(run);
+                    run.Driver.CallPage("setAccessToken", "token-1");
+                    run.Driver.SendMessage(0x0006, 1);
+                    server.WaitFor("/activities", r => ((string)r["body"]).Contains("fb_mobile_activate_app"));
+                    run.Driver.SendMessage(0x0006, 0);
+                    server.WaitFor("/activities", r => ((string)r["body"]).Contains("fb_mobile_deactivate_app"));
+                }
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Classes\melvalix"))
+                {
+                    Assert.Equal("", key.GetValue("URL Protocol"));
+                    Assert.Equal("\"" + Path.Combine(Output, "AlveVik.exe") + "\" %1", key.OpenSubKey(@"Shell\open\command").GetValue(null));
+                }
             }
         }
     }
