@@ -69,7 +69,7 @@ namespace AlveVik.Tests
                 Start("melvalix://gameid/77?fbsource=src&canvas_params=" + Uri.EscapeDataString("{\"k\":\"v\"}")));
             Assert.Equal("https://apps.facebook.com/123/?initialize=true&fbsource=games_desktop_shortcut", Start("/gameid", "123", "melvalix://gameid/77"));
             Assert.Equal("https://www.facebook.com/gameroom?initialize=true", Start("/id", "1", "/n", "nm", "/h", "hs"));
-            Assert.Equal("https://www.facebook.com/login.php?next=https://www.facebook.com/gameroom?initialize=true&id=1&n=nm&h=hs&r=rf",
+            Assert.Equal("https://www.facebook.com/login.php?next=" + Uri.EscapeDataString("https://www.facebook.com/gameroom?initialize=true") + "&id=1&n=nm&h=hs&r=rf",
                 Start("/id", "1", "/n", "nm", "/h", "hs", "/r", "rf"));
         }
     }
