@@ -239,7 +239,11 @@ namespace AlveVik.Tests
                 using (var run = new ProgramRun(server))
                 {
                     WaitForStart(run);
+                    // The program whitelists the error page beside Application.ExecutablePath, which
+                    // in a ProgramRun is the test host's: the entry is made where the program is.
+                    run.Do(() => SingletonBase<WhitelistedUrls>.Instance.WhitelistUrl(FileHelper.LoadErrorPage));
                     run.Do(() => Driver.Current.Form.NetworkAvailabilityChanged(false));
+                    string errorPage = run.Driver.Address;
                     run.Driver.CallPage("provideConnectionErrorCallback", "function:connection");
                     run.Do(() => Driver.Current.Form.NetworkAvailabilityChanged(false));
                     run.Do(() => Driver.Current.Form.NetworkAvailabilityChanged(true));
@@ -248,11 +252,8 @@ namespace AlveVik.Tests
                     OnUi(run, () => Driver.Current.Form.LoadGame("55"));
                     OnUi(run, () => Driver.Current.Form.OnPowerChange(null, new PowerModeChangedEventArgs(PowerModes.Resume)));
                     Assert.Equal("https://www.facebook.com/gameroom?initialize=true", run.Driver.Address);
+                    Assert.Equal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "loaderror.html"), errorPage);
                 }
-                // The first loss, with no callback, went for the error page. In a ProgramRun the
-                // program's Application.ExecutablePath is the test host's, where loaderror.html is
-                // missing: the load's error, logged and posted at exit, shows the attempt.
-                Assert.Contains(server.Requests(), r => ((string)r["body"] ?? "").Contains("loaderror.html"));
             }
         }
 
