@@ -17,13 +17,16 @@ namespace AlveVik.Tests
     {
         static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;
 
+        // The program keeps games beside Application.ExecutablePath: in a ProgramRun, the test host's.
+        static readonly string Games = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "Games");
+
         static string CompileGame()
         {
             string dir = Path.Combine(Path.GetTempPath(), "alvevik-game-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             var result = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(
                 new CompilerParameters(new[] { "System.dll" }) { OutputAssembly = Path.Combine(dir, "game.exe"), GenerateExecutable = true },
-                "class Game { static void Main(string[] a) { System.IO.File.WriteAllText(\"args.txt\", " +
+                "class Game { static void Main(string[] a) { System.IO.File.WriteAllText(System.AppDomain.CurrentDomain.BaseDirectory + \"args.txt\", " +
                 "System.Diagnostics.Process.GetCurrentProcess().Id + \" \" + string.Join(\" \", a)); System.Threading.Thread.Sleep(90000); } }");
             Assert.False(result.Errors.HasErrors);
             return dir;
@@ -32,10 +35,11 @@ namespace AlveVik.Tests
         // The game's command line, once it has started (its pid first); the file is taken away.
         static string[] WaitForGame(string dir)
         {
-            string file = Path.Combine(dir, "args.txt");
-            Driver.Until(() => File.Exists(file) && File.ReadAllText(file).Length > 0, "the game", 30000);
-            string[] args = File.ReadAllText(file).Split(' ');
-            File.Delete(file);
+            Func<string> file = () => Directory.Exists(dir) ? Directory.GetFiles(dir, "args.txt", SearchOption.AllDirectories).FirstOrDefault() : null;
+            Driver.Until(() => file() != null && File.ReadAllText(file()).Length > 0, "the game", 30000);
+            string path = file();
+            string[] args = File.ReadAllText(path).Split(' ');
+            File.Delete(path);
             return args;
         }
 
@@ -75,6 +79,40 @@ namespace AlveVik.Tests
                 }));
             });
             return WaitForGame(dir);
+        }
+
+        // The page's playCampfireStandaloneGame for the game zipped on the server: download, unzip, launch.
+        static string[] PlayGame(ProgramRun run, LocalServer server, string appId, string productId)
+        {
+            string zip = Path.Combine(Output, "server", "files", "gameplay-" + appId + ".zip");
+            File.Delete(zip);
+            {
+                Type.GetType("System.IO.Compression.ZipFile, System.IO.Compression.FileSystem, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089")
+                    .GetMethod("CreateFromDirectory", new[] { typeof(string), typeof(string) }).Invoke(null, new object[] { CompileGame(), zip });
+            }
+            run.Driver.CallPage("setCurrentGameID", new Dictionary<string, object> { { "app_id", appId } });
+            run.Driver.CallPage("playCampfireStandaloneGame", new Dictionary<string, object>
+            {
+                { "app_id", appId }, { "version", "1" }, { "download_url", server.Url + "/files/gameplay-" + appId + ".zip" },
+                { "premium_product_id", productId }, { "engine", "unity" },
+            });
+            return WaitForGame(Path.Combine(Games, appId));
+        }
+
+        // The page inside the open social dialog finishing at the given address; answers the address
+        // the dialog had opened.
+        static string FinishDialog(ProgramRun run, string address)
+        {
+            Domain(run).SetData("address", address);
+            run.Do(() =>
+            {
+                Driver.Until(() => Application.OpenForms.OfType<Form>().Any(f => f.GetType().Name == "SocialPluginBrowserDialog" && f.Visible), "the dialog");
+                Form dialog = Application.OpenForms.OfType<Form>().First(f => f.GetType().Name == "SocialPluginBrowserDialog");
+                var browser = All(dialog).OfType<CefSharp.WinForms.ChromiumWebBrowser>().Single();
+                Put("opened", browser.Address);
+                dialog.Invoke(new Action(() => browser.Load(Arg("address"))));
+            });
+            return Get<string>(run, "opened");
         }
 
         // Alt+Enter as Windows delivers the registered hot key (modifiers in the low word of lParam).
@@ -137,6 +175,67 @@ namespace AlveVik.Tests
                 }
             }
             finally { if (game != null) EndGame(game); }
+        }
+    
+        // J30: the game gets /pn and, once logged in, its token; over the pipe its login runs the
+        // dialog and is answered; its licence check asks the server for its purchases each time until
+        // one is recorded.
+        [Fact]
+        public void GameLogsInOverThePipeAndItsLicenceFollowsThePurchases()
+        {
+            // The BITS stand-in keeps its jobs under LocalApplicationData: a folder of this test's own.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "alvevik-gameplay-" + Guid.NewGuid().ToString("N")));
+            string[] game = null;
+            try
+            {
+                using (var server = new LocalServer())
+                using (var run = new ProgramRun(server))
+                {
+                    game = PlayGame(run, server, "7301", "premium1");
+                    Assert.Equal("/pn", game[1]);
+                    Assert.DoesNotContain("/access_token", game);
+                    using (var pipe = new System.IO.Pipes.NamedPipeClientStream(".", game[2], System.IO.Pipes.PipeDirection.InOut))
+                    {
+                        pipe.Connect(10000);
+                        var reader = new StreamReader(pipe);
+                        var writer = new StreamWriter(pipe) { AutoFlush = true, NewLine = "\n" };
+                        Func<string, Newtonsoft.Json.Linq.JObject> ask = line => { writer.WriteLine(line); return Newtonsoft.Json.Linq.JObject.Parse(reader.ReadLine()); };
+
+                        Assert.False((bool)ask("{\"Type\":\"LicenseCheckRequest\"}")["HasLicense"]);
+
+                        var login = System.Threading.Tasks.Task.Run(() => ask("{\"Type\":\"LoginRequest\",\"AppId\":\"7301\",\"Permissions\":\"email\"}"));
+                        string opened = FinishDialog(run, "https://apps.facebook.com/7301/#access_token=TOKEN1&expires_in=3600");
+                        Assert.Contains("/dialog/oauth?client_id=7301", opened);
+                        Assert.True(login.Wait(10000));
+                        Assert.Equal("LoginResponse", (string)login.Result["Type"]);
+                        Assert.False((bool)login.Result["Cancelled"]);
+                        Assert.Equal("TOKEN1", (string)login.Result["AccessToken"]);
+
+                        Assert.False((bool)ask("{\"Type\":\"LicenseCheckRequest\"}")["HasLicense"]);
+                        server.WaitFor("/7301/purchases", r => ((string)r["url"]).Contains("access_token=TOKEN1"));
+                        using (var http = new System.Net.Http.HttpClient())
+                            http.PostAsync(server.Url + "/_server/purchase", new System.Net.Http.FormUrlEncodedContent(new Dictionary<string, string>
+                                { { "app_id", "7301" }, { "product_id", "premium1" } })).Wait();
+                        Assert.True((bool)ask("{\"Type\":\"LicenseCheckRequest\"}")["HasLicense"]);
+
+                        Assert.Contains("Unknown request type", (string)ask("{\"Type\":\"NoSuchRequest\"}")["Error"]);
+                    }
+
+                    // The next launch hands the game the token kept from its login.
+                    EndGame(game);
+                    System.Threading.Thread.Sleep(1000);
+                    game = PlayGame(run, server, "7301", "premium1");
+                    string token = game[Array.IndexOf(game, "/access_token") + 1];
+                    Assert.Contains("TOKEN1", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(token)));
+                }
+            }
+            finally
+            {
+                if (game != null) EndGame(game);
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+                try { Directory.Delete(Path.Combine(Games, "7301"), true); } catch (IOException) { }
+                File.Delete(Path.Combine(Output, "server", "files", "gameplay-7301.zip"));
+            }
         }
     }
 }
