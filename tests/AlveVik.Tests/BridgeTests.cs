@@ -103,8 +103,7 @@ namespace AlveVik.Tests
 
         // J17: an address the browser reaches without asking (a redirect) is checked again: behind the
         // redirect-crawl gate a link that redirects to a whitelisted page loads that page, and
-        // activateIgnoreWhitelist lets one address pass. (The other branch reads loaderror.html
-        // beside Application.ExecutablePath, which in a ProgramRun is the test host's folder.)
+        // activateIgnoreWhitelist lets one address pass.
         [Fact]
         public void AddressChangeGuardCrawlsRedirectsOrLeavesThePage()
         {
@@ -121,18 +120,21 @@ namespace AlveVik.Tests
             Assert.Equal(target, run.Driver.Address);
         }
 
-        // J17: a main-frame load error is retried three times, then no more (loaderror.html is read
-        // beside Application.ExecutablePath: in a ProgramRun the test host's folder, where it is
-        // missing); a crashed render process opens the crash page, naming the current game.
+        // J17: a main-frame load error is retried three times, then loaderror.html loads; a crashed
+        // render process opens the crash page, naming the current game.
         [Fact]
         public void LoadErrorsRetryThenShowTheErrorPageAndCrashesShowTheCrashPage()
         {
+            // The program whitelists the error page beside Application.ExecutablePath, which in a
+            // ProgramRun is the test host's: the entry is made where the program is.
+            run.Do(() => SingletonBase<WhitelistedUrls>.Instance.WhitelistUrl(FileHelper.LoadErrorPage));
             string url = "https://apps.facebook.com/42/";
             for (int i = 1; i <= 4; i++)
             {
                 agent.LoadError(url);
                 Assert.Equal(Math.Min(i, 3), agent.Loaded().Count(a => a == url));
             }
+            Assert.Equal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "loaderror.html"), run.Driver.Address);
 
             agent.RenderProcessTerminated();
             Assert.Equal("https://www.facebook.com/games/desktop/render_process_terminated/?type=render_crashed", run.Driver.Address);

@@ -17,8 +17,7 @@ namespace AlveVik.Tests
     {
         static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;
 
-        // The program keeps games beside Application.ExecutablePath: in a ProgramRun, the test host's.
-        static readonly string Games = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "Games");
+        static readonly string Games = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Games");
 
         static string CompileGame()
         {
