@@ -314,6 +314,64 @@ static class Game {
             }
         }
 
+        // J25: a download under way (its server holding back the second half) is listed by
+        // getDownloadingItems with its progress, and the page's cancelGameDownload ends it: the
+        // library callback fires and nothing is listed any more.
+        [Fact]
+        public void DownloadUnderWayIsListedReportedAndCancelled()
+        {
+            string id = "7254";
+            ServeGameZip("g7254.zip", withDependency: false);
+            byte[] zip = File.ReadAllBytes(Path.Combine(Files, "g7254.zip"));
+            File.Delete(Path.Combine(Files, "g7254.zip"));
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            string url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port + "/g7254.zip";
+            probe.Stop();
+            var listener = new System.Net.HttpListener();
+            listener.Prefixes.Add(url.Substring(0, url.LastIndexOf('/') + 1));
+            listener.Start();
+            new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    var context = listener.GetContext();
+                    context.Response.ContentLength64 = zip.Length;
+                    context.Response.OutputStream.Write(zip, 0, zip.Length / 2);
+                    context.Response.OutputStream.Flush();
+                    System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                using (var server = new LocalServer())
+                using (var run = new ProgramRun(server))
+                {
+                    run.Driver.CallPage("setCurrentGameID", Data("app_id", id));
+                    run.Driver.CallPage("callbackOnLibraryChange", "function:library", null);
+                    run.Driver.CallPage("playCampfireStandaloneGame", Data("app_id", id, "version", "5", "download_url", url, "engine", "unity"));
+                    Driver.Until(() =>
+                    {
+                        run.Driver.CallPage("getDownloadProgress", "function:progress", Data("gameId", id));
+                        return run.Driver.CallsOf("progress").Last() == $"[\"{id}\",{zip.Length / 2},{zip.Length},null]";
+                    }, "half the game downloaded");
+                    run.Driver.CallPage("getDownloadingItems", "function:downloading", null);
+                    Assert.Equal(new[] { id }, Ids(run.Driver.CallsOf("downloading").Single()));
+
+                    run.Driver.CallPage("cancelGameDownload", Data("gameId", id));
+                    Assert.NotEmpty(run.Driver.CallsOf("library"));
+                    run.Driver.CallPage("getDownloadingItems", "function:downloading", null);
+                    Assert.Empty(Ids(run.Driver.CallsOf("downloading").Last()));
+                }
+            }
+            finally
+            {
+                listener.Close();
+                if (Directory.Exists(Path.Combine(Games, id))) Directory.Delete(Path.Combine(Games, id), true);
+            }
+        }
+
         // J33: the page's gate arcade_cleanup_old_native_game_versions deletes every version folder
         // of a game but the highest by number.
         [Fact]
