@@ -59,7 +59,6 @@ namespace AlveVik.Tests
         static T OnUi<T>(Func<T> f) => Driver.Current.OnUi(f);
         static string Arg(string key) => (string)AppDomain.CurrentDomain.GetData(key);
         static void Put(string key, object value) => AppDomain.CurrentDomain.SetData(key, value);
-        static void L(string m) => File.AppendAllText("/tmp/gp.log", DateTime.Now.ToString("HH:mm:ss.fff ") + m + "\n");
 
         // The page's debugGenericGame: the user picks the game in the file dialog.
         static string[] DebugGenericGame(ProgramRun run)
@@ -218,6 +217,18 @@ namespace AlveVik.Tests
                         Assert.True((bool)ask("{\"Type\":\"LicenseCheckRequest\"}")["HasLicense"]);
 
                         Assert.Contains("Unknown request type", (string)ask("{\"Type\":\"NoSuchRequest\"}")["Error"]);
+
+                        // A feed share and an app request: their dialogs answer from the address the
+                        // page ends on.
+                        var share = System.Threading.Tasks.Task.Run(() => ask("{\"Type\":\"FeedShareRequest\",\"AppId\":\"7301\",\"Link\":\"https://example.org/\"}"));
+                        Assert.Contains("/dialog/feed?", FinishDialog(run, "https://www.facebook.com/?post_id=77_88"));
+                        Assert.True(share.Wait(10000));
+                        Assert.Equal("77_88", (string)share.Result["PostId"]);
+                        var invite = System.Threading.Tasks.Task.Run(() => ask("{\"Type\":\"AppRequestRequest\",\"AppId\":\"7301\",\"Message\":\"join\"}"));
+                        Assert.Contains("/dialog/app_requests", FinishDialog(run, "https://www.facebook.com/?request=555&to%5B0%5D=1&to%5B1%5D=2"));
+                        Assert.True(invite.Wait(10000));
+                        Assert.Equal("555", (string)invite.Result["RequestObjectId"]);
+                        Assert.Equal("1,2", (string)invite.Result["To"]);
                     }
 
                     // The next launch hands the game the token kept from its login.
