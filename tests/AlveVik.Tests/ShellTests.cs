@@ -53,10 +53,18 @@ namespace AlveVik.Tests
                 start.EnvironmentVariables["ALVEVIK_SERVER_URL"] = server.Url;
                 using (var program = Process.Start(start))
                 {
-                    string window = Xdotool("search --sync --name \"Version 1\"").Split('\n')[0];
-                    Xdotool("windowfocus " + window);
-                    Xdotool("key Return");
-                    Assert.True(program.WaitForExit(20000));
+                    // The user presses Return on the message box (again, should the key land before
+                    // the box has the focus).
+                    for (int i = 0; i < 15 && !program.WaitForExit(2000); i++)
+                    {
+                        string window = Xdotool("search --name \"Version 1\"").Split('\n')[0];
+                        if (window.Length == 0) continue;
+                        Xdotool("windowfocus " + window);
+                        Xdotool("key Return");
+                    }
+                    bool exited = program.HasExited;
+                    if (!exited) program.Kill();
+                    Assert.True(exited);
                     Assert.Equal(1, program.ExitCode);
                 }
             }
