@@ -1,6 +1,7 @@
 // Stand-in for the CefSharp browser library (embedded Chromium): the WinForms browser control.
 // It fetches and renders nothing. Load runs the program's handlers and raises the browser's events,
-// in the browser's order, on the calling thread. It paints the current address as text.
+// in the browser's order, on the calling thread; an address given before the handle exists is loaded
+// once it does. It paints the current address as text.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -57,6 +58,13 @@ namespace CefSharp.WinForms
 
         public void Load(string url)
         {
+            if (!IsBrowserInitialized)
+            {
+                // The browser is created with the control's handle; it then loads this address.
+                Address = initialAddress = url;
+                return;
+            }
+
             initialAddress = null;
             if (RequestHandler != null && RequestHandler.OnBeforeBrowse(this, browser, browser.MainFrame, new Request(url), false))
             {
@@ -108,7 +116,8 @@ namespace CefSharp.WinForms
 
             if (!string.IsNullOrEmpty(initialAddress))
             {
-                Load(initialAddress);
+                // As the browser's, the first load ends after the handle's creation, not within it.
+                BeginInvoke(new Action(() => { if (initialAddress != null) Load(initialAddress); }));
             }
         }
 

@@ -89,7 +89,7 @@ namespace AlveVik.Tests
                     DateTime before = DateTime.Now.AddSeconds(-1);
                     run.Driver.CallPage("gameTakeScreenshot", new Dictionary<string, object> { { "isWebGame", false }, { "screenshotWidth", 200 } });
 
-                    run.Do(() => Driver.Until(() => Application.OpenForms.OfType<Form>().Any(f => f.GetType().Name == "SocialPluginBrowserDialog" && f.Visible)
+                    run.Do(() => Driver.Until(() => Application.OpenForms.OfType<Form>().Any(f => f.GetType().Name == "SocialPluginBrowserDialog" && f.Visible && f.Left < 10000)
                         && Application.OpenForms.OfType<ScreenshotUploadingDialog>().All(d => !d.Visible), "the share dialog in place of the uploading one"));
                     string opened = FinishDialog(run, "/games/share", "https://www.facebook.com/?post_id=77");
                     string photoId = Regex.Match(Uri.UnescapeDataString(opened), @"media\[\]=(\d+)").Groups[1].Value;
@@ -104,7 +104,7 @@ namespace AlveVik.Tests
                         Driver.Until(() => !Application.OpenForms.OfType<Form>().Any(f => f.GetType().Name == "SocialPluginBrowserDialog" && f.Visible), "the share dialog to close");
                         AppDomain.CurrentDomain.SetData("folder", FileHelper.ScreenshotDirectory);
                     });
-                    saved = Directory.GetFiles((string)Domain(run).GetData("folder"), "Sky Race *.png").Single();
+                    saved = Directory.GetFiles((string)Domain(run).GetData("folder"), "Sky Race *.png").Single(f => File.GetLastWriteTime(f) >= before);
                     DateTime taken = DateTime.ParseExact(Path.GetFileNameWithoutExtension(saved).Substring(9), "yyyyMMdd HHmmss", null);
                     Assert.InRange(taken, before, DateTime.Now);
                     using (var image = System.Drawing.Image.FromFile(saved))
