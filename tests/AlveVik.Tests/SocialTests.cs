@@ -23,7 +23,6 @@ namespace AlveVik.Tests
 
         // Inside the program's domain.
         static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
-        static void L(string m) => File.AppendAllText("/tmp/social.log", DateTime.Now.ToString("HH:mm:ss.fff ") + m + "\n");
         static string Arg(string key) => (string)AppDomain.CurrentDomain.GetData(key);
 
         // The page's playCampfireStandaloneGame for a tiny game (it waits) zipped on the server.
@@ -129,31 +128,24 @@ namespace AlveVik.Tests
             using (var server = new LocalServer())
             using (var run = new ProgramRun(server))
             {
-                L("pay start");
                 run.Driver.CallPage("provideGamePurchaseSuccessCallback", "function:purchased");
-                L("provided");
                 var pay = new Dictionary<string, object> { { "app_id", "7303" }, { "product_id", "gold" }, { "quantity", "2" } };
                 run.Driver.CallPage("showPaymentDialog", pay);
                 string opened = FinishDialog(run, "/dialog/pay", "https://www.facebook.com/?payment_id=901&amount=1.99&currency=USD" +
                     "&app_id=7303&product_id=gold&quantity=2&purchase_time=1500000000&status=completed&signed_request=abc.def");
-                L("finished " + opened);
                 Assert.Contains("app_id=7303", opened);
                 Assert.Contains("product_id=gold", opened);
                 Driver.Until(() => run.Driver.CallsOf("purchased").Length == 1, "the purchase-success callback");
-                L("called");
                 var paid = Newtonsoft.Json.Linq.JObject.Parse((string)Newtonsoft.Json.Linq.JArray.Parse(run.Driver.CallsOf("purchased")[0])[0]);
                 Assert.Equal("901", (string)paid["PaymentId"]);
                 Assert.Equal("gold", (string)paid["ProductId"]);
                 Assert.Equal("completed", (string)paid["Status"]);
 
                 run.Driver.CallPage("showPaymentDialog", pay);
-                L("paying again");
                 FinishDialog(run, "/dialog/pay", "https://www.facebook.com/?error_code=1383010&error_message=User+canceled");
-                L("cancelled");
                 run.Do(() => Driver.Until(() => !Application.OpenForms.OfType<Form>().Any(f => f.GetType().Name == "SocialPluginBrowserDialog" && f.Visible), "the dialog to close"));
                 System.Threading.Thread.Sleep(500);
                 Assert.Single(run.Driver.CallsOf("purchased"));
-                L("done");
             }
         }
 
@@ -170,64 +162,40 @@ namespace AlveVik.Tests
             using (var run = new ProgramRun(server))
             {
                 run.Driver.CallPage("provideSupportsLivestreamingCallback", "function:supports");
-                L("live 172");
                 Assert.Equal(new[] { "[true]" }, run.Driver.CallsOf("supports"));
-                L("live 174");
                 run.Driver.CallPage("provideWentLiveCallback", "function:live");
-                L("live 176");
                 run.Driver.CallPage("provideCancelledLiveDialogCallback", "function:cancelled");
-                L("live 178");
                 run.Driver.CallPage("setCurrentGameID", new Dictionary<string, object> { { "app_id", "7304" } });
-                L("live 180");
 
                 run.Driver.CallPage("showGoLiveDialog", (object)null);
-                L("live 183");
                 string opened = FinishDialog(run, "phase=create", "https://www.facebook.com/?id=55&stream_url=rtmp%3A%2F%2F127.0.0.1%2Flive%2F55" +
                     "&secure_stream_url=rtmps%3A%2F%2F127.0.0.1%2Flive%2F55");
                 Assert.Contains("app_id=7304", opened);
-                L("live 187");
                 opened = FinishDialog(run, "phase=publish", "https://www.facebook.com/?published=1");
-                L("live 189");
                 Assert.Contains("broadcast_data", opened);
-                L("live 191");
                 Driver.Until(() => run.Driver.CallsOf("live").Length == 1, "the went-live callback");
-                L("live 193");
                 Assert.Contains("rtmps://127.0.0.1/live/55", run.Driver.CallsOf("live")[0]);
-                L("live 195");
 
                 Driver.Until(() => File.Exists(record) && File.ReadAllText(record).Contains("startLivestream"), "the stream");
-                L("live 198");
                 Assert.Equal(new[] { "configureStreamSettings 30 400000 5 1.5", "startLivestream rtmps://127.0.0.1/live/55" }, File.ReadAllLines(record));
-                L("live 200");
                 run.Do(() => AppDomain.CurrentDomain.SetData("helper", ((Process)typeof(MainForm).Assembly.GetType("AlveVik.LGSProcHelper")
                     .GetField("lgsProc", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Id));
                 var helper = Process.GetProcessById((int)Domain(run).GetData("helper"));
-                L("live 204");
                 string commandLine = File.ReadAllText("/proc/" + helper.Id + "/cmdline").Replace('\0', ' ');
-                L("live 206");
                 Assert.Contains(Path.Combine(Output, "GameroomLivestreamHelper.exe") + " rtmps://127.0.0.1/live/55 " + Process.GetCurrentProcess().Id, commandLine);
-                L("live 208");
                 Assert.Empty(run.Driver.CallsOf("cancelled"));
-                L("live 210");
 
                 run.Driver.CallPage("stopLivestream", (object)null);
-                L("live 213");
                 Assert.True(helper.WaitForExit(10000));
-                L("live 215");
                 Driver.Until(() => run.Driver.CallsOf("cancelled").Length == 1, "the cancelled-live callback");
-                L("live 217");
                 Assert.Equal("stop", File.ReadAllLines(record).Last());
-                L("live 219");
 
                 run.Driver.CallPage("showGoLiveDialog", (object)null);
-                L("live 222");
                 FinishDialog(run, "phase=create", "https://www.facebook.com/?error_code=4201");
-                L("live 224");
                 Driver.Until(() => run.Driver.CallsOf("cancelled").Length == 2, "the cancelled-live callback again");
-                L("live 226");
                 Assert.Single(run.Driver.CallsOf("live"));
-                L("live 228");
             }
         }
     }
 }
+
