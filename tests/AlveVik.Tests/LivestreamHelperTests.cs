@@ -7,6 +7,7 @@ using Xunit;
 namespace AlveVik.Tests
 {
     // J32: the livestream helper program streams until its parent exits or stream_stop is touched.
+    [Collection("program")]
     public class LivestreamHelperTests
     {
         static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;

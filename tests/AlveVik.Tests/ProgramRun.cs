@@ -46,7 +46,11 @@ namespace AlveVik.Tests
         {
             if (!main.Join(0)) try { Driver.Exit(); } catch (AppDomainUnloadedException) { }
             main.Join(30000);
-            try { AppDomain.Unload(domain); } catch (CannotUnloadAppDomainException) { }
+            // Mono may fail to stop a thread the program left in its domain; the unload then waits
+            // for good, so it is given ten seconds.
+            var unload = new Thread(() => { try { AppDomain.Unload(domain); } catch (CannotUnloadAppDomainException) { } }) { IsBackground = true };
+            unload.Start();
+            unload.Join(10000);
         }
     }
 
