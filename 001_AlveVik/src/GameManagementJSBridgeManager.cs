@@ -482,9 +482,7 @@ namespace AlveVik
 
         private static string GetString(IDictionary<string, object> data, string key)
         {
-            object value = null;
-            data?.TryGetValue(key, out value);
-            return value?.ToString();
+            return data?.GetValue<object>(key)?.ToString();
         }
     }
 }

@@ -198,7 +198,7 @@ namespace AlveVik.SegmentedDownload
                     return Error.ErrorCancelRequested;
                 }
 
-                if (!IsDownloaded(file))
+                if (!IsDownloaded(file.Path, file.FileSize))
                 {
                     FileHelper.CreateDirectory(Path.GetDirectoryName(file.Path));
                     if (!DownloadFile(file, FilesPhase, done, total))
@@ -206,7 +206,7 @@ namespace AlveVik.SegmentedDownload
                         return cancelRequested ? Error.ErrorCancelRequested : Error.ErrorRequestingSegments;
                     }
 
-                    if (!IsDownloaded(file))
+                    if (!IsDownloaded(file.Path, file.FileSize))
                     {
                         return Error.ErrorValidatingSegment;
                     }
@@ -219,9 +219,10 @@ namespace AlveVik.SegmentedDownload
             return Error.Success;
         }
 
-        private static bool IsDownloaded(ISetupFile file)
+        /// <summary>True when the file is on disk at the size the manifest lists.</summary>
+        public static bool IsDownloaded(string path, long size)
         {
-            return FileHelper.FileExists(file.Path) && new FileInfo(file.Path).Length == file.FileSize;
+            return FileHelper.FileExists(path) && new FileInfo(path).Length == size;
         }
 
         /// <summary>

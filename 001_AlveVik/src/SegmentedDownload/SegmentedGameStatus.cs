@@ -47,7 +47,7 @@ namespace AlveVik.SegmentedDownload
 
             try
             {
-                string versionDirectory = Path.Combine(GetGameDirectory(gameId), version.Value.ToString(CultureInfo.InvariantCulture));
+                string versionDirectory = Path.Combine(GameEngineManager.GetGameDirectoryPath(gameId), version.Value.ToString(CultureInfo.InvariantCulture));
                 GameManifestModel manifest = GameManifest.ReadManifestFromFile(Path.Combine(versionDirectory, ManifestName));
                 if (manifest?.Files == null)
                 {
@@ -57,7 +57,7 @@ namespace AlveVik.SegmentedDownload
                 foreach (GameManifestModel.ManifestFile file in manifest.Files)
                 {
                     string path = GameSegmentedDownloadJob.GetLocalPath(versionDirectory, file);
-                    if (path == null || !FileHelper.FileExists(path) || new FileInfo(path).Length != file.Size)
+                    if (path == null || !GameSegmentedDownloadJob.IsDownloaded(path, file.Size))
                     {
                         return true;
                     }
@@ -103,7 +103,7 @@ namespace AlveVik.SegmentedDownload
         {
             lock (statusLock)
             {
-                FileHelper.CreateDirectory(GetGameDirectory(gameId));
+                FileHelper.CreateDirectory(GameEngineManager.GetGameDirectoryPath(gameId));
                 File.WriteAllText(GetVersionFilePath(gameId), version.ToString(CultureInfo.InvariantCulture));
             }
         }
@@ -136,8 +136,6 @@ namespace AlveVik.SegmentedDownload
             }
         }
 
-        private static string GetGameDirectory(string gameId) => Path.Combine(FileHelper.GamesDirectory, gameId);
-
-        private static string GetVersionFilePath(string gameId) => Path.Combine(GetGameDirectory(gameId), VersionFileName);
+        private static string GetVersionFilePath(string gameId) => Path.Combine(GameEngineManager.GetGameDirectoryPath(gameId), VersionFileName);
     }
 }
