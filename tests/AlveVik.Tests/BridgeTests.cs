@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using CefSharp;
 using CefSharp.WinForms;
 using Xunit;
+using static AlveVik.Tests.Driver;
 
 namespace AlveVik.Tests
 {
@@ -43,9 +44,6 @@ namespace AlveVik.Tests
         }
 
         static string[] OpenedUrls() => File.Exists(Opened) ? File.ReadAllLines(Opened) : new string[0];
-
-        static Dictionary<string, object> Data(params object[] pairs) =>
-            Enumerable.Range(0, pairs.Length / 2).ToDictionary(i => (string)pairs[2 * i], i => pairs[2 * i + 1]);
 
         void WaitOpened(string url) => Driver.Until(() => OpenedUrls().Contains(url), "the default browser to get " + url);
 
@@ -268,7 +266,6 @@ namespace AlveVik.Tests
         public override object InitializeLifetimeService() => null;
 
         static MainForm Form => Driver.Current.Form;
-        static IEnumerable<Control> All(Control c) => new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(All));
         static ChromiumWebBrowser Browser(string bound) => Driver.Current.OnUi(() => All(Form).OfType<ChromiumWebBrowser>().First(b => b.JavascriptObjectRepository.IsBound(bound)));
         static ChromiumWebBrowser Main => Browser("MelvaLixDesktop");
         static object Field(object o, string name) => o.GetType().GetField(name, Any).GetValue(o);

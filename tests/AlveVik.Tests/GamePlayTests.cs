@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
+using static AlveVik.Tests.Driver;
 
 namespace AlveVik.Tests
 {
@@ -47,13 +48,9 @@ namespace AlveVik.Tests
             try { Process.GetProcessById(int.Parse(args[0])).Kill(); } catch (ArgumentException) { }
         }
 
-        static AppDomain Domain(ProgramRun run) =>
-            (AppDomain)typeof(ProgramRun).GetField("domain", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(run);
-
-        static T Get<T>(ProgramRun run, string key) => (T)Domain(run).GetData(key);
+        static T Get<T>(ProgramRun run, string key) => (T)run.Domain.GetData(key);
 
         // Inside the program's domain.
-        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
         static MainForm Form => Driver.Current.Form;
         static GameEngineManager Engine => All(Form).OfType<MainView>().First().GameEngine.Value;
         static T OnUi<T>(Func<T> f) => Driver.Current.OnUi(f);
@@ -65,7 +62,7 @@ namespace AlveVik.Tests
         {
             string dir = CompileGame();
             run.Driver.CallPage("debugGenericGame");
-            Domain(run).SetData("exe", Path.Combine(dir, "game.exe"));
+            run.Domain.SetData("exe", Path.Combine(dir, "game.exe"));
             run.Do(() =>
             {
                 Driver.Until(() => Application.OpenForms.OfType<Form>().Any(f => f.Text == "Open"), "the file dialog");
@@ -101,7 +98,7 @@ namespace AlveVik.Tests
         // the dialog had opened.
         static string FinishDialog(ProgramRun run, string address)
         {
-            Domain(run).SetData("address", address);
+            run.Domain.SetData("address", address);
             run.Do(() =>
             {
                 Driver.Until(() => Application.OpenForms.OfType<Form>().Any(f => f.GetType().Name == "SocialPluginBrowserDialog" && f.Visible), "the dialog");

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using Microsoft.CSharp;
 using Xunit;
+using static AlveVik.Tests.Driver;
 
 namespace AlveVik.Tests
 {
@@ -45,13 +46,6 @@ static class Game {
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
             try { Directory.Delete(bits, true); } catch (IOException) { }
-        }
-
-        static Dictionary<string, object> Data(params string[] pairs)
-        {
-            var data = new Dictionary<string, object>();
-            for (int i = 0; i < pairs.Length; i += 2) data[pairs[i]] = pairs[i + 1];
-            return data;
         }
 
         static void Compile(string exePath)

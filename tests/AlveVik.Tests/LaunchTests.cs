@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.CSharp;
 using Xunit;
+using static AlveVik.Tests.Driver;
 
 namespace AlveVik.Tests
 {
@@ -74,7 +75,7 @@ static class Game {
         // any) into the dialog's file-name box and presses the button.
         static void Answer(ProgramRun run, string title, string button, string file = null)
         {
-            var domain = ShellTests.Domain(run);
+            var domain = run.Domain;
             domain.SetData("title", title);
             domain.SetData("button", button);
             domain.SetData("file", file);
@@ -95,8 +96,6 @@ static class Game {
                 dialog.BeginInvoke(new Action(() => controls.OfType<Button>().Single(b => b.Text.Replace("&", "") == (string)data.GetData("button")).PerformClick()));
             }));
         }
-
-        static IEnumerable<Control> All(Control control) => new[] { control }.Concat(control.Controls.Cast<Control>().SelectMany(All));
 
         // J26: the page's debug launches open a file dialog; the chosen file runs with the Unity
         // launcher (debugCampfire) or the generic one (debugGenericGameWithAppRequestIDs, with the
@@ -134,7 +133,7 @@ static class Game {
                 Driver.Until(() => run.Driver.Address == home, "home");
                 Assert.Equal(2, Ran().Length);
                 run.Do(() => AppDomain.CurrentDomain.SetData("confirm", Application.OpenForms.Cast<Form>().Any(f => f.Text == "Confirm File Launch")));
-                Assert.False((bool)ShellTests.Domain(run).GetData("confirm"));
+                Assert.False((bool)run.Domain.GetData("confirm"));
             }
         }
 
@@ -200,7 +199,7 @@ static class Game {
         // an argument, after Program.InitializeCefSettings ran again with it on the command line.
         static string Flash(ProgramRun run, string argument)
         {
-            ShellTests.Domain(run).SetData("argument", argument);
+            run.Domain.SetData("argument", argument);
             run.Do(() =>
             {
                 var domain = AppDomain.CurrentDomain;
@@ -212,7 +211,7 @@ static class Game {
                 var args = CefSharp.Cef.InitializedSettings.CefCommandLineArgs;
                 domain.SetData("flash", args.TryGetValue("ppapi-flash-path", out string path) ? path + " " + args["ppapi-flash-version"] : "none");
             });
-            return (string)ShellTests.Domain(run).GetData("flash");
+            return (string)run.Domain.GetData("flash");
         }
     }
 }

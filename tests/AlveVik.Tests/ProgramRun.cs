@@ -23,6 +23,9 @@ namespace AlveVik.Tests
 
         public Driver Driver { get; }
 
+        // The program's domain, for passing data in and out (SetData/GetData).
+        public AppDomain Domain => domain;
+
         public ProgramRun(LocalServer server)
         {
             Environment.SetEnvironmentVariable("ALVEVIK_SERVER_URL", server.Url);
@@ -81,7 +84,8 @@ namespace AlveVik.Tests
 
         public T OnUi<T>(Func<T> action) => (T)Form.Invoke(action);
 
-        static IEnumerable<Control> All(Control control) => new[] { control }.Concat(control.Controls.Cast<Control>().SelectMany(All));
+        // The control and all the controls inside it.
+        public static IEnumerable<Control> All(Control control) => new[] { control }.Concat(control.Controls.Cast<Control>().SelectMany(All));
 
         ChromiumWebBrowser Browser(string boundName) =>
             OnUi(() => All(Form).OfType<ChromiumWebBrowser>().FirstOrDefault(b => b.JavascriptObjectRepository.IsBound(boundName)));
@@ -102,6 +106,10 @@ namespace AlveVik.Tests
                 lock (found.Calls) return found.Calls.Select(c => Newtonsoft.Json.JsonConvert.SerializeObject(c)).ToArray();
             }
         }
+
+        // The page's data object for a bridge call: name, value, name, value...
+        public static Dictionary<string, object> Data(params object[] pairs) =>
+            Enumerable.Range(0, pairs.Length / 2).ToDictionary(i => (string)pairs[2 * i], i => pairs[2 * i + 1]);
 
         // Calls a method of a bound bridge object as the page does (off the UI thread). An argument
         // "function:name" reaches the program as a page function (see CallsOf).

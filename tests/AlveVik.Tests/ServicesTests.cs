@@ -13,6 +13,7 @@ using CefSharp.WinForms;
 using Microsoft.CSharp;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static AlveVik.Tests.Driver;
 
 namespace AlveVik.Tests
 {
@@ -39,13 +40,6 @@ namespace AlveVik.Tests
             var run = new ProgramRun(server);
             Driver.Until(() => run.Driver.Address != null, "the start URL");
             return run;
-        }
-
-        static Dictionary<string, object> Data(params string[] pairs)
-        {
-            var data = new Dictionary<string, object>();
-            for (int i = 0; i < pairs.Length; i += 2) data[pairs[i]] = pairs[i + 1];
-            return data;
         }
 
         static string Out(ProgramRun run, CrossAppDomainDelegate action)

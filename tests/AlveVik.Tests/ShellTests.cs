@@ -8,6 +8,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
+using static AlveVik.Tests.Driver;
 
 namespace AlveVik.Tests
 {
@@ -18,9 +19,6 @@ namespace AlveVik.Tests
     {
         static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;
 
-        internal static AppDomain Domain(ProgramRun run) =>
-            (AppDomain)typeof(ProgramRun).GetField("domain", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(run);
-
         // A launch link or game id as the second copy sends it: one message a character, then 94.
         static void SendChars(ProgramRun run, int message, string text)
         {
@@ -30,15 +28,15 @@ namespace AlveVik.Tests
 
         static void OnUi(ProgramRun run, CrossAppDomainDelegate action)
         {
-            Domain(run).SetData("action", action);
+            run.Domain.SetData("action", action);
             run.Do(() => Driver.Current.OnUi(() => { ((CrossAppDomainDelegate)AppDomain.CurrentDomain.GetData("action"))(); return true; }));
         }
 
         static object FormField(ProgramRun run, string name)
         {
-            Domain(run).SetData("field", name);
+            run.Domain.SetData("field", name);
             run.Do(() => AppDomain.CurrentDomain.SetData("value", typeof(MainForm).GetField((string)AppDomain.CurrentDomain.GetData("field"), BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Driver.Current.Form)));
-            return Domain(run).GetData("value");
+            return run.Domain.GetData("value");
         }
 
         static void WaitForStart(ProgramRun run) => Driver.Until(() => run.Driver.Address != null, "the start URL");
@@ -126,7 +124,7 @@ namespace AlveVik.Tests
                     {
                         Form dialog = null;
                         Driver.Until(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Confirm File Launch")) != null, "the confirmation");
-                        dialog.BeginInvoke(new Action(() => AllControls(dialog).OfType<Button>().Single(b => b.Text.Replace("&", "") == "Yes").PerformClick()));
+                        dialog.BeginInvoke(new Action(() => All(dialog).OfType<Button>().Single(b => b.Text.Replace("&", "") == "Yes").PerformClick()));
                     });
                     Driver.Until(() => File.Exists(game + ".args"), "the game");
                     Assert.StartsWith("/pn ", File.ReadAllText(game + ".args"));
@@ -144,11 +142,9 @@ namespace AlveVik.Tests
             }
         }
 
-        static IEnumerable<Control> AllControls(Control control) => new[] { control }.Concat(control.Controls.Cast<Control>().SelectMany(AllControls));
-
         static void SendHotKey(ProgramRun run, int modifier, int key)
         {
-            Domain(run).SetData("lParam", (IntPtr)((key << 16) | modifier));
+            run.Domain.SetData("lParam", (IntPtr)((key << 16) | modifier));
             OnUi(run, () =>
             {
                 MainForm form = Driver.Current.Form;
@@ -280,9 +276,9 @@ namespace AlveVik.Tests
                     MainForm hidden = SecondLaunch("AlveVik.exe", "melvalix://windows_startup");
                     PromoModal modal = null;
                     Driver.Until(() => (modal = Application.OpenForms.OfType<PromoModal>().FirstOrDefault(m => m.Visible)) != null, "the promo modal");
-                    Driver.Current.OnUi(() => { AllControls(modal).OfType<CefSharp.WinForms.ChromiumWebBrowser>().Single().Load("https://apps.facebook.com/789/"); return true; });
+                    Driver.Current.OnUi(() => { All(modal).OfType<CefSharp.WinForms.ChromiumWebBrowser>().Single().Load("https://apps.facebook.com/789/"); return true; });
                     Driver.Until(() => hidden.Visible, "the main window");
-                    string address = Driver.Current.OnUi(() => AllControls(hidden).OfType<CefSharp.WinForms.ChromiumWebBrowser>().First(b => b.JavascriptObjectRepository.IsBound("MelvaLixDesktop")).Address);
+                    string address = Driver.Current.OnUi(() => All(hidden).OfType<CefSharp.WinForms.ChromiumWebBrowser>().First(b => b.JavascriptObjectRepository.IsBound("MelvaLixDesktop")).Address);
                     Assert.Equal("https://apps.facebook.com/789/", address);
                     Driver.Until(() => modal.IsDisposed, "the modal closing");
                     Driver.Current.OnUi(() => { hidden.Dispose(); return true; });

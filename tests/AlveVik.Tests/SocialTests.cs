@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
+using static AlveVik.Tests.Driver;
 
 namespace AlveVik.Tests
 {
@@ -18,11 +19,7 @@ namespace AlveVik.Tests
     {
         static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;
 
-        static AppDomain Domain(ProgramRun run) =>
-            (AppDomain)typeof(ProgramRun).GetField("domain", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(run);
-
         // Inside the program's domain.
-        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
         static string Arg(string key) => (string)AppDomain.CurrentDomain.GetData(key);
 
         // The page's playCampfireStandaloneGame for a tiny game (it waits) zipped on the server.
@@ -55,8 +52,8 @@ namespace AlveVik.Tests
         // browser, as the page would when it finishes; answers the address the dialog had opened.
         static string FinishDialog(ProgramRun run, string opening, string address)
         {
-            Domain(run).SetData("opening", opening);
-            Domain(run).SetData("address", address);
+            run.Domain.SetData("opening", opening);
+            run.Domain.SetData("address", address);
             run.Do(() =>
             {
                 Func<CefSharp.WinForms.ChromiumWebBrowser> find = () => Application.OpenForms.OfType<Form>()
@@ -68,7 +65,7 @@ namespace AlveVik.Tests
                 AppDomain.CurrentDomain.SetData("opened", browser.Address);
                 browser.Invoke(new Action(() => browser.Load(Arg("address"))));
             });
-            return (string)Domain(run).GetData("opened");
+            return (string)run.Domain.GetData("opened");
         }
 
         // J28: the page's gameTakeScreenshot for a hosted game: the panel is captured and saved as
@@ -104,7 +101,7 @@ namespace AlveVik.Tests
                         Driver.Until(() => !Application.OpenForms.OfType<Form>().Any(f => f.GetType().Name == "SocialPluginBrowserDialog" && f.Visible), "the share dialog to close");
                         AppDomain.CurrentDomain.SetData("folder", FileHelper.ScreenshotDirectory);
                     });
-                    saved = Directory.GetFiles((string)Domain(run).GetData("folder"), "Sky Race *.png").Single(f => File.GetLastWriteTime(f) >= before);
+                    saved = Directory.GetFiles((string)run.Domain.GetData("folder"), "Sky Race *.png").Single(f => File.GetLastWriteTime(f) >= before);
                     DateTime taken = DateTime.ParseExact(Path.GetFileNameWithoutExtension(saved).Substring(9), "yyyyMMdd HHmmss", null);
                     Assert.InRange(taken, before, DateTime.Now);
                     using (var image = System.Drawing.Image.FromFile(saved))
@@ -180,7 +177,7 @@ namespace AlveVik.Tests
                 Assert.Equal(new[] { "configureStreamSettings 30 400000 5 1.5", "startLivestream rtmps://127.0.0.1/live/55" }, File.ReadAllLines(record));
                 run.Do(() => AppDomain.CurrentDomain.SetData("helper", ((Process)typeof(MainForm).Assembly.GetType("AlveVik.LGSProcHelper")
                     .GetField("lgsProc", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Id));
-                var helper = Process.GetProcessById((int)Domain(run).GetData("helper"));
+                var helper = Process.GetProcessById((int)run.Domain.GetData("helper"));
                 string commandLine = File.ReadAllText("/proc/" + helper.Id + "/cmdline").Replace('\0', ' ');
                 Assert.Contains(Path.Combine(Output, "GameroomLivestreamHelper.exe") + " rtmps://127.0.0.1/live/55 " + Process.GetCurrentProcess().Id, commandLine);
                 Assert.Empty(run.Driver.CallsOf("cancelled"));

@@ -34,7 +34,7 @@ namespace AlveVik.Tests
                 using (var run = new ProgramRun(server))
                 {
                     run.Do(() => AppDomain.CurrentDomain.SetData("guid", RequestHelper.DeviceGuid));
-                    first = (string)ShellTests.Domain(run).GetData("guid");
+                    first = (string)run.Domain.GetData("guid");
                     run.Do(() =>
                     {
                         Control splash = Driver.Current.Form.Controls.Find("splashScreen", false).Single();
@@ -47,7 +47,7 @@ namespace AlveVik.Tests
                 using (var run = new ProgramRun(server))
                 {
                     run.Do(() => AppDomain.CurrentDomain.SetData("guid", RequestHelper.DeviceGuid));
-                    Assert.Equal(first, ShellTests.Domain(run).GetData("guid"));
+                    Assert.Equal(first, run.Domain.GetData("guid"));
                 }
             }
         }
