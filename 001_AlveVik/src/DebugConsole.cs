@@ -14,8 +14,8 @@ namespace AlveVik
             if (instance == null)
             {
                 instance = new DebugConsole();
-                instance.Run();
             }
+            instance.Run();
         }
 
         private void Run()

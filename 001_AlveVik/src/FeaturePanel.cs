@@ -57,6 +57,7 @@ namespace AlveVik
             var requestHandler = new WhitelistedEndpointsRequestHandler(RequestHelper.FeaturePanelUrl);
             requestHandler.GameBasedRequestUrlHandling += (sender, e) => GameBasedRequestUrlHandling?.Invoke(this, new StringEventArgs(e.Value));
             browser.RequestHandler = requestHandler;
+            browser.LifeSpanHandler = requestHandler;
             browser.BrowserSettings = new BrowserSettings()
             {
                 BackgroundColor = (uint)ColorConstants.BackgroundDark.ToArgb(),
@@ -104,7 +105,7 @@ namespace AlveVik
         {
             try
             {
-                IsBroadcastingLive = true;
+                IsBroadcastingLive = LGSProcHelper.StartLGSProc(url + streamKey, GameEnvironment.CurrentGameId);
             }
             catch (Exception ex)
             {
@@ -115,6 +116,7 @@ namespace AlveVik
 
         public void StopGoLive()
         {
+            LGSProcHelper.CloseLGSProc(null, null);
             IsBroadcastingLive = false;
         }
 

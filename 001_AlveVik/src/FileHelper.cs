@@ -51,7 +51,10 @@ namespace AlveVik
             return Directory.Exists(path) ? Directory.GetFiles(path) : null;
         }
 
-        public static string FileReadAllText(string path) => File.ReadAllText(path);
+        /// <summary>
+        /// Null when the file does not exist.
+        /// </summary>
+        public static string FileReadAllText(string path) => File.Exists(path) ? File.ReadAllText(path) : null;
 
         /// <summary>
         /// The extension with its dot, e.g. ".exe".

@@ -144,6 +144,7 @@ namespace AlveVik
             (string downloadGameId) =>
             {
               SingletonBase<LoggingManager>.Instance.LogNativeGameState("game_download_failed", downloadGameId, downloadType);
+              State = GameState.None;
               GameDownloadFailed?.Invoke(this, new EventArgs());
             }
         );

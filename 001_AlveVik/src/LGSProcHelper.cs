@@ -15,6 +15,7 @@ namespace AlveVik
         private static string lgsProcAppId;
         private static Process lgsProc;
         private static Thread lgsProcCheckStatusThread;
+        private static EventHandler<AddressChangedEventArgs> navigationEventHandler;
 
         // Returns false if the DLL doesn't exist or if calling it fails for any reason.
         [DllImport("OutputDuplicationChecker.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
@@ -53,7 +54,7 @@ namespace AlveVik
 
             lgsProc = startedprocess;
 
-            MainView.AddBrowserNavigationHandler(CloseLGSProc, true);
+            navigationEventHandler = MainView.AddBrowserNavigationHandler(CloseLGSProc, true);
 
             lgsProcCheckStatusThread = new Thread(CheckLGSProcStatus);
             lgsProcCheckStatusThread.Start();
@@ -100,7 +101,7 @@ namespace AlveVik
         public static void CloseLGSProc(object sender, AddressChangedEventArgs e)
         {
             JSBridgeManager.ExecuteCallbackIfValid(StreamCloseCallback);
-            MainView?.RemoveBrowserNavigationHandler(CloseLGSProc);
+            MainView?.RemoveBrowserNavigationHandler(navigationEventHandler);
 
             if (Thread.CurrentThread != lgsProcCheckStatusThread)
             {

@@ -187,6 +187,9 @@ namespace AlveVik
             // Wired once here: featuresJSBridgeManager outlives the views, so a handler added in
             // SetupBrowserView would open one more box after each reopening.
             featuresJSBridgeManager.OpenFeedbackBoxRequested += (sender, e) => this.SafeBeginInvoke(OpenFeedbackBox);
+            featuresJSBridgeManager.AppUpdateForced += (sender, e) => this.SafeBeginInvoke(ForceAppUpdate);
+            featuresJSBridgeManager.SwitchedToSandbox += (sender, e) => this.SafeBeginInvoke(() => SwitchToSandbox(e.Value));
+            featuresJSBridgeManager.TierChanged += (sender, e) => this.SafeBeginInvoke(() => SwitchTier(e.Value));
 
             // Runs off the UI thread so that scanning download jobs and starting update polling
             // don't delay window creation.
@@ -480,10 +483,6 @@ namespace AlveVik
             // are initialised by PostInit itself.
             if (downloadClientInitialized) mainView.InitializeGameStore();
 
-            // These feature bridge handlers are attached on every SetupBrowserView call.
-            featuresJSBridgeManager.AppUpdateForced += (sender, e) => this.SafeBeginInvoke(ForceAppUpdate);
-            featuresJSBridgeManager.SwitchedToSandbox += (sender, e) => this.SafeBeginInvoke(() => SwitchToSandbox(e.Value));
-            featuresJSBridgeManager.TierChanged += (sender, e) => this.SafeBeginInvoke(() => SwitchTier(e.Value));
             systemBridge.DownloadAndScheduleInstall += (sender, e) => this.SafeBeginInvoke(DownloadAndScheduleInstall);
         }
 
@@ -835,8 +834,8 @@ namespace AlveVik
                     SafeBeginInvokeAction(async () =>
                     {
                         var localLaunchPath = await SchemeHelper.GenLocalLaunchFile(schemeUri);
-                        mainView.LaunchLocalGame(localLaunchPath, GameEngineManager.CreateGameLauncher(true));
                         ForceShowApp(1000);
+                        mainView.LaunchLocalGame(localLaunchPath, GameEngineManager.CreateGameLauncher(true));
                     });
                     return;
             }

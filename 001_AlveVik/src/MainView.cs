@@ -151,9 +151,10 @@ namespace AlveVik
         ///</summary>
         private void HideSplashScreen(object sender, EventArgs e)
         {
+            bool coldStart = MainForm.ColdStart;
             SplashScreenHideRequested?.Invoke(this, EventArgs.Empty);
 
-            if (MainForm.ColdStart)
+            if (coldStart)
             {
                 this.SafeBeginInvoke(async () =>
                 {
@@ -506,7 +507,7 @@ namespace AlveVik
 
         public void CallGameIsRunningCallback()
         {
-            bool running = this.GameEngine.Value.IsGameRunning();
+            bool running = this.GameEngine.Value.IsGameRunning() && !string.IsNullOrEmpty(this.GameEngine.Value.RunningGameId);
             string gameId = running ? this.GameEngine.Value.RunningGameId : string.Empty;
             gameManagementJsBridgeManager.CallGameIsRunningCallback(gameId, running);
         }
@@ -516,6 +517,7 @@ namespace AlveVik
 
         protected override void Dispose(bool disposing)
         {
+            GameEnvironment.OnCurrentGameIdChange -= OnGameIdChange;
             if (chromeBrowser != null)
             {
                 Controls.Remove(chromeBrowser);

@@ -46,6 +46,7 @@ namespace AlveVik
                 this.SafeBeginInvoke(Close);
             };
             browser.RequestHandler = requestHandler;
+            browser.LifeSpanHandler = requestHandler;
             browser.BrowserSettings = new BrowserSettings()
             {
                 BackgroundColor = (uint)ColorConstants.BackgroundDark.ToArgb(),

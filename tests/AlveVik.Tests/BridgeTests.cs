@@ -141,10 +141,12 @@ namespace AlveVik.Tests
             Assert.Equal("https://www.facebook.com/games/desktop/render_process_terminated/?type=app_crashed&app_id=42", run.Driver.Address);
         }
 
-        // J18: the page's controls.
+        // J18: the page's controls, in a window reopened from the tray (each acts once).
         [Fact]
         public void PageControlsActOnTheWindow()
         {
+            run.Do(() => Driver.Current.OnUi(() => { Driver.Current.Form.Close(); return true; }));
+            run.Driver.ClickTray("Open");
             agent.ShowSplash();
             run.Driver.CallPage("hideSplashScreen");
             Driver.Until(() => !agent.SplashVisible, "the splash to hide");
@@ -155,6 +157,14 @@ namespace AlveVik.Tests
 
             run.Driver.CallPage("setCurrentGameID", Data("app_id", "42", "app_name", "Pong"));
             server.WaitFor("/games/desktop/create_session", r => ((string)r["body"]).Contains("app_id=42"));
+            int Checks() => server.Requests().Count(r => ((string)r["url"]).Contains("/arcade/update/"));
+            server.WaitFor("/arcade/update/");
+            int checks = Checks();
+            run.Driver.CallPage("forceUpdate");
+            Driver.Until(() => Checks() > checks, "the forced update check");
+            System.Threading.Thread.Sleep(500);
+            Assert.Equal(checks + 1, Checks());
+            Assert.Single(server.Requests(), r => ((string)r["url"]).Contains("/games/desktop/create_session"));
 
             run.Driver.CallPage("switchTier", "intern");
             Driver.Until(() => run.Driver.Address == "https://www.intern.facebook.com/gameroom?initialize=true", "the tier's home");
@@ -191,12 +201,17 @@ namespace AlveVik.Tests
             run.Driver.CallPageOn("MelvaLixDesktopFeature", "provideFeaturePanelCallback", "function:feature");
             Assert.Equal("[\"{\\\"feature\\\":\\\"GoLive\\\"}\"]", run.Driver.CallsOf("feature").Single());
 
+            string record = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OutputDuplication.log");
+            File.Delete(record);
+            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stream_stop"));
             run.Driver.CallPageOn("MelvaLixDesktopFeature", "goLive", "rtmp://live.example/rtmp/key42");
             Driver.Until(() => agent.Broadcasting, "the broadcast");
+            Driver.Until(() => File.Exists(record) && File.ReadAllText(record).Contains("startLivestream rtmp://live.example/rtmp/key42"), "the stream");
             run.Driver.CallPageOn("MelvaLixDesktopFeature", "getIsBroadcastingLive", "function:live");
             Assert.Equal("[true]", run.Driver.CallsOf("live").Single());
             run.Driver.CallPageOn("MelvaLixDesktopFeature", "stopGoLive");
             Assert.False(agent.Broadcasting);
+            Driver.Until(() => File.ReadAllLines(record).Last() == "stop", "the stream to stop");
             run.Driver.CallPageOn("MelvaLixDesktopFeature", "closeFeaturePanel");
             Driver.Until(() => agent.Panel == "None False", "the panel to close");
 
@@ -208,6 +223,10 @@ namespace AlveVik.Tests
             Assert.Equal("https://apps.facebook.com/games/desktop/panel/golive", agent.PanelAddress);
             Driver.Until(() => run.Driver.Address == "https://apps.facebook.com/4242/", "the game in the main browser");
             Driver.Until(() => agent.Panel == "None False", "navigation to close the panel");
+            // So does a game page the panel opens as a popup; other popups are refused.
+            Assert.True(agent.Popup("https://example.org/ad", WindowOpenDisposition.NewPopup, out _, "MelvaLixDesktopFeature"));
+            Assert.True(agent.Popup("https://apps.facebook.com/4343/", WindowOpenDisposition.NewPopup, out _, "MelvaLixDesktopFeature"));
+            Driver.Until(() => run.Driver.Address == "https://apps.facebook.com/4343/", "the popup's game in the main browser");
         }
 
         // J20: the page's update-panel, notification-tray and connection-error callbacks are called.
@@ -275,11 +294,13 @@ namespace AlveVik.Tests
         public string[] Loaded() { lock (loaded) return loaded.ToArray(); }
         public bool ProtocolExecution(string url) => Main.RequestHandler.OnProtocolExecution(Main, Main.GetBrowser(), url);
 
-        public bool Popup(string url, WindowOpenDisposition disposition, out int height)
+        public bool Popup(string url, WindowOpenDisposition disposition, out int height, string bound = "MelvaLixDesktop") => Popup(Browser(bound), url, disposition, out height);
+
+        public static bool Popup(ChromiumWebBrowser browser, string url, WindowOpenDisposition disposition, out int height)
         {
             var info = new WindowInfo();
             bool noJs = false;
-            bool handled = Main.LifeSpanHandler.OnBeforePopup(Main, Main.GetBrowser(), Main.GetBrowser().MainFrame, url, "", disposition, true, null, info, null, ref noJs, out IWebBrowser created);
+            bool handled = browser.LifeSpanHandler.OnBeforePopup(browser, browser.GetBrowser(), browser.GetBrowser().MainFrame, url, "", disposition, true, null, info, null, ref noJs, out IWebBrowser created);
             height = info.Height;
             return handled;
         }

@@ -89,10 +89,11 @@ static class Game {
 
         static void ExitGame(string versionFolder, int code) => File.WriteAllText(Path.Combine(versionFolder, "exit"), code.ToString());
 
-        // J23: the page plays a game that is not on disk: BITS downloads it with progress to the
-        // page, it is unzipped, its msvc dependency installed, the Unity launcher starts and hosts
-        // it, and the page hears it runs. A crash loads the crash page; played again (now on disk)
-        // and ended normally, home loads.
+        // J23: the page plays a game whose download fails (it is then no longer listed as
+        // downloading), then plays it again: BITS downloads it with progress to the page, it is
+        // unzipped, its msvc dependency installed, the Unity launcher starts and hosts it, and the
+        // page hears it runs. A crash loads the crash page; played again (now on disk) and ended
+        // normally, home loads; played once more, leaving its page ends it.
         [Fact]
         public void PlayDownloadsInstallsLaunchesAndEndsAGame()
         {
@@ -109,6 +110,13 @@ static class Game {
                     run.Driver.CallPage("setCurrentGameID", Data("app_id", id));
                     run.Driver.CallPage("provideGameDownloadProgressCallback", "function:progress");
                     run.Driver.CallPage("provideGameIsRunningCallback", "function:running");
+                    run.Driver.CallPage("playCampfireStandaloneGame", Data("app_id", id, "version", "3", "download_url", server.Url + "/files/missing.zip", "engine", "unity"));
+                    server.WaitFor("/files/missing.zip");
+                    Driver.Until(() =>
+                    {
+                        run.Driver.CallPage("getDownloadingItems", "function:downloading", null);
+                        return Ids(run.Driver.CallsOf("downloading").Last()).Length == 0;
+                    }, "the failed download to end");
                     var play = Data("app_id", id, "version", "3", "download_url", server.Url + zip, "engine", "unity");
                     run.Driver.CallPage("playCampfireStandaloneGame", play);
 
@@ -128,6 +136,12 @@ static class Game {
                     Driver.Until(() => Ran(version).Length == 2, "the game to start again", 30000);
                     ExitGame(version, 0);
                     Driver.Until(() => run.Driver.Address == home, "home");
+                    Assert.Equal($"[\"\",false]", run.Driver.CallsOf("running").Last());
+
+                    // Leaving the game's page ends the game, and the page hears it.
+                    run.Driver.CallPage("playCampfireStandaloneGame", play);
+                    Driver.Until(() => run.Driver.CallsOf("running").Last() == $"[\"{id}\",true]", "the game to run a third time", 30000);
+                    run.Do(() => Driver.Current.OnUi(() => { Driver.Current.Form.LoadGame("55"); return true; }));
                     Assert.Equal($"[\"\",false]", run.Driver.CallsOf("running").Last());
                 }
             }
@@ -240,7 +254,7 @@ static class Game {
         [Fact]
         public void JobsFoundAtStartAreCancelledCompletedOrFollowedAndTheLibraryShowsThem()
         {
-            string[] ids = { "7251", "7252", "7253" };
+            string[] ids = { "7251", "7252", "7253", "7255" };
             try
             {
                 using (var server = new LocalServer())
@@ -264,6 +278,8 @@ static class Game {
                     }
                     Job("7251", "2", small);
                     Directory.Delete(Path.Combine(Games, "7251"), true);
+                    // A download cancelled in an earlier run left its version folder empty.
+                    Directory.CreateDirectory(Path.Combine(Games, "7255", "1"));
                     var transferred = Job("7252", "4", small);
                     transferred.Resume();
                     Driver.Until(() => transferred.State == SharpBits.Base.JobState.Transferred, "the transfer before the start");

@@ -139,7 +139,8 @@ static class Game {
 
         // J26 launch_local: a link to a launch file (the game's relative path, then its arguments)
         // is checked with the server and confirmed with the user; "No" runs nothing, "Yes" runs the
-        // game with the pipe and the file's arguments, and its crash loads the crash page.
+        // game with the pipe and the file's arguments, and its crash loads the crash page. A link
+        // the program is started with is run once the first page has loaded.
         [Fact]
         public void LocalLaunchLinkRunsTheConfirmedLaunchFile()
         {
@@ -159,6 +160,15 @@ static class Game {
                 Assert.Matches("^/pn \\S+ --level 2 -parentHWND \\d+$", File.ReadAllLines(ran).Single());
                 File.WriteAllText(Path.Combine(dir, "bin", "exit"), "4");
                 Driver.Until(() => run.Driver.Address.Contains("render_crashed"), "the crash page");
+
+                // A first copy started with the link (Main's arguments, then its window) runs it too.
+                run.Domain.SetData("link", "melvalix://launch_local/" + launch);
+                run.Do(() => { MainForm.ColdStart = true; AppDomain.CurrentDomain.SetData("cold", ShellTests.SecondLaunch("AlveVik.exe", (string)AppDomain.CurrentDomain.GetData("link"))); });
+                Answer(run, "Confirm File Launch", "Yes");
+                Driver.Until(() => File.ReadAllLines(ran).Length == 2, "the game to start at a cold start", 30000);
+                File.WriteAllText(Path.Combine(dir, "bin", "exit"), "0");
+                Driver.Until(() => !File.Exists(Path.Combine(dir, "bin", "exit")), "the game to end");
+                run.Do(() => Driver.Current.OnUi(() => { ((Form)AppDomain.CurrentDomain.GetData("cold")).Dispose(); return true; }));
             }
         }
     

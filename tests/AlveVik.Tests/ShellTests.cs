@@ -103,7 +103,8 @@ namespace AlveVik.Tests
             }
         }
 
-        // J3 launch_local, then J5: the server allows it, the user confirms, the file runs as the game;
+        // J3 launch_local to the window in the tray, then J5: the server allows it, the user
+        // confirms, the window shows and the file runs as the game;
         // Alt+Enter (WM_HOTKEY) then takes the game to fullscreen (the window hides) and back.
         [Fact]
         public void LocalLaunchLinkRunsTheConfirmedFileAndAltEnterTogglesFullscreen()
@@ -118,6 +119,7 @@ namespace AlveVik.Tests
                 using (var run = new ProgramRun(server))
                 {
                     WaitForStart(run);
+                    OnUi(run, () => Driver.Current.Form.Close());
                     SendChars(run, NativeHelpers.WM_ARCADESCHEME, "melvalix://launch_local/" + game);
                     server.WaitFor("/can_user_use_local_launch");
                     run.Do(() =>
@@ -206,7 +208,8 @@ namespace AlveVik.Tests
         }
 
         // J6: the debug console (system-menu item 1) reads its commands and sends them on the
-        // "Debugger" channel; a /debuglog launch adds the version to the title.
+        // "Debugger" channel, also when opened again after q; a /debuglog launch adds the version
+        // to the title.
         [Fact]
         public void DebugConsoleCommandsReachTheWindow()
         {
@@ -225,6 +228,9 @@ namespace AlveVik.Tests
                     object console = typeof(MainForm).Assembly.GetType("AlveVik.DebugConsole").GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
                     var thread = (Thread)console.GetType().GetField("debugThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(console);
                     Driver.Until(() => !thread.IsAlive, "q");
+                    Console.SetIn(new StringReader("lg 654\nq\n"));
+                    Driver.Current.SendMessage(NativeHelpers.WM_SYSCOMMAND, 1);
+                    Driver.Until(() => Driver.Current.Address == "https://apps.facebook.com/654/", "lg after reopening");
 
                     MainForm debug = SecondLaunch("AlveVik.exe", "/debuglog");
                     Assert.Equal("ValraRo " + typeof(MainForm).Assembly.GetName().Version, debug.Text);
@@ -261,8 +267,8 @@ namespace AlveVik.Tests
             }
         }
 
-        // J11: a Windows-startup launch with the gate on shows the promo modal; a game link in it
-        // opens in the main window.
+        // J11: a Windows-startup launch with the gate on shows the promo modal; it refuses other
+        // popups, and a game link in it opens in the main window.
         [Fact]
         public void PromoModalOnWindowsStartupOpensItsLinksInTheMainWindow()
         {
@@ -276,6 +282,7 @@ namespace AlveVik.Tests
                     MainForm hidden = SecondLaunch("AlveVik.exe", "melvalix://windows_startup");
                     PromoModal modal = null;
                     Driver.Until(() => (modal = Application.OpenForms.OfType<PromoModal>().FirstOrDefault(m => m.Visible)) != null, "the promo modal");
+                    Assert.True(BridgeAgent.Popup(Driver.Current.OnUi(() => All(modal).OfType<CefSharp.WinForms.ChromiumWebBrowser>().Single()), "https://example.org/ad", CefSharp.WindowOpenDisposition.NewPopup, out _));
                     Driver.Current.OnUi(() => { All(modal).OfType<CefSharp.WinForms.ChromiumWebBrowser>().Single().Load("https://apps.facebook.com/789/"); return true; });
                     Driver.Until(() => hidden.Visible, "the main window");
                     string address = Driver.Current.OnUi(() => All(hidden).OfType<CefSharp.WinForms.ChromiumWebBrowser>().First(b => b.JavascriptObjectRepository.IsBound("MelvaLixDesktop")).Address);

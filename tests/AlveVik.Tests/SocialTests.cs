@@ -148,8 +148,8 @@ namespace AlveVik.Tests
 
         // J31: livestreaming is offered; showGoLiveDialog creates the broadcast, starts the helper on
         // its stream URL and this process's id, publishes it and calls the went-live callback;
-        // stopLivestream stops the helper and calls the cancelled-live callback, as a cancelled
-        // create dialog does.
+        // stopLivestream stops the helper and calls the cancelled-live callback once, as a cancelled
+        // create dialog does and a helper that dies by itself.
         [Fact]
         public void GoLiveStartsTheHelperAndStopLivestreamEndsIt()
         {
@@ -175,9 +175,7 @@ namespace AlveVik.Tests
 
                 Driver.Until(() => File.Exists(record) && File.ReadAllText(record).Contains("startLivestream"), "the stream");
                 Assert.Equal(new[] { "configureStreamSettings 30 400000 5 1.5", "startLivestream rtmps://127.0.0.1/live/55" }, File.ReadAllLines(record));
-                run.Do(() => AppDomain.CurrentDomain.SetData("helper", ((Process)typeof(MainForm).Assembly.GetType("AlveVik.LGSProcHelper")
-                    .GetField("lgsProc", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Id));
-                var helper = Process.GetProcessById((int)run.Domain.GetData("helper"));
+                var helper = Process.GetProcessById(HelperId(run));
                 string commandLine = File.ReadAllText("/proc/" + helper.Id + "/cmdline").Replace('\0', ' ');
                 Assert.Contains(Path.Combine(Output, "GameroomLivestreamHelper.exe") + " rtmps://127.0.0.1/live/55 " + Process.GetCurrentProcess().Id, commandLine);
                 Assert.Empty(run.Driver.CallsOf("cancelled"));
@@ -186,12 +184,34 @@ namespace AlveVik.Tests
                 Assert.True(helper.WaitForExit(10000));
                 Driver.Until(() => run.Driver.CallsOf("cancelled").Length == 1, "the cancelled-live callback");
                 Assert.Equal("stop", File.ReadAllLines(record).Last());
+                run.Do(() => Driver.Current.OnUi(() => { Driver.Current.Form.LoadGame("55"); return true; }));
+                Assert.Single(run.Driver.CallsOf("cancelled"));
 
                 run.Driver.CallPage("showGoLiveDialog", (object)null);
                 FinishDialog(run, "phase=create", "https://www.facebook.com/?error_code=4201");
                 Driver.Until(() => run.Driver.CallsOf("cancelled").Length == 2, "the cancelled-live callback again");
                 Assert.Single(run.Driver.CallsOf("live"));
+
+                // A helper that dies by itself is reported as crashed, and the page hears the stream
+                // closed. (Once the stop above has let its helper go; its stop file, touched in the
+                // last five seconds, would stop a new helper at once.)
+                Driver.Until(() => HelperId(run) == 0, "the stopped helper let go");
+                File.Delete(Path.Combine(Output, "stream_stop"));
+                run.Driver.CallPage("showGoLiveDialog", (object)null);
+                FinishDialog(run, "phase=create", "https://www.facebook.com/?id=56&stream_url=rtmp%3A%2F%2F127.0.0.1%2Flive%2F56&secure_stream_url=rtmps%3A%2F%2F127.0.0.1%2Flive%2F56");
+                FinishDialog(run, "phase=publish", "https://www.facebook.com/?published=1");
+                Driver.Until(() => run.Driver.CallsOf("live").Length == 2, "the went-live callback again");
+                Process.GetProcessById(HelperId(run)).Kill();
+                Driver.Until(() => run.Driver.CallsOf("cancelled").Length == 3, "the cancelled-live callback after the crash");
             }
+        }
+
+        // The id of the livestream helper the program started, 0 when there is none.
+        static int HelperId(ProgramRun run)
+        {
+            run.Do(() => AppDomain.CurrentDomain.SetData("helper", ((Process)typeof(MainForm).Assembly.GetType("AlveVik.LGSProcHelper")
+                .GetField("lgsProc", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))?.Id ?? 0));
+            return (int)run.Domain.GetData("helper");
         }
     }
 }
