@@ -145,7 +145,7 @@ namespace AlveVik.Tests
         [Fact]
         public void PageControlsActOnTheWindow()
         {
-            run.Do(() => Driver.Current.OnUi(() => { Driver.Current.Form.Close(); return true; }));
+            run.OnUi(() => Driver.Current.Form.Close());
             run.Driver.ClickTray("Open");
             agent.ShowSplash();
             run.Driver.CallPage("hideSplashScreen");

@@ -141,7 +141,7 @@ static class Game {
                     // Leaving the game's page ends the game, and the page hears it.
                     run.Driver.CallPage("playCampfireStandaloneGame", play);
                     Driver.Until(() => run.Driver.CallsOf("running").Last() == $"[\"{id}\",true]", "the game to run a third time", 30000);
-                    run.Do(() => Driver.Current.OnUi(() => { Driver.Current.Form.LoadGame("55"); return true; }));
+                    run.OnUi(() => Driver.Current.Form.LoadGame("55"));
                     Assert.Equal($"[\"\",false]", run.Driver.CallsOf("running").Last());
                 }
             }

@@ -168,7 +168,7 @@ static class Game {
                 Driver.Until(() => File.ReadAllLines(ran).Length == 2, "the game to start at a cold start", 30000);
                 File.WriteAllText(Path.Combine(dir, "bin", "exit"), "0");
                 Driver.Until(() => !File.Exists(Path.Combine(dir, "bin", "exit")), "the game to end");
-                run.Do(() => Driver.Current.OnUi(() => { ((Form)AppDomain.CurrentDomain.GetData("cold")).Dispose(); return true; }));
+                run.OnUi(() => ((Form)AppDomain.CurrentDomain.GetData("cold")).Dispose());
             }
         }
     

@@ -41,6 +41,13 @@ namespace AlveVik.Tests
         // Runs a static or non-capturing lambda in the program's domain (Driver.Current is there).
         public void Do(CrossAppDomainDelegate action) => domain.DoCallBack(action);
 
+        // Runs such an action on the program's UI thread.
+        public void OnUi(CrossAppDomainDelegate action)
+        {
+            domain.SetData("action", action);
+            Do(() => Driver.Current.OnUi(() => { ((CrossAppDomainDelegate)AppDomain.CurrentDomain.GetData("action"))(); return true; }));
+        }
+
         // Waits for the program's Main to return by itself.
         public bool WaitForExit(int milliseconds) => main.Join(milliseconds);
 

@@ -26,12 +26,6 @@ namespace AlveVik.Tests
             run.Driver.SendMessage(message, 94);
         }
 
-        static void OnUi(ProgramRun run, CrossAppDomainDelegate action)
-        {
-            run.Domain.SetData("action", action);
-            run.Do(() => Driver.Current.OnUi(() => { ((CrossAppDomainDelegate)AppDomain.CurrentDomain.GetData("action"))(); return true; }));
-        }
-
         static object FormField(ProgramRun run, string name)
         {
             run.Domain.SetData("field", name);
@@ -92,7 +86,7 @@ namespace AlveVik.Tests
                 SendChars(run, NativeHelpers.WM_LOADGAME, "456%shortcut");
                 Assert.Equal("https://apps.facebook.com/456/", run.Driver.Address);
 
-                OnUi(run, () => Driver.Current.Form.Close());
+                run.OnUi(() => Driver.Current.Form.Close());
                 Assert.False(run.Driver.Form.Visible);
                 SendChars(run, NativeHelpers.WM_ARCADESCHEME, "melvalix://other");
                 Assert.True(run.Driver.Form.Visible);
@@ -119,7 +113,7 @@ namespace AlveVik.Tests
                 using (var run = new ProgramRun(server))
                 {
                     WaitForStart(run);
-                    OnUi(run, () => Driver.Current.Form.Close());
+                    run.OnUi(() => Driver.Current.Form.Close());
                     SendChars(run, NativeHelpers.WM_ARCADESCHEME, "melvalix://launch_local/" + game);
                     server.WaitFor("/can_user_use_local_launch");
                     run.Do(() =>
@@ -147,7 +141,7 @@ namespace AlveVik.Tests
         static void SendHotKey(ProgramRun run, int modifier, int key)
         {
             run.Domain.SetData("lParam", (IntPtr)((key << 16) | modifier));
-            OnUi(run, () =>
+            run.OnUi(() =>
             {
                 MainForm form = Driver.Current.Form;
                 // The user's part: the game's window has the focus (the user32 stand-in's foreground window).
@@ -170,13 +164,13 @@ namespace AlveVik.Tests
                 using (var run = new ProgramRun(server))
                 {
                     WaitForStart(run);
-                    OnUi(run, () => Driver.Current.Form.Close());
+                    run.OnUi(() => Driver.Current.Form.Close());
                     Assert.False(run.Driver.Form.Visible);
                     Assert.Null(run.Driver.Address);
                     run.Driver.ClickTray("Open");
                     Assert.True(run.Driver.Form.Visible);
                     Assert.Contains("/gameroom", run.Driver.Address);
-                    OnUi(run, () => Driver.Current.Form.Bounds = new System.Drawing.Rectangle(40, 50, 1100, 800));
+                    run.OnUi(() => Driver.Current.Form.Bounds = new System.Drawing.Rectangle(40, 50, 1100, 800));
                     main = (Thread)typeof(ProgramRun).GetField("main", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(run);
                 }
                 Assert.False(main.IsAlive);
@@ -259,8 +253,8 @@ namespace AlveVik.Tests
                     run.Do(() => Driver.Current.Form.NetworkAvailabilityChanged(true));
                     Assert.Equal(new[] { "[true]", "[false]" }, run.Driver.CallsOf("connection"));
 
-                    OnUi(run, () => Driver.Current.Form.LoadGame("55"));
-                    OnUi(run, () => Driver.Current.Form.OnPowerChange(null, new PowerModeChangedEventArgs(PowerModes.Resume)));
+                    run.OnUi(() => Driver.Current.Form.LoadGame("55"));
+                    run.OnUi(() => Driver.Current.Form.OnPowerChange(null, new PowerModeChangedEventArgs(PowerModes.Resume)));
                     Assert.Equal("https://www.facebook.com/gameroom?initialize=true", run.Driver.Address);
                     Assert.Equal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "loaderror.html"), errorPage);
                 }
@@ -282,8 +276,9 @@ namespace AlveVik.Tests
                     MainForm hidden = SecondLaunch("AlveVik.exe", "melvalix://windows_startup");
                     PromoModal modal = null;
                     Driver.Until(() => (modal = Application.OpenForms.OfType<PromoModal>().FirstOrDefault(m => m.Visible)) != null, "the promo modal");
-                    Assert.True(BridgeAgent.Popup(Driver.Current.OnUi(() => All(modal).OfType<CefSharp.WinForms.ChromiumWebBrowser>().Single()), "https://example.org/ad", CefSharp.WindowOpenDisposition.NewPopup, out _));
-                    Driver.Current.OnUi(() => { All(modal).OfType<CefSharp.WinForms.ChromiumWebBrowser>().Single().Load("https://apps.facebook.com/789/"); return true; });
+                    var browser = Driver.Current.OnUi(() => All(modal).OfType<CefSharp.WinForms.ChromiumWebBrowser>().Single());
+                    Assert.True(BridgeAgent.Popup(browser, "https://example.org/ad", CefSharp.WindowOpenDisposition.NewPopup, out _));
+                    Driver.Current.OnUi(() => { browser.Load("https://apps.facebook.com/789/"); return true; });
                     Driver.Until(() => hidden.Visible, "the main window");
                     string address = Driver.Current.OnUi(() => All(hidden).OfType<CefSharp.WinForms.ChromiumWebBrowser>().First(b => b.JavascriptObjectRepository.IsBound("MelvaLixDesktop")).Address);
                     Assert.Equal("https://apps.facebook.com/789/", address);

@@ -184,7 +184,7 @@ namespace AlveVik.Tests
                 Assert.True(helper.WaitForExit(10000));
                 Driver.Until(() => run.Driver.CallsOf("cancelled").Length == 1, "the cancelled-live callback");
                 Assert.Equal("stop", File.ReadAllLines(record).Last());
-                run.Do(() => Driver.Current.OnUi(() => { Driver.Current.Form.LoadGame("55"); return true; }));
+                run.OnUi(() => Driver.Current.Form.LoadGame("55"));
                 Assert.Single(run.Driver.CallsOf("cancelled"));
 
                 run.Driver.CallPage("showGoLiveDialog", (object)null);
