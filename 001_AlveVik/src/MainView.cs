@@ -143,6 +143,7 @@ namespace AlveVik
         public void InitializeGameStore()
         {
             SingletonBase<GameStore>.Instance.GameDownloadUpdate += UpdateGameDownloadProgress;
+            SingletonBase<GameStore>.Instance.GameDownloadFailed += OnGameDownloadFailed;
             SingletonBase<GameStore>.Instance.InitialSetup(GameEngine.Value);
         }
 

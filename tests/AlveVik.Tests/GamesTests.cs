@@ -89,11 +89,11 @@ static class Game {
 
         static void ExitGame(string versionFolder, int code) => File.WriteAllText(Path.Combine(versionFolder, "exit"), code.ToString());
 
-        // J23: the page plays a game whose download fails (it is then no longer listed as
-        // downloading), then plays it again: BITS downloads it with progress to the page, it is
-        // unzipped, its msvc dependency installed, the Unity launcher starts and hosts it, and the
-        // page hears it runs. A crash loads the crash page; played again (now on disk) and ended
-        // normally, home loads; played once more, leaving its page ends it.
+        // J23: the page plays a game whose download fails (the page reloads once and the game is
+        // no longer listed as downloading), then plays it again: BITS downloads it with progress to
+        // the page, it is unzipped, its msvc dependency installed, the Unity launcher starts and
+        // hosts it, and the page hears it runs. A crash loads the crash page; played again (now on
+        // disk) and ended normally, home loads; played once more, leaving its page ends it.
         [Fact]
         public void PlayDownloadsInstallsLaunchesAndEndsAGame()
         {
@@ -110,6 +110,7 @@ static class Game {
                     run.Driver.CallPage("setCurrentGameID", Data("app_id", id));
                     run.Driver.CallPage("provideGameDownloadProgressCallback", "function:progress");
                     run.Driver.CallPage("provideGameIsRunningCallback", "function:running");
+                    run.Driver.CountLoads();
                     run.Driver.CallPage("playCampfireStandaloneGame", Data("app_id", id, "version", "3", "download_url", server.Url + "/files/missing.zip", "engine", "unity"));
                     server.WaitFor("/files/missing.zip");
                     Driver.Until(() =>
@@ -117,10 +118,12 @@ static class Game {
                         run.Driver.CallPage("getDownloadingItems", "function:downloading", null);
                         return Ids(run.Driver.CallsOf("downloading").Last()).Length == 0;
                     }, "the failed download to end");
+                    Driver.Until(() => run.Driver.Loads == 1, "the page to reload after the failed download");
                     var play = Data("app_id", id, "version", "3", "download_url", server.Url + zip, "engine", "unity");
                     run.Driver.CallPage("playCampfireStandaloneGame", play);
 
                     Driver.Until(() => Ran(version).Length == 1, "the game to start", 60000);
+                    Assert.Equal(1, run.Driver.Loads);
                     Assert.True(File.Exists(Path.Combine(version, "Gameroom", "msvc", "installed.txt")));
                     Assert.False(File.Exists(Path.Combine(version, "Gameroom", "msvc", "vcredist.exe")));
                     Assert.False(File.Exists(Path.Combine(version, id + ".zip")));

@@ -100,6 +100,12 @@ namespace AlveVik.Tests
         // The main browser's current address.
         public string Address => Browser("MelvaLixDesktop")?.Address;
 
+        // Counts the main browser's loads from now on (reloads included).
+        public void CountLoads() => OnUi(() => { Browser("MelvaLixDesktop").FrameLoadStart += (sender, e) => Interlocked.Increment(ref loads); return true; });
+
+        int loads;
+        public int Loads => loads;
+
         public string[] ExecutedScripts(string boundName = "MelvaLixDesktop") => OnUi(() => Browser(boundName).ExecutedScripts.ToArray());
 
         readonly Dictionary<string, Callback> callbacks = new Dictionary<string, Callback>();
