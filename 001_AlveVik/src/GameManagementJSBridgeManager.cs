@@ -192,7 +192,7 @@ namespace AlveVik
             {
                 var gameId = Path.GetFileName(gameDirectory);
                 var status = SingletonBase<GameStore>.Instance.GetOrInitializeGameStatus(gameId);
-                if (status.State == GameStatus.GameState.Ready && FileHelper.GetChildDirectories(gameDirectory).Any(version => FileHelper.GetChildFiles(version).Length > 0))
+                if (status.State == GameStatus.GameState.Ready && FileHelper.GetChildDirectories(gameDirectory)?.Any(version => FileHelper.GetChildFiles(version)?.Length > 0) == true)
                 {
                     downloaded.Add(gameId);
                 }
