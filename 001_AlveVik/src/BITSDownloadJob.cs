@@ -106,11 +106,6 @@ namespace AlveVik
 
             if (!HaveHookedEvents)
             {
-                BITSJob.OnJobError += (sender, e) =>
-                {
-                    DownloadError(BITSJob);
-                };
-
                 if (downloadFailedCallback != null)
                 {
                     BITSJob.OnJobError += (sender, e) =>
@@ -135,6 +130,10 @@ namespace AlveVik
                     }
                     catch
                     {
+                        // The file was not put in place: a failed download, not a finished one.
+                        DownloadError(BITSJob);
+                        downloadFailedCallback?.Invoke(name);
+                        return;
                     }
 
                     BITSJob.Dispose();

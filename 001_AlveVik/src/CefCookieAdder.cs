@@ -54,6 +54,7 @@ namespace AlveVik
 
             if (!VisitUrlCookies(url, true, cookieVisitor))
             {
+                trigger.Dispose();
                 return;
             }
 

@@ -41,6 +41,11 @@ namespace AlveVik
             {
                 Console.Write("> ");
                 string command = Console.ReadLine();
+                if (command == null)
+                {
+                    // The console's input has ended.
+                    return;
+                }
 
                 string arg = "";
                 var spaceIndex = command.IndexOf(' ');

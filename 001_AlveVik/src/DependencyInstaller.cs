@@ -120,18 +120,29 @@ namespace AlveVik
         private void OnInstallerExit(object sender, EventArgs args)
         {
             var knownDependency = knownDependencies[installingDependency.Type];
+            var exitCode = this.installerProcess.ExitCode;
 
-            if (this.installerProcess.ExitCode == 0 && knownDependency.IsInstalled(installingDependency))
+            // Released before the next installer starts, which takes this field.
+            this.installerProcess.Exited -= OnInstallerExit;
+            this.installerProcess.Dispose();
+            this.installerProcess = null;
+
+            if (exitCode == 0 && knownDependency.IsInstalled(installingDependency))
             {
-                StartInstallingNextDependency();
+                try
+                {
+                    StartInstallingNextDependency();
+                }
+                catch (Exception e)
+                {
+                    SingletonBase<LoggingManager>.Instance.LogException(e, true, false);
+                    OnDependenciesFailed?.Invoke(this, new EventArgs());
+                }
             }
             else
             {
                 OnDependenciesFailed?.Invoke(this, new EventArgs());
             }
-
-            this.installerProcess.Exited -= OnInstallerExit;
-            this.installerProcess = null;
         }
 
         private bool IsDirectXVersionInstalled(GameConfiguration.Dependency dependencyConfig)
@@ -177,8 +188,8 @@ namespace AlveVik
                 actualVersionMinor = BitConverter.ToInt32(registryData, 4);
             }
 
-            if (expectedVersionMajor < actualVersionMajor
-            || (expectedVersionMajor == actualVersionMajor && expectedVersionMinor < actualVersionMinor))
+            if (expectedVersionMajor > actualVersionMajor
+            || (expectedVersionMajor == actualVersionMajor && expectedVersionMinor > actualVersionMinor))
             {
                 return false;
             }

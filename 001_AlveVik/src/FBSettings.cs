@@ -82,7 +82,10 @@ namespace AlveVik
             else
             {
                 TypeConverter c = TypeDescriptor.GetConverter(typeof(T));
-                return (T)c.ConvertFrom(kvalue);
+                if (kvalue != null && c.CanConvertFrom(kvalue.GetType()))
+                {
+                    return (T)c.ConvertFrom(kvalue);
+                }
             }
 
             return defaultValue;

@@ -48,7 +48,10 @@ namespace AlveVik
                 RefreshFeaturePanel(e.Value);
             };
 
-            panelDpiScale = DPIHelper.GetDPIScale(this.CreateGraphics());
+            using (var graphics = this.CreateGraphics())
+            {
+                panelDpiScale = DPIHelper.GetDPIScale(graphics);
+            }
             
             this.Width = ChatPanelWidth;
             this.MaximumSize = new Size(ChatPanelWidth, 0);
@@ -205,7 +208,11 @@ namespace AlveVik
             else if(CurrentOpenPanel == FeaturePanels.GoLive)
             {
                 var width = (int)(GoLivePanelWidth / panelDpiScale);
-                var scale = DPIHelper.GetDPIScale(this.CreateGraphics());
+                float scale;
+                using (var graphics = this.CreateGraphics())
+                {
+                    scale = DPIHelper.GetDPIScale(graphics);
+                }
 
                 this.locationY = (int)(locationY / scale);
                 var height_init = tableHeight - locationY;

@@ -163,7 +163,7 @@ namespace AlveVik
 
         if (left == null || right == null)
         {
-          return (right == null ? 0 : 1) - (left == null ? 0 : 1);
+          return (left == null ? 0 : 1) - (right == null ? 0 : 1);
         }
 
         return left.CompareTo(right);

@@ -91,7 +91,7 @@ namespace AlveVik
 
                 Command = CommandArgs[0];
 
-                var extension = Path.GetExtension(Command);
+                var extension = Path.GetExtension(Command).ToLowerInvariant();
                 if (String.IsNullOrEmpty(extension) || (extension != ".exe" && extension != ".bat" && extension != ".com"))
                 {
                     Command = Command + ".exe";

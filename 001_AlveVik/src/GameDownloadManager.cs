@@ -63,7 +63,7 @@ namespace AlveVik
 				bool canDownload = DownloadClient.Instance.Download(DownloadClient.DownloadType.GameDownload, gameId, downloadUrl, downloadPath, JobPriority.Foreground,
 					(long bytesDownloaded, long totalBytesToDownload) => { HandleDownloadProgressChanged (gameId, bytesDownloaded, totalBytesToDownload); },
 					(string downloadGameId) => { HandleDownloadFileCompleted (downloadGameId, version, engineManager); },
-					(string downloadGameId) => { LoggingManager.Instance.LogNativeGameState ("game_download_failed", downloadGameId); }
+					(string downloadGameId) => { RemoveDownloadID (downloadGameId); LoggingManager.Instance.LogNativeGameState ("game_download_failed", downloadGameId); }
 				);
 
 				if (canDownload) {

@@ -219,11 +219,13 @@ namespace AlveVik
         {
           isGameTimeRunning = true;
           SendGameTimeAsyncRequest(GametimeStart, gameId);
+          // The launch's own process, so a relaunch of the same game ends this thread.
+          var gameProcess = RunningProcess;
           var gameTimeStartThread = new Thread(() =>
           {
             //wait for one minute for sending first heartbeat
             Thread.Sleep(1000 * 60);
-            while (gameId == RunningGameId)
+            while (gameId == RunningGameId && gameProcess == RunningProcess)
             {
               if(isGameTimeRunning){
                 SendGameTimeAsyncRequest(GametimeHeartbeat, gameId);
@@ -258,7 +260,7 @@ namespace AlveVik
       {
         try
         {
-          request.UploadString(gameTimeUrl, requestBody);
+          request.AsyncUploadString(gameTimeUrl, requestBody);
         }
         catch (Exception e)
         {
@@ -303,6 +305,8 @@ namespace AlveVik
           FullscreenHandler = null;
         }
 
+        SingletonBase<WindowFocusObserver>.Instance.WindowShapeChanged -= OnWindowShapeChanged;
+
         if (RunningProcess == null)
         {
           return;
@@ -327,8 +331,6 @@ namespace AlveVik
         {
           SingletonBase<LoggingManager>.Instance.LogException(e, caught: true);
         }
-
-        SingletonBase<WindowFocusObserver>.Instance.WindowShapeChanged -= OnWindowShapeChanged;
 
         if(isGameTimeRunning){
           isGameTimeRunning = false;
@@ -931,10 +933,13 @@ namespace AlveVik
 
     static private void KillProcessAndChildren(int pid)
     {
-      ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * From Win32_Process Where ParentProcessID=" + pid);
-      foreach (ManagementObject mo in searcher.Get())
+      using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * From Win32_Process Where ParentProcessID=" + pid))
+      using (ManagementObjectCollection children = searcher.Get())
       {
-        KillProcessAndChildren(Convert.ToInt32(mo["ProcessID"]));
+        foreach (ManagementObject mo in children)
+        {
+          KillProcessAndChildren(Convert.ToInt32(mo["ProcessID"]));
+        }
       }
       try
       {

@@ -171,7 +171,6 @@ namespace AlveVik
     {
       job.OnJobTransferred += new EventHandler<JobNotificationEventArgs>((o, e) =>
       {
-        GameDownloadCompleted?.Invoke(this, new GameDownloadCompleteEventArgs(GameId, VersionNumber, gameLauncher));
         DownloadFinish(engineManager, gameLauncher, isCompressed: true, BundleType.legacy);
       });
       job.OnJobModified += new EventHandler<JobNotificationEventArgs>((o, e) =>

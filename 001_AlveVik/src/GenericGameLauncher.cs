@@ -76,14 +76,26 @@ namespace AlveVik
                     return process.MainWindowHandle;
                 }
 
-                var searcher = new ManagementObjectSearcher(
-                    string.Format("Select * From Win32_Process Where ParentProcessID={0}", process.Id));
-                foreach (var item in searcher.Get())
+                using (var searcher = new ManagementObjectSearcher(
+                    string.Format("Select * From Win32_Process Where ParentProcessID={0}", process.Id)))
+                using (var children = searcher.Get())
                 {
-                    var hWnd = Process.GetProcessById(System.Convert.ToInt32(item["ProcessID"])).MainWindowHandle;
-                    if (hWnd != System.IntPtr.Zero)
+                    foreach (var item in children)
                     {
-                        return hWnd;
+                        System.IntPtr hWnd;
+                        try
+                        {
+                            hWnd = Process.GetProcessById(System.Convert.ToInt32(item["ProcessID"])).MainWindowHandle;
+                        }
+                        catch (System.ArgumentException)
+                        {
+                            // The child exited after the query.
+                            continue;
+                        }
+                        if (hWnd != System.IntPtr.Zero)
+                        {
+                            return hWnd;
+                        }
                     }
                 }
 

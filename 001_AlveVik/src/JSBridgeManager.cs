@@ -545,9 +545,9 @@ namespace AlveVik
             }
 
             int screenshotWidth = 600;
-            if (screenshotWidthValue != null)
+            if (screenshotWidthValue != null && Int32.TryParse(screenshotWidthValue.ToString(), out int parsedWidth))
             {
-                Int32.TryParse(screenshotWidthValue.ToString(), out screenshotWidth);
+                screenshotWidth = parsedWidth;
             }
 
             GameManagementJSBridgeManager.gameTakeScreenshot((bool)isWebGame, screenshotWidth);

@@ -19,6 +19,7 @@ namespace AlveVik
         public void provideFeaturePanelCallback(object callback)
         {
             var casted_callback = callback as IJavascriptCallback;
+            this.FeaturePanelCallback?.Dispose();
             this.FeaturePanelCallback = casted_callback;
 
             callFeaturePanelCallback(featurePanel.CurrentOpenPanel.ToString());

@@ -52,6 +52,7 @@ namespace AlveVik
                 return false;
             }
 
+            lgsProc?.Dispose();
             lgsProc = startedprocess;
 
             navigationEventHandler = MainView.AddBrowserNavigationHandler(CloseLGSProc, true);
@@ -125,6 +126,7 @@ namespace AlveVik
                 {
                     lgsProc.Kill();
                 }
+                lgsProc.Dispose();
                 lgsProc = null;
             }
             catch { }

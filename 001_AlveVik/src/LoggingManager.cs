@@ -174,7 +174,11 @@ namespace AlveVik
                 { "misc_info", feedbackType }
             }));
 
-            var logListString = FeedbackLog.SerializeLogList(_feedbackLogList);
+            string logListString;
+            lock (_feedbackLogListLock)
+            {
+                logListString = FeedbackLog.SerializeLogList(_feedbackLogList);
+            }
             var logListStringEncoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(logListString));
             request.AddParameter("encoded_files", JsonConvert.SerializeObject(new Dictionary<string, string>
             {
@@ -186,7 +190,12 @@ namespace AlveVik
             request.RequestFailed += (request1, ex) =>
             {
                 SingletonBase<LoggingManager>.Instance.LogException(ex);
-                Log(new FeedbackLog(feedbackType, feedbackText, _feedbackLogList));
+                FeedbackLog feedbackLog;
+                lock (_feedbackLogListLock)
+                {
+                    feedbackLog = new FeedbackLog(feedbackType, feedbackText, _feedbackLogList);
+                }
+                Log(feedbackLog);
             };
             request.RunAsync();
         }
@@ -338,7 +347,10 @@ namespace AlveVik
                         _logQueue.Clear();
                     }
                     catch
-                    { }
+                    {
+                        // A batch that cannot be sent is dropped, so the queue does not grow for good.
+                        _logQueue.Clear();
+                    }
                 }
             }
         }

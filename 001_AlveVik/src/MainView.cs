@@ -215,8 +215,11 @@ namespace AlveVik
                 chromeBrowser.Dock = DockStyle.Top;
 
                 // Adjust bluebar position if we are in scaling mode
-                float scaleFactor = DPIHelper.GetDPIScale(CreateGraphics());
-                chromeBrowser.Height = (int)(NewUiBluebarHeight / scaleFactor);
+                using (var graphics = CreateGraphics())
+                {
+                    float scaleFactor = DPIHelper.GetDPIScale(graphics);
+                    chromeBrowser.Height = (int)(NewUiBluebarHeight / scaleFactor);
+                }
             }
         }
 

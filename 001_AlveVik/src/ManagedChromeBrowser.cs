@@ -113,8 +113,10 @@ namespace AlveVik
         {
             if (e.Frame.IsMain && IsBrowserInitialized)
             {
-                Graphics graphics = CreateGraphics();
-                browserZoomLevel = (graphics.DpiX - ZoomDefaultDpi) / ZoomScale;
+                using (Graphics graphics = CreateGraphics())
+                {
+                    browserZoomLevel = (graphics.DpiX - ZoomDefaultDpi) / ZoomScale;
+                }
                 this.SetZoomLevel(browserZoomLevel);
             }
         }

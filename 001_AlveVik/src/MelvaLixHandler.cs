@@ -9,6 +9,8 @@ namespace AlveVik
     {
 
         private readonly Lazy<TooltipWindow> tooltipWindow = new Lazy<TooltipWindow>();
+        // The tooltip's ESC handler of the last fullscreen entry, replaced at the next one.
+        private EventHandler exitFullscreenOnEscape;
 
         const int DialogWindowHeight = 512;
         const string HtmlFullscreenGK = "gameroom_html_fullscreen";
@@ -170,7 +172,9 @@ namespace AlveVik
                             parentForm.WindowState = FormWindowState.Normal;
                             parentForm.FormBorderStyle = FormBorderStyle.None;
                             parentForm.WindowState = FormWindowState.Maximized;
-                            tooltip.OnEscape += (sender, e) => browserControl.ExecuteScriptAsync(JSExitFullscreenScript);
+                            tooltip.OnEscape -= exitFullscreenOnEscape;
+                            exitFullscreenOnEscape = (sender, e) => browserControl.ExecuteScriptAsync(JSExitFullscreenScript);
+                            tooltip.OnEscape += exitFullscreenOnEscape;
                             tooltip.BeginInvoke(new Action(() =>
                             {
                                 tooltip.RenderNotification("Press ESC to Exit Fullscreen");

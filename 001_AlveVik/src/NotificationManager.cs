@@ -45,7 +45,7 @@ namespace AlveVik
         private void OnTimerTick()
         {
             FetchNotification();
-            ResetTimerValue(InitialTimerIntervalInMilliseconds);
+            ResetTimerValue(Math.Max(CurrentTimerInterval, InitialTimerIntervalInMilliseconds));
         }
 
         // Successful notification clicks should reset the timer.

@@ -24,8 +24,8 @@ namespace AlveVik
         [STAThread]
         static void Main()
         {
-            // Registered before anything else so that exceptions from every later step, including
-            // the version-check thread, reach HandleUnhandledException.
+            // Registered before anything else so that exceptions from every later step reach
+            // HandleUnhandledException.
             AppDomain.CurrentDomain.UnhandledException +=
                 HandleUnhandledException;
 
@@ -44,10 +44,18 @@ namespace AlveVik
             }
 
             // A new Thread is a foreground thread by default, so the process stays alive until the
-            // check returns even after Main has finished, for example after a failed CEF setup.
+            // check returns even after Main has finished, for example after a failed CEF setup. A
+            // check that fails (offline, an error or an answer without its keys) is only logged.
             Thread thread = new Thread(() =>
             {
-                CheckOutdatedVersion();
+                try
+                {
+                    CheckOutdatedVersion();
+                }
+                catch (Exception e)
+                {
+                    SingletonBase<LoggingManager>.Instance.LogException(e, true, false);
+                }
             });
             thread.Start();
 

@@ -61,6 +61,7 @@ namespace AlveVik
             GraphicsUnit.Pixel
           );
         }
+        fullImage.Dispose();
 
         callback(new ScreenShot(DateTime.Now, GameEnvironment.CurrentGameId, GameEnvironment.CurrentGameName, image));
       });
@@ -85,8 +86,8 @@ namespace AlveVik
 
           if (response.Success && response.Result != null)
           {
-            var value = JsonConvert.DeserializeObject<IDictionary<string, int>>(response.Result as string);
-            Rectangle rect = new Rectangle(value["x"], value["y"], value["width"], value["height"]);
+            var value = JsonConvert.DeserializeObject<IDictionary<string, double>>(response.Result as string);
+            Rectangle rect = new Rectangle((int)value["x"], (int)value["y"], (int)value["width"], (int)value["height"]);
             // Update our UI on the main thread.
             browser.Invoke(new Action(() =>
             {

@@ -37,10 +37,12 @@ namespace AlveVik
         {
             var aspect = (float)image.Width / image.Height;
             var height = (int)(width / aspect);
-            var resized = new Bitmap(image, width, height);
-            var stream = new MemoryStream();
-            resized.Save(stream, ImageFormat.Png);
-            return stream.ToArray();
+            using (var resized = new Bitmap(image, width, height))
+            using (var stream = new MemoryStream())
+            {
+                resized.Save(stream, ImageFormat.Png);
+                return stream.ToArray();
+            }
         }
 
         private string SanitizeGameNameAsFilename()

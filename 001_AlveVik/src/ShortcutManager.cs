@@ -165,18 +165,20 @@ namespace AlveVik
                 binaryWriter.Write(memoryStream.ToArray());
                 binaryWriter.Flush();
 
+                memoryStream.Dispose();
+                bitmap.Dispose();
+                tempBitmap.Dispose();
+
                 return true;
             }
 
             public static void Convert(string inputImage, string outputIcon, int size, bool keepAspectRatio = false)
             {
-                FileStream iconFile = new FileStream(inputImage, FileMode.Open);
-                FileStream bitmapFile = new FileStream(outputIcon, FileMode.OpenOrCreate);
-
-                Convert(iconFile, bitmapFile, size, keepAspectRatio);
-
-                iconFile.Close();
-                bitmapFile.Close();
+                using (FileStream iconFile = new FileStream(inputImage, FileMode.Open))
+                using (FileStream bitmapFile = new FileStream(outputIcon, FileMode.Create))
+                {
+                    Convert(iconFile, bitmapFile, size, keepAspectRatio);
+                }
             }
         }
 

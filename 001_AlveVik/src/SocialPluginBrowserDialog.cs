@@ -120,7 +120,11 @@ namespace AlveVik
                 {
                     this.DialogDisplayed?.Invoke(this, new EventArgs());
 
-                    float scale = DPIHelper.GetDPIScale(CreateGraphics());
+                    float scale;
+                    using (var graphics = CreateGraphics())
+                    {
+                        scale = DPIHelper.GetDPIScale(graphics);
+                    }
                     this.Size = new System.Drawing.Size((int)(currentRequestSize.Width / scale), (int)(currentRequestSize.Height / scale));
 
                     if (this.StartPosition == FormStartPosition.CenterParent)

@@ -31,6 +31,12 @@ namespace AlveVik
 
                 string executablePath = Assembly.GetEntryAssembly().Location;
                 melvalixCommandKey.SetValue(null, "\"" + executablePath + "\" %1");
+
+                melvalixCommandKey.Dispose();
+                melvalixShellOpenKey.Dispose();
+                melvalixShellKey.Dispose();
+                melvalixKey.Dispose();
+                classes.Dispose();
             }
             catch (Exception ex)
             {

@@ -169,6 +169,8 @@ namespace AlveVik
                 if (this.timeout)
                 {
                     this.StopToastDisplay();
+
+                    NotificationManager.Instance.SignalImplicitNotificationClose();
                 }
             }
         }

@@ -175,6 +175,11 @@ namespace AlveVik
             {
                 this.components.Dispose();
             }
+            if (disposing)
+            {
+                this.tooltipLifetimeTimer.Dispose();
+                this.cursorCheckTimer.Dispose();
+            }
             base.Dispose(disposing);
         }
 

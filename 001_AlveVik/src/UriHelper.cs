@@ -28,7 +28,7 @@ namespace AlveVik
                 string shimmedUrl;
                 if (UriHelper.GetUrlParamsFromQuery(uri.ToString()).TryGetValue("u", out shimmedUrl))
                 {
-                    uri = new Uri(Uri.UnescapeDataString(shimmedUrl));
+                    uri = new Uri(shimmedUrl);
                 }
             }
             return uri;
@@ -41,8 +41,10 @@ namespace AlveVik
             {
                 var req = (HttpWebRequest)System.Net.WebRequest.Create(uri);
                 req.AllowAutoRedirect = true;
-                var response = (HttpWebResponse)req.GetResponse();
-                urlString = response.ResponseUri.ToString();
+                using (var response = (HttpWebResponse)req.GetResponse())
+                {
+                    urlString = response.ResponseUri.ToString();
+                }
             }
             catch
             {
@@ -89,7 +91,7 @@ namespace AlveVik
             var nameValuePairs = urlPiece.Split('&', ';');
             var parsedParams = new Dictionary<string, string>();
             // Makes sure param is name value pair
-            var kvs = nameValuePairs.Select(pair => pair.Split('=')).Where(kv => kv.Length == 2);
+            var kvs = nameValuePairs.Select(pair => pair.Split(new[] { '=' }, 2)).Where(kv => kv.Length == 2);
             foreach (var kv in kvs)
             {
                 parsedParams[kv[0]] = Uri.UnescapeDataString(kv[1]);
@@ -109,7 +111,8 @@ namespace AlveVik
 
         public static string UnescapeDataString(string s)
         {
-            return SafeEscapeString(s, Uri.UnescapeDataString);
+            // Unescaped whole: a chunk boundary could split an escape sequence.
+            return s == null ? null : Uri.UnescapeDataString(s);
         }
 
         public static string SafeEscapeString(string s, Func<string, string> function)

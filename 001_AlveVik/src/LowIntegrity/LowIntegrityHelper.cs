@@ -27,6 +27,7 @@ namespace LowIntegrity
 
             Startupinfo si = new Startupinfo();
             ProcessInformation pi = new ProcessInformation();
+            Process process;
 
             try 
             {
@@ -75,6 +76,9 @@ namespace LowIntegrity
                 {
                     throw new Win32Exception();
                 }
+
+                // Looked up while its handle is still open, so the process (and its id) is still there.
+                process = Process.GetProcessById(pi.dwProcessId);
             } 
             finally 
             {
@@ -101,7 +105,7 @@ namespace LowIntegrity
                     tokenIntegritySize = 0;
                 }
 
-                // The new process is looked up again by id below, so the raw process and thread
+                // The new process has been looked up by id above, so the raw process and thread
                 // handles are not needed and are closed here.
                 if (pi.hProcess != IntPtr.Zero) {
                     NativeMethod.CloseHandle(pi.hProcess);
@@ -114,7 +118,7 @@ namespace LowIntegrity
                 }
             }
 
-            return Process.GetProcessById(pi.dwProcessId);
+            return process;
         }
     }
 
@@ -137,7 +141,7 @@ namespace LowIntegrity
     }
 
     /// <summary>
-    /// dwProcessId is the only field used after cleanup, to find the new process.
+    /// dwProcessId is the only field read, to find the new process before its handle is closed.
     /// </summary>
     internal struct ProcessInformation
     {

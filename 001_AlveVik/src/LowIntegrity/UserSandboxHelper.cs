@@ -30,6 +30,7 @@ namespace LowIntegrity
 
             Startupinfo si = new Startupinfo();
             ProcessInformation pi = new ProcessInformation();
+            Process process;
 
             try
             {
@@ -49,13 +50,16 @@ namespace LowIntegrity
                 {
                     throw new Win32Exception();
                 }
+
+                // Looked up while its handle is still open, so the process (and its id) is still there.
+                process = Process.GetProcessById(pi.dwProcessId);
             }
             finally
             {
                 hToken?.Close();
                 hSandboxToken?.Close();
 
-                // The process is looked up again by id below.
+                // The process has been looked up by id above.
                 if (pi.hProcess != IntPtr.Zero)
                 {
                     NativeMethod.CloseHandle(pi.hProcess);
@@ -67,7 +71,7 @@ namespace LowIntegrity
                 }
             }
 
-            return Process.GetProcessById(pi.dwProcessId);
+            return process;
         }
     }
 }
