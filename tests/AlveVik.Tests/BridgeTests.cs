@@ -86,8 +86,8 @@ namespace AlveVik.Tests
             Assert.Equal("https://apps.facebook.com/42/", run.Driver.Address);
             Assert.True(agent.Popup("https://www.facebook.com/games/canvas/?app_id=77", WindowOpenDisposition.NewPopup, out height));
             Assert.Equal("https://apps.facebook.com/77/", run.Driver.Address);
-            Assert.True(agent.Popup("https://www.facebook.com/l.php?u=https%3A%2F%2Fapps.facebook.com%2F55%2F", WindowOpenDisposition.NewPopup, out height));
-            Assert.Equal("https://apps.facebook.com/55/", run.Driver.Address);
+            Assert.True(agent.Popup("https://www.facebook.com/l.php?u=" + Uri.EscapeDataString("https://apps.facebook.com/55/?q=a%26b"), WindowOpenDisposition.NewPopup, out height));
+            Assert.Equal("https://apps.facebook.com/55/?q=a%26b", run.Driver.Address);
             Assert.False(agent.Popup("https://www.facebook.com/dialog/oauth?client_id=1", WindowOpenDisposition.NewPopup, out height));
             Assert.Equal(512, height);
 
@@ -110,8 +110,11 @@ namespace AlveVik.Tests
             run.Driver.CallPage("whitelistOrBlacklistURLs", Data(server.Url + "/files", "1"));
 
             run.Driver.CallPage("setGK", Data("gameroom_redirect_crawl", true));
-            agent.AddressChanged(shim);
-            Assert.Equal(target, run.Driver.Address);
+            for (int i = 0; i < 3; i++)
+            {
+                agent.AddressChanged(shim);
+                Assert.Equal(target, run.Driver.Address);
+            }
 
             run.Driver.CallPage("activateIgnoreWhitelist");
             agent.AddressChanged("https://example.org/ignored");

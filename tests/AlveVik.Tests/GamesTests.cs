@@ -63,8 +63,9 @@ static class Game {
                 .GetMethod("CreateFromDirectory", new[] { typeof(string), typeof(string) }).Invoke(null, new object[] { folder, zipPath });
         }
 
-        // A game zip in the server's files: game.exe, and with a dependency Gameroom/config.json
-        // naming an msvc installer the zip carries. Returns its URL path.
+        // A game zip in the server's files: game.exe, and with dependencies Gameroom/config.json
+        // naming two msvc installers the zip carries and DirectX 9.0, whose installer it lacks.
+        // Returns its URL path.
         static string ServeGameZip(string name, bool withDependency)
         {
             string folder = Path.Combine(Path.GetTempPath(), "alvevik-zip-" + Guid.NewGuid().ToString("N"));
@@ -72,8 +73,10 @@ static class Game {
             if (withDependency)
             {
                 Compile(Path.Combine(folder, "Gameroom", "msvc", "vcredist.exe"));
-                File.WriteAllText(Path.Combine(folder, "Gameroom", "config.json"),
-                    "{\"dependencies\":[{\"type\":\"msvc\",\"folder\":\"msvc\",\"installer\":\"vcredist\"}]}");
+                Compile(Path.Combine(folder, "Gameroom", "msvc2", "vcredist.exe"));
+                File.WriteAllText(Path.Combine(folder, "Gameroom", "config.json"), "{\"dependencies\":[" +
+                    "{\"type\":\"directx\",\"version\":\"9.0\",\"folder\":\"directx\",\"installer\":\"DXSETUP\"}," +
+                    "{\"type\":\"msvc\",\"folder\":\"msvc\",\"installer\":\"vcredist\"},{\"type\":\"msvc\",\"folder\":\"msvc2\",\"installer\":\"vcredist\"}]}");
             }
             Directory.CreateDirectory(Files);
             Zip(folder, Path.Combine(Files, name));
@@ -91,13 +94,18 @@ static class Game {
 
         // J23: the page plays a game whose download fails (the page reloads once and the game is
         // no longer listed as downloading), then plays it again: BITS downloads it with progress to
-        // the page, it is unzipped, its msvc dependency installed, the Unity launcher starts and
-        // hosts it, and the page hears it runs. A crash loads the crash page; played again (now on
+        // the page, it is unzipped, its msvc dependencies installed one after the other (a newer
+        // DirectX than it asks for counts as installed), the Unity launcher starts and hosts it,
+        // and the page hears it runs. A crash loads the crash page; played again (now on
         // disk) and ended normally, home loads; played once more, leaving its page ends it.
         [Fact]
         public void PlayDownloadsInstallsLaunchesAndEndsAGame()
         {
             string id = "7023", version = Path.Combine(Games, id, "3");
+            // DirectX 12.x, in bytes that read the same reversed: the check reverses them in place, and
+            // Mono's registry hands every read the same array.
+            const string DirectX = @"SOFTWARE\Microsoft\DirectX";
+            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(DirectX)) key.SetValue("InstalledVersion", new byte[] { 0, 0, 0, 12, 12, 0, 0, 0 });
             try
             {
                 using (var server = new LocalServer())
@@ -124,8 +132,11 @@ static class Game {
 
                     Driver.Until(() => Ran(version).Length == 1, "the game to start", 60000);
                     Assert.Equal(1, run.Driver.Loads);
-                    Assert.True(File.Exists(Path.Combine(version, "Gameroom", "msvc", "installed.txt")));
-                    Assert.False(File.Exists(Path.Combine(version, "Gameroom", "msvc", "vcredist.exe")));
+                    foreach (string msvc in new[] { "msvc", "msvc2" })
+                    {
+                        Assert.True(File.Exists(Path.Combine(version, "Gameroom", msvc, "installed.txt")));
+                        Assert.False(File.Exists(Path.Combine(version, "Gameroom", msvc, "vcredist.exe")));
+                    }
                     Assert.False(File.Exists(Path.Combine(version, id + ".zip")));
                     Assert.Contains("/pn ", Ran(version)[0]);
                     Assert.Contains("-parentHWND", Ran(version)[0]);
@@ -150,6 +161,7 @@ static class Game {
             }
             finally
             {
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(DirectX, false);
                 if (Directory.Exists(Path.Combine(Games, id))) Directory.Delete(Path.Combine(Games, id), true);
             }
         }

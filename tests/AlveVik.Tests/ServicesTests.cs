@@ -188,7 +188,8 @@ namespace AlveVik.Tests
         }
 
         // J8: fetchSystemNotification fetches a toast now; it shows bottom-right; a click on one
-        // without a game opens the page's tray, one with a game opens its canvas with the request ids.
+        // without a game opens the page's tray, one with a game opens its canvas with the request ids;
+        // one timed out under the cursor goes when the cursor leaves, and the poll slows down.
         [Fact]
         public void FetchedToastShowsBottomRightAndItsClickOpensTheTrayOrTheGame()
         {
@@ -205,21 +206,42 @@ namespace AlveVik.Tests
                 Assert.Equal("True|Bob invited you", Out(run, ToastShownThenClicked));
                 Until(() => run.Driver.Address?.Contains("777") == true, "the game's canvas");
                 Assert.Contains("request_ids=11%2C12", run.Driver.Address);
+
+                PostToast(server, "content_text", "Hovered");
+                run.Driver.CallPage("fetchSystemNotification", Data());
+                Assert.Equal("600000|1200000", Out(run, HoveredToastTimesOut));
             }
         }
 
+        // Waits for the toast; the cursor enters it and its time runs out, then it goes once the
+        // cursor is found off it. Gives the poll interval before and after.
+        static void HoveredToastTimesOut()
+        {
+            Driver.Until(() => Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "ToastWindow" && f.Visible), "the toast", 20000);
+            object manager = Singleton("NotificationManager");
+            Form toast = Application.OpenForms.Cast<Form>().First(f => f.GetType().Name == "ToastWindow");
+            long before = (long)manager.GetType().GetField("CurrentTimerInterval").GetValue(manager);
+            Driver.Current.OnUi(() =>
+            {
+                toast.GetType().GetMethod("ToastWindow_MouseEnter", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(toast, new object[] { toast, EventArgs.Empty });
+                return toast.GetType().GetMethod("ToastTimeout", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(toast, null);
+            });
+            Driver.Until(() => !Driver.Current.OnUi(() => toast.Visible), "the toast to go");
+            Environment.SetEnvironmentVariable("SVC_OUT", before + "|" + manager.GetType().GetField("CurrentTimerInterval").GetValue(manager));
+        }
+
         // J8 rule: the poll interval backs off on closes (x2 timed out, x3 closed), between two
-        // minutes and a day, and a click resets it to ten minutes.
+        // minutes and a day, a poll keeps it, and a click resets it to ten minutes.
         static void Backoff()
         {
             object manager = Singleton("NotificationManager");
             var type = manager.GetType();
             Func<string, long> signal = name => Driver.Current.OnUi(() =>
             {
-                type.GetMethod(name).Invoke(manager, null);
+                type.GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).Invoke(manager, null);
                 return (long)type.GetField("CurrentTimerInterval").GetValue(manager);
             });
-            var seen = new List<long> { signal("SignalNotificationClick"), signal("SignalImplicitNotificationClose"), signal("SignalExplicitNotificationClose") };
+            var seen = new List<long> { signal("SignalNotificationClick"), signal("SignalImplicitNotificationClose"), signal("OnTimerTick"), signal("SignalExplicitNotificationClose") };
             for (int i = 0; i < 6; i++) signal("SignalExplicitNotificationClose");
             seen.Add((long)type.GetField("CurrentTimerInterval").GetValue(manager));
             var timer = (System.Windows.Forms.Timer)type.GetField("pollingTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
@@ -233,7 +255,7 @@ namespace AlveVik.Tests
             using (var server = new LocalServer())
             using (var run = Start(server))
             {
-                Assert.Equal("600000,1200000,3600000,86400000,86400000", Out(run, Backoff));
+                Assert.Equal("600000,1200000,1200000,3600000,86400000,86400000", Out(run, Backoff));
             }
         }
 
@@ -429,7 +451,7 @@ static class Game { static void Main() {
                         if (launch == 2) run.Driver.CallPage("setGK", new Dictionary<string, object> { { "gameroom_send_heartbeat", true } });
                         run.Driver.CallPage("playCampfireStandaloneGame", play);
                         Until(() => run.Driver.CallsOf("running").Count(c => c == "[\"9029\",true]") == launch, "the game hosted");
-                        Assert.Equal(launch - 1, server.Requests().Count(r => ((string)r["url"]).Contains("/async/games/gametime")));
+                        Until(() => server.Requests().Count(r => ((string)r["url"]).Contains("/async/games/gametime")) == launch - 1, "the game-time posts");
                         File.WriteAllText(Path.Combine(version, "exit"), "");
                         Until(() => run.Driver.CallsOf("running").Last() == "[\"\",false]", "the game's end");
                     }

@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -9,7 +11,8 @@ namespace AlveVik.Tests
     [Collection("program")]
     public class StartTests
     {
-        // J1: the first copy checks the version, opens its window and loads the start URL.
+        // J1: the first copy checks the version, opens its window and loads the start URL; offline
+        // (nothing answers the check) it goes on all the same.
         [Fact]
         public void FirstCopyOpensTheWindowOnTheStartUrl()
         {
@@ -20,6 +23,16 @@ namespace AlveVik.Tests
                 Driver.Until(() => run.Driver.Address != null, "the start URL");
                 Assert.Contains("/gameroom", run.Driver.Address);
                 Assert.True(run.Driver.Form.Visible);
+            }
+            var offline = new LocalServer();
+            offline.Dispose();
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AlveVik.exe") + "\"") { UseShellExecute = false };
+            start.EnvironmentVariables["ALVEVIK_SERVER_URL"] = offline.Url;
+            using (var program = Process.Start(start))
+            {
+                bool exited = program.WaitForExit(5000);
+                if (!exited) program.Kill();
+                Assert.False(exited);
             }
         }
 
