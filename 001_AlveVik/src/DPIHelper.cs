@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Windows.Forms;
 
 namespace AlveVik
 {
@@ -10,6 +11,14 @@ namespace AlveVik
         public static float GetDPIScale(Graphics graphics)
         {
             return (float)(DefaultDPI) / graphics.DpiX;
+        }
+
+        public static float GetDPIScale(Control control)
+        {
+            using (Graphics graphics = control.CreateGraphics())
+            {
+                return GetDPIScale(graphics);
+            }
         }
     }
 }

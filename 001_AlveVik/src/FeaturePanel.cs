@@ -48,10 +48,7 @@ namespace AlveVik
                 RefreshFeaturePanel(e.Value);
             };
 
-            using (var graphics = this.CreateGraphics())
-            {
-                panelDpiScale = DPIHelper.GetDPIScale(graphics);
-            }
+            panelDpiScale = DPIHelper.GetDPIScale(this);
             
             this.Width = ChatPanelWidth;
             this.MaximumSize = new Size(ChatPanelWidth, 0);
@@ -208,11 +205,7 @@ namespace AlveVik
             else if(CurrentOpenPanel == FeaturePanels.GoLive)
             {
                 var width = (int)(GoLivePanelWidth / panelDpiScale);
-                float scale;
-                using (var graphics = this.CreateGraphics())
-                {
-                    scale = DPIHelper.GetDPIScale(graphics);
-                }
+                var scale = DPIHelper.GetDPIScale(this);
 
                 this.locationY = (int)(locationY / scale);
                 var height_init = tableHeight - locationY;

@@ -602,10 +602,7 @@ namespace AlveVik
             int actualWidth = mainView.IsNativeGameRunning() ? tablePanel.Width : tablePanel.Width - ScrollbarWidth;
             // The height is 5 divided by the DPI scale; at a scale of 1.5 that gives (int)3.33, so
             // 3 pixels. The width leaves room for the scrollbar unless a native game is running.
-            using (var graphics = this.CreateGraphics())
-            {
-                progressBar.Size = new Size(actualWidth, (int)(5f / DPIHelper.GetDPIScale(graphics)));
-            }
+            progressBar.Size = new Size(actualWidth, (int)(5f / DPIHelper.GetDPIScale(this)));
             progressBar.MarqueeAnimationSpeed = 1;
             progressBar.Show();
             progressBar.BringToFront();
@@ -642,11 +639,7 @@ namespace AlveVik
             {
                 // calculated minimum is smaller than this on 100% Dpi machines, so we just adjust for that by giving it a default width/height
                 // 1.3 is multiplier for the calculated minimumsize to ensure a minimum window size that makes sense for Dpi
-                float scale;
-                using (var graphics = CreateGraphics())
-                {
-                    scale = DPIHelper.GetDPIScale(graphics);
-                }
+                var scale = DPIHelper.GetDPIScale(this);
                 // At a scale of exactly 1 no multiplier is applied, so 1024x768 stays 1024x768. At
                 // 1.5 the divisor becomes 1.95, so 1024x768 gives a requested size of 525x393.
                 if (Math.Abs(scale - 1.0f) > 0.001f)

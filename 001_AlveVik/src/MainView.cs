@@ -215,11 +215,8 @@ namespace AlveVik
                 chromeBrowser.Dock = DockStyle.Top;
 
                 // Adjust bluebar position if we are in scaling mode
-                using (var graphics = CreateGraphics())
-                {
-                    float scaleFactor = DPIHelper.GetDPIScale(graphics);
-                    chromeBrowser.Height = (int)(NewUiBluebarHeight / scaleFactor);
-                }
+                float scaleFactor = DPIHelper.GetDPIScale(this);
+                chromeBrowser.Height = (int)(NewUiBluebarHeight / scaleFactor);
             }
         }
 

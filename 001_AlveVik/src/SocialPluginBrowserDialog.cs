@@ -120,11 +120,7 @@ namespace AlveVik
                 {
                     this.DialogDisplayed?.Invoke(this, new EventArgs());
 
-                    float scale;
-                    using (var graphics = CreateGraphics())
-                    {
-                        scale = DPIHelper.GetDPIScale(graphics);
-                    }
+                    float scale = DPIHelper.GetDPIScale(this);
                     this.Size = new System.Drawing.Size((int)(currentRequestSize.Width / scale), (int)(currentRequestSize.Height / scale));
 
                     if (this.StartPosition == FormStartPosition.CenterParent)
