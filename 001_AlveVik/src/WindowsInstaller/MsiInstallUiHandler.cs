@@ -7,4 +7,8 @@ namespace WindowsInstaller
     /// A managed callback for the Windows Installer external UI handler.
     /// </summary>
     delegate int MsiInstallUiHandler(IntPtr context, uint messageType, [MarshalAs(UnmanagedType.LPTStr)]string message);
+
+    internal delegate int MsiInstallUIHandler(IntPtr context,
+        uint messageType,
+        [MarshalAs(UnmanagedType.LPTStr)] string message);
 }

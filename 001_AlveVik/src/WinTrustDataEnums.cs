@@ -2,9 +2,7 @@
  * Defines the option values passed to WinVerifyTrust when checking a file's signature: which UI
  * may show, whether revocation is checked across the chain, what kind of subject is supplied,
  * which state action to take, and the UI context. Their numeric values are what the native call
- * reads, so they must not be renumbered. EventHistory holds process-wide static state, the
- * opened-app log record and a browser-initialized flag, shared by any code that reads or sets
- * them, with no locking.
+ * reads, so they must not be renumbered.
  */
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
@@ -117,25 +115,5 @@ namespace AlveVik
         ///     WinVerifyTrust is being used for a file that is to be installed.
         /// </summary>
         Install = 1
-    }
-}
-
-namespace AlveVik
-{
-    /// <summary>
-    /// Static fields start as null and false, so readers must allow for the log not having been set
-    /// yet.
-    /// </summary>
-    internal static class EventHistory
-    {
-        /// <summary>
-        /// Info to track in our opened_app logs
-        /// </summary>
-        public static LoggingManager.OpenedAppLog OpenedAppLog;
-
-        /// <summary>
-        /// is the browser initialized
-        /// </summary>
-        public static bool BrowserHasBeenInitialized;
     }
 }

@@ -3,5 +3,5 @@
  */
 namespace AlveVik.SegmentedDownload
 {
-    public delegate void GameDownloadDownloadCompleteEventHandler(object sender, string gameId);
+    public delegate void GameDownloadCompleteEventHandler(object sender, string gameId);
 }
