@@ -54,7 +54,7 @@ namespace AlveVik
 
             BITSJob = null;
 
-            if (SingletonBase<DownloadClient>.Instance.IsDownloadAlreadyOccuring(name, out var existingJob))
+            if (SingletonBase<DownloadClient>.Instance.IsDownloadAlreadyOccurring(name, out var existingJob))
             {
                 if (!(existingJob is BITSDownloadJob job))
                 {

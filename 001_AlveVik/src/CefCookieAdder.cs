@@ -59,9 +59,9 @@ namespace AlveVik
             }
 
             trigger.WaitOne(1000);
-            var areaLocation = trigger;
+            var finishedTrigger = trigger;
             trigger = null;
-            areaLocation.Dispose();
+            finishedTrigger.Dispose();
         }
 
         private class CookieVisitor : CefSharp.ICookieVisitor, IDisposable

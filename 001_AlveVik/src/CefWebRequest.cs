@@ -93,9 +93,9 @@ namespace AlveVik
             }
 
             trigger.WaitOne(1000);
-            var areaLocation = trigger;
+            var finishedTrigger = trigger;
             trigger = null;
-            areaLocation.Dispose();
+            finishedTrigger.Dispose();
 
             string cookieData;
             lock (stringBuilderLock)

@@ -229,12 +229,12 @@ namespace AlveVik
             return false;
         }
 
-        public bool IsDownloadAlreadyOccuring(string name)
+        public bool IsDownloadAlreadyOccurring(string name)
         {
-            return IsDownloadAlreadyOccuring(name, out DownloadJob ignored);
+            return IsDownloadAlreadyOccurring(name, out _);
         }
 
-        public bool IsDownloadAlreadyOccuring(string name, out DownloadJob job)
+        public bool IsDownloadAlreadyOccurring(string name, out DownloadJob job)
         {
             try
             {

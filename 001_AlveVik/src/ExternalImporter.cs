@@ -28,7 +28,7 @@ namespace AlveVik
 
         public static void UpdateCurrentlyPlaying()
         {
-            ExternalApp appToStart = null;
+            ExternalApp runningApp = null;
 
             using (var searcher = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_Process WHERE ExecutablePath IS NOT NULL"))
             {
@@ -41,7 +41,7 @@ namespace AlveVik
                         {
                             if (String.Equals(app.Path, path, StringComparison.InvariantCultureIgnoreCase))
                             {
-                                appToStart = app;
+                                runningApp = app;
                                 break;
                             }
                         }
@@ -52,13 +52,13 @@ namespace AlveVik
                     }
                 }
             }
-            if (appToStart != currentlyRunningApp)
+            if (runningApp != currentlyRunningApp)
             {
-                currentlyRunningApp = appToStart;
+                currentlyRunningApp = runningApp;
                 var str = RequestHelper.SerializeParameters(new Dictionary<string, string> {
-                    { "name", appToStart == null ? "" : appToStart.Name },
+                    { "name", runningApp == null ? "" : runningApp.Name },
                     { "external_src", "steam" },
-                    { "external_id", appToStart == null ? "0" : appToStart.Appid },
+                    { "external_id", runningApp == null ? "0" : runningApp.Appid },
                 });
 
                 var url = new UriBuilder(RequestHelper.RunningGameUpdateUrl).ToString();
@@ -163,12 +163,11 @@ namespace AlveVik
             // parse some json object
             const string personaname = "\"personaname\":\"";
 
-            var persona = page.IndexOf(personaname, StringComparison.Ordinal);
-            if (persona > 0)
+            var personaIndex = page.IndexOf(personaname, StringComparison.Ordinal);
+            if (personaIndex > 0)
             {
-                var index = page.IndexOf("\"", persona + personaname.Length, StringComparison.Ordinal);
-                var str = page.Substring(persona + personaname.Length, index - persona - personaname.Length);
-                return str;
+                var index = page.IndexOf("\"", personaIndex + personaname.Length, StringComparison.Ordinal);
+                return page.Substring(personaIndex + personaname.Length, index - personaIndex - personaname.Length);
             }
             return null;
         }

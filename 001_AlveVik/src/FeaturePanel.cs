@@ -208,13 +208,13 @@ namespace AlveVik
                 var scale = DPIHelper.GetDPIScale(this);
 
                 this.locationY = (int)(locationY / scale);
-                var height_init = tableHeight - locationY;
+                var height = tableHeight - locationY;
 
                 CurrentChatPanelWidth = width;
                 this.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left;
-                this.MaximumSize = new Size(width, height_init);
+                this.MaximumSize = new Size(width, height);
                 this.Location = new Point(0, this.locationY);
-                this.Size = new Size(width, height_init);
+                this.Size = new Size(width, height);
             }
         }
     }

@@ -15,32 +15,32 @@ namespace AlveVik
         {
         }
 
-        GameConfiguration(JObject obj)
+        GameConfiguration(JObject config)
         {
-            ParseDependencies(obj.GetValue("dependencies"));
+            ParseDependencies(config.GetValue("dependencies"));
         }
 
-        void ParseDependencies(JToken obj)
+        void ParseDependencies(JToken dependencies)
         {
-            if (obj == null)
+            if (dependencies == null)
             {
                 return;
             }
 
-            foreach (var i in obj)
+            foreach (var dependency in dependencies)
             {
-                var t_type = (string)i["type"];
-                var t_version = (string)i["version"];
-                var t_folder = (string)i["folder"];
-                var t_installer = (string)i["installer"];
+                var type = (string)dependency["type"];
+                var version = (string)dependency["version"];
+                var folder = (string)dependency["folder"];
+                var installer = (string)dependency["installer"];
 
-                if (!string.IsNullOrEmpty(t_type) && !string.IsNullOrEmpty(t_folder) && !string.IsNullOrEmpty(t_installer))
+                if (!string.IsNullOrEmpty(type) && !string.IsNullOrEmpty(folder) && !string.IsNullOrEmpty(installer))
                 {
                     Dependencies.Add(new Dependency(
-                        t_type,
-                        string.IsNullOrEmpty(t_version) ? string.Empty : t_version,
-                        t_folder,
-                        t_installer
+                        type,
+                        string.IsNullOrEmpty(version) ? string.Empty : version,
+                        folder,
+                        installer
                         ));
                 }
             }
@@ -48,18 +48,18 @@ namespace AlveVik
 
         public static GameConfiguration CreateFromJson(string root)
         {
-            var env_file = Path.Combine(root, "Gameroom", "config.json");
+            var configFile = Path.Combine(root, "Gameroom", "config.json");
 
-            if (!File.Exists(env_file))
+            if (!File.Exists(configFile))
             {
                 return new GameConfiguration();
             }
 
-            JObject obj;
+            JObject config;
 
             try
             {
-                obj = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(env_file));
+                config = JObject.Parse(File.ReadAllText(configFile));
             }
             catch (JsonReaderException)
             {
@@ -70,7 +70,7 @@ namespace AlveVik
                 return new GameConfiguration();
             }
 
-            return new GameConfiguration(obj);
+            return new GameConfiguration(config);
         }
 
         public sealed class Dependency

@@ -36,7 +36,7 @@ namespace AlveVik
 		public EventHandler<JobNotificationEventArgs> AddDownloadProgressEventHandler(string gameId, Action<long, long> callback)
 		{
 			DownloadJob downloadingJob;
-			bool isDownloadingAlready = DownloadClient.Instance.IsDownloadAlreadyOccuring(gameId, out downloadingJob);
+			bool isDownloadingAlready = DownloadClient.Instance.IsDownloadAlreadyOccurring(gameId, out downloadingJob);
 			if (!isDownloadingAlready) {
 				return null;
 			}
@@ -47,7 +47,7 @@ namespace AlveVik
 		public void RemoveDownloadProgressEventHandler(string gameId, EventHandler<JobNotificationEventArgs> eventHandler)
 		{
 			DownloadJob downloadingJob;
-			bool isDownloadingAlready = DownloadClient.Instance.IsDownloadAlreadyOccuring(gameId, out downloadingJob);
+			bool isDownloadingAlready = DownloadClient.Instance.IsDownloadAlreadyOccurring(gameId, out downloadingJob);
 			if (!isDownloadingAlready) {
 				return;
 			}

@@ -55,11 +55,11 @@ namespace AlveVik
         {
             int aInt;
             int bInt;
-            bool aBool = int.TryParse(a, out aInt);
-            bool bBool = int.TryParse(b, out bInt);
-            if (!aBool && !bBool) return 0;
-            if (!aBool) return -1;
-            if (!bBool) return 1;
+            bool aIsNumber = int.TryParse(a, out aInt);
+            bool bIsNumber = int.TryParse(b, out bInt);
+            if (!aIsNumber && !bIsNumber) return 0;
+            if (!aIsNumber) return -1;
+            if (!bIsNumber) return 1;
             return aInt - bInt;
         };
 
@@ -518,7 +518,7 @@ namespace AlveVik
 
     public bool IsGameDownloadInProgress(string gameId)
     {
-      return SingletonBase<DownloadClient>.Instance.IsDownloadAlreadyOccuring(gameId);
+      return SingletonBase<DownloadClient>.Instance.IsDownloadAlreadyOccurring(gameId);
     }
 
     public void CreateDirectoryForGame(string gameId, string versionNumber)
@@ -1064,9 +1064,9 @@ namespace AlveVik
       var arguments = new List<string>();
       if (FileHelper.GetFileExtension(path) != GetExecutableExtension())
       {
-        var file = File.ReadAllText(path);
-        runFileLocation = Path.Combine(FileHelper.GetParentDirectory(path), GetRelativeFileToLaunchFromLaunchFileContents(file));
-        arguments = GetArgumentsFromLaunchFileContents(file);
+        var contents = File.ReadAllText(path);
+        runFileLocation = Path.Combine(FileHelper.GetParentDirectory(path), GetRelativeFileToLaunchFromLaunchFileContents(contents));
+        arguments = GetArgumentsFromLaunchFileContents(contents);
       }
 
       InitializeGame(runFileLocation, gameLauncher, null, arguments);

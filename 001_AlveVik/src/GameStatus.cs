@@ -52,7 +52,7 @@ namespace AlveVik
             SingletonBase<LoggingManager>.Instance.LogException(new Exception("error parsing versionID"));
           }
         }
-        if (SingletonBase<DownloadClient>.Instance.IsDownloadAlreadyOccuring(GameId))
+        if (SingletonBase<DownloadClient>.Instance.IsDownloadAlreadyOccurring(GameId))
         {
           State = GameState.Downloading;
         }

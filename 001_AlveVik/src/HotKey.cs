@@ -1,6 +1,6 @@
 /// <summary>
 /// Represents an immutable pair of integers used to call RegisterHotKey in
-/// PInvokeHelpers. Modifier and Key correspond to the parameters that go in 
+/// NativeHelpers. Modifier and Key correspond to the parameters that go in 
 /// respectively. See http://msdn.microsoft.com/en-us/library/windows/desktop/ms646309.aspx 
 /// for more information about the parameters.
 /// </summary>

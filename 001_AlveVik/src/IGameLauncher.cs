@@ -3,7 +3,7 @@ using System;
 namespace AlveVik
 {
     /// <summary>
-    /// A common interface shared by IosGameLauncher and DesktopGameLauncher
+    /// A common interface shared by UnityGameLauncher and GenericGameLauncher
     /// </summary>
     public interface IGameLauncher
     {

@@ -27,10 +27,10 @@ namespace AlveVik
 
         public void callFeaturePanelCallback(string panel)
         {
-            Dictionary<string, object> ptest = new Dictionary<string, object>();
+            Dictionary<string, object> payload = new Dictionary<string, object>();
 
-            ptest["feature"] = panel;
-            ExecuteCallbackIfValid(FeaturePanelCallback, JsonConvert.SerializeObject(ptest));
+            payload["feature"] = panel;
+            ExecuteCallbackIfValid(FeaturePanelCallback, JsonConvert.SerializeObject(payload));
         }
 
         public void removeFeaturePanelCallback()
@@ -50,17 +50,17 @@ namespace AlveVik
 
         public void goLive(string rtmpUrl)
         {
-            int laststr = rtmpUrl.IndexOf("/rtmp/", StringComparison.Ordinal); //get the first index of '/rtmp/' substring
+            int rtmpIndex = rtmpUrl.IndexOf("/rtmp/", StringComparison.Ordinal); //get the first index of '/rtmp/' substring
 
-            if (laststr == -1)
+            if (rtmpIndex == -1)
             {
                 LoggingManager.Instance.LogException(new IndexOutOfRangeException("Index for URL separator not found. Invalid URL."), true, false);
                 return;
             }
 
-            int lastindex = laststr + ("/rtmp/".Length);
-            var url = rtmpUrl.Substring(0, lastindex);
-            var streamKey = rtmpUrl.Substring(lastindex);
+            int streamKeyIndex = rtmpIndex + ("/rtmp/".Length);
+            var url = rtmpUrl.Substring(0, streamKeyIndex);
+            var streamKey = rtmpUrl.Substring(streamKeyIndex);
 
             featurePanel.SafeBeginInvoke(() => { featurePanel.GoLive(url, streamKey); });
         }

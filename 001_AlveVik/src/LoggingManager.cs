@@ -187,7 +187,7 @@ namespace AlveVik
 
             // If the Flytrap API call fails, fall back to regular logging
             // But only if it fails: if we log unconditionally, we'll end up duplicating the message
-            request.RequestFailed += (request1, ex) =>
+            request.RequestFailed += (graphRequest, ex) =>
             {
                 SingletonBase<LoggingManager>.Instance.LogException(ex);
                 FeedbackLog feedbackLog;
@@ -231,7 +231,7 @@ namespace AlveVik
             { }
         }
 
-        protected string GetRequestUri(LogBase log)
+        protected string GetRequestBody(LogBase log)
         {
             string serializeObject = JsonConvert.SerializeObject(log);
             serializeObject = UriHelper.EscapeDataString(serializeObject);
@@ -261,7 +261,7 @@ namespace AlveVik
                 {
                     try
                     {
-                        request.UploadString(RequestHelper.LoggingUrl, GetRequestUri(log));
+                        request.UploadString(RequestHelper.LoggingUrl, GetRequestBody(log));
                     }
                     catch
                     { }

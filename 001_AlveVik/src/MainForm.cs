@@ -230,7 +230,7 @@ namespace AlveVik
         /// </summary>
         protected void PostInit()
         {
-            LogIfShorcutUsedOnStartup();
+            LogIfShortcutUsedOnStartup();
 
             // Load promoModal if gameroom is launched from Edge Windows Startup
             if (ArgumentHelper.IsWindowsStartup() && SingletonBase<GKManager>.Instance.GetGK("gameroom_promo_modal_windows_startup"))
@@ -517,7 +517,7 @@ namespace AlveVik
             ForceShowApp(1000);
         }
 
-        private void LogIfShorcutUsedOnStartup()
+        private void LogIfShortcutUsedOnStartup()
         {
             var gameIdAndSource = RequestHelper.GetGameIdAndSourceFromLaunch();
             // Nothing is logged unless the launch carried both a game id and a source.
@@ -1008,14 +1008,14 @@ namespace AlveVik
 
             // Captured before Show, which changes Visible: true when the window was hidden or
             // minimised.
-            bool visibleOrMinimizedState = (!Visible || WindowState == FormWindowState.Minimized);
+            bool hiddenOrMinimized = (!Visible || WindowState == FormWindowState.Minimized);
 
             // Must be set before Show, because SetVisibleCore drops the request while this is
             // false.
             allowShowDisplay = true;
             Show();
 
-            if (visibleOrMinimizedState)
+            if (hiddenOrMinimized)
             {
                 RestoreWindowState();
             }
@@ -1044,9 +1044,9 @@ namespace AlveVik
         private Tuple<string, string> GetGameIdAndSourceFromWndProcMessage(string message)
         {
             // Exactly two parts are required: "a%b%c" or a string without '%' gives null.
-            string[] arr = message?.Split('%');
-            if (arr?.Length != 2) return null;
-            return new Tuple<string, string>(arr[0], arr[1]);
+            string[] parts = message?.Split('%');
+            if (parts?.Length != 2) return null;
+            return new Tuple<string, string>(parts[0], parts[1]);
         }
 
         public void ActivateEnginePanel(object sender, EventArgs e)

@@ -19,7 +19,7 @@ namespace AlveVik
         private const float ZoomScale = 24f;
 
         private JSBridgeManager jsBridge;
-        private bool loadErrorOccured;
+        private bool loadErrorOccurred;
         private int currentBrowserLoadRetry;
         private float browserZoomLevel;
 
@@ -125,11 +125,11 @@ namespace AlveVik
         {
             if (e.Frame.IsMain)
             {
-                if (!loadErrorOccured)
+                if (!loadErrorOccurred)
                 {
                     currentBrowserLoadRetry = 0;
                 }
-                loadErrorOccured = false;
+                loadErrorOccurred = false;
                 FrameLoadEndCompleted?.Invoke(this, EventArgs.Empty);
             }
         }
@@ -141,7 +141,7 @@ namespace AlveVik
             {
                 return;
             }
-            loadErrorOccured = true;
+            loadErrorOccurred = true;
 
             if (currentBrowserLoadRetry < MaxBrowserLoadRetry)
             {

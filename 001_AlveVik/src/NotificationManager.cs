@@ -133,15 +133,15 @@ namespace AlveVik
                     content = content.Substring(firstBraceIndex);
 
                     var response = JsonConvert.DeserializeObject<Dictionary<string, string>>(content);
-                    bool hasType = response.TryGetValue("content_text", out string type);
+                    bool hasContentText = response.TryGetValue("content_text", out string contentText);
                     bool hasProfilePicture = response.TryGetValue("profile_pic", out string profilePicture);
                     response.TryGetValue("app_id", out var appId);
-                    response.TryGetValue("app_request_ids", out var notificationId);
+                    response.TryGetValue("app_request_ids", out var appRequestIds);
 
                     // Only render notifications for valid profile picture and content text
-                    if (hasType && hasProfilePicture)
+                    if (hasContentText && hasProfilePicture)
                     {
-                        RenderNotification("ValraRo", type, appId, profilePicture, notificationId);
+                        RenderNotification("ValraRo", contentText, appId, profilePicture, appRequestIds);
                     }
                 }
             }
@@ -157,7 +157,7 @@ namespace AlveVik
             }
         }
 
-        public void RenderNotification(string titleText, string bodyText, string appId, string imageUrl, string notificationId)
+        public void RenderNotification(string titleText, string bodyText, string appId, string imageUrl, string appRequestIds)
         {
             if (GameEnvironment.InGame)
             {
@@ -167,7 +167,7 @@ namespace AlveVik
             
             toastWindow.BeginInvoke(new Action(() =>
             {
-                toastWindow.RenderNotification(titleText, bodyText, appId, imageUrl, notificationId);
+                toastWindow.RenderNotification(titleText, bodyText, appId, imageUrl, appRequestIds);
             }));
         }
     }

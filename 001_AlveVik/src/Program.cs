@@ -1,7 +1,7 @@
 /*
  * Starts the app: registers crash logging, optionally waits after a Windows-startup launch, checks
  * on a separate thread whether the server blocks this version, and then hands over to a
- * single-instance guard. The first copy runs OnInstanceNotRunnning, which may install an update
+ * single-instance guard. The first copy runs OnInstanceNotRunning, which may install an update
  * and stop, or else sets up logging, CEF and the main form and blocks in the message loop. A later
  * copy runs OnInstanceAlreadyRunning, which only forwards its launch link. The version check runs
  * alongside all of this and can end the process at any point.
@@ -61,7 +61,7 @@ namespace AlveVik
 
             SingleInstanceProgramHelper.RunSingleInstanceProgram(
                 "9C608D11-0555-48E4-837E-F9EABA302C8D",
-                OnInstanceNotRunnning,
+                OnInstanceNotRunning,
                 OnInstanceAlreadyRunning);
         }
 
@@ -84,7 +84,7 @@ namespace AlveVik
             }
         }
 
-        private static void OnInstanceNotRunnning()
+        private static void OnInstanceNotRunning()
         {
             // Launches made by Windows startup skip the update step; for any other launch a true
             // result means an update was installed and a relaunch takes over, so this copy stops

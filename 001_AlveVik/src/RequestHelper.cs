@@ -51,7 +51,7 @@ namespace AlveVik
 
         private const string _promoModalUrl = "/games/desktop/promo_modal";
 
-        private const string GetOvrAccessTokenUrl = "/gameroom/oculus_access_token/";
+        private const string _ovrAccessTokenUrl = "/gameroom/oculus_access_token/";
 
         private const string _featurePanelUrl = "/games/desktop/panel";
 
@@ -106,7 +106,7 @@ namespace AlveVik
         {
             var index = url.IndexOf(needle, StringComparison.Ordinal);
             var add = isAdditionBeforeNeedle
-                ? 0 + 1
+                ? 1
                 : needle.Length; // add after the . in facebook.com since we need to add the sandbox/tier
             if (index != -1)
             {
@@ -232,7 +232,7 @@ namespace AlveVik
 
         public static string GetOVRAccessTokenUrl
         {
-            get { return (RequestHelper.BaseUrl + GetOvrAccessTokenUrl); }
+            get { return (RequestHelper.BaseUrl + _ovrAccessTokenUrl); }
         }
 
         /// <summary>
@@ -306,20 +306,20 @@ namespace AlveVik
             get
             {
                 // Check for GameId argument or launch scheme
-                var gamerInfo = GetGameIdAndSourceFromLaunch();
+                var gameIdAndSource = GetGameIdAndSourceFromLaunch();
                 IDictionary<string, string> canvasParams = null;
-                // gamerInfo is null when there is no game to open. GetCanvasUrl(null) then yields
+                // gameIdAndSource is null when there is no game to open. GetCanvasUrl(null) then yields
                 // the /gameroom home page.
-                if(gamerInfo?.Item1 != null)
+                if(gameIdAndSource?.Item1 != null)
                     // Only look for canvas params when opening a game
                     canvasParams = SchemeHelper.GetCanvasParamsFromQuery(ArgumentHelper.GetLaunchScheme());
 
                 var urlBuilder =
-                    new UriBuilder(GetCanvasUrl(gamerInfo?.Item1))
+                    new UriBuilder(GetCanvasUrl(gameIdAndSource?.Item1))
                         .SetQueryParameter("initialize", "true")
                         .SetQueryParameters(canvasParams);
 
-                var fbsource = gamerInfo?.Item2;
+                var fbsource = gameIdAndSource?.Item2;
                 if (fbsource != null)
                 {
                     urlBuilder.SetQueryParameter("fbsource", fbsource);

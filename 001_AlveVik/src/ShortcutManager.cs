@@ -174,10 +174,10 @@ namespace AlveVik
 
             public static void Convert(string inputImage, string outputIcon, int size, bool keepAspectRatio = false)
             {
-                using (FileStream iconFile = new FileStream(inputImage, FileMode.Open))
-                using (FileStream bitmapFile = new FileStream(outputIcon, FileMode.Create))
+                using (FileStream inputFile = new FileStream(inputImage, FileMode.Open))
+                using (FileStream outputFile = new FileStream(outputIcon, FileMode.Create))
                 {
-                    Convert(iconFile, bitmapFile, size, keepAspectRatio);
+                    Convert(inputFile, outputFile, size, keepAspectRatio);
                 }
             }
         }

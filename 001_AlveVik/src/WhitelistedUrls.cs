@@ -146,8 +146,8 @@ namespace AlveVik
 
             var current = root;
             current = current.AddEdge(scheme, Node.UriComponent.Scheme);
-            current = hosts.Aggregate(current, (current1, host) => current1.AddEdge(host, Node.UriComponent.Host));
-            current = paths.Aggregate(current, (current1, path) => current1.AddEdge(path, Node.UriComponent.Path));
+            current = hosts.Aggregate(current, (node, host) => node.AddEdge(host, Node.UriComponent.Host));
+            current = paths.Aggregate(current, (node, path) => node.AddEdge(path, Node.UriComponent.Path));
             current.SetState(stateType);
             if (alternateActionType != Node.AlternateActionType.None && alternateUrl.Length > 0)
             {

@@ -51,7 +51,7 @@ namespace AlveVik.SegmentedDownload
 
         public override bool Start()
         {
-            if (SingletonBase<DownloadClient>.Instance.IsDownloadAlreadyOccuring(name))
+            if (SingletonBase<DownloadClient>.Instance.IsDownloadAlreadyOccurring(name))
             {
                 return false;
             }
