@@ -71,7 +71,7 @@ namespace AlveVik
                 }
                 else
                 {
-                    HaveHookedEvents = ((BITSDownloadJob)existingJob).HaveHookedEvents;
+                    HaveHookedEvents = job.HaveHookedEvents;
 
                     try
                     {
@@ -97,7 +97,7 @@ namespace AlveVik
 
             if (BITSJob == null)
             {
-                BITSJob = bitsManager.CreateJob($"{formattedName}", JobType.Download);
+                BITSJob = bitsManager.CreateJob(formattedName, JobType.Download);
                 BITSJob.AddFile(remoteFile, localFilePath);
             }
 

@@ -40,7 +40,7 @@ namespace AlveVik
 
         public static CustomAppEvents GetGameroomCustomAppEvent()
         {
-            return new CustomAppEvents("YOUR_APP_ID", AccessTokenManager.Instance.ArcadeAccessToken, true, true);
+            return new CustomAppEvents(AppConstants.AppId, AccessTokenManager.Instance.ArcadeAccessToken, true, true);
         }
 
         public static void ActivateApp()

@@ -10,7 +10,7 @@ namespace AlveVik
 
         public static float GetDPIScale(Graphics graphics)
         {
-            return (float)(DefaultDPI) / graphics.DpiX;
+            return DefaultDPI / graphics.DpiX;
         }
 
         public static float GetDPIScale(Control control)

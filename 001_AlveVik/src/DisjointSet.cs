@@ -13,8 +13,7 @@ namespace AlveVik
 
     public T GetParent(T key)
     {
-      T val;
-      if (!parents.TryGetValue(key, out val))
+      if (!parents.TryGetValue(key, out _))
       {
         parents[key] = key;
       }

@@ -144,8 +144,7 @@ namespace AlveVik
                             {
                                 job.Cancel();
                             }
-                            DownloadJob ignored;
-                            nameToDownload.TryRemove(name, out ignored);                        
+                            nameToDownload.TryRemove(name, out _);                        
                             nameToHandleDownloadCompletion.TryAdd(name, true);
                         };
                         break;

@@ -918,9 +918,8 @@ namespace AlveVik
       }
     }
 
-    private void KillProcess(Object threadContext)
+    private void KillProcess(Process process)
     {
-      Process process = (Process)threadContext;
       try
       {
         KillProcessAndChildren(process.Id);

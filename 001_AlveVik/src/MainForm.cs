@@ -602,8 +602,8 @@ namespace AlveVik
             int actualWidth = mainView.IsNativeGameRunning() ? tablePanel.Width : tablePanel.Width - ScrollbarWidth;
             // The height is 5 divided by the DPI scale; at a scale of 1.5 that gives (int)3.33, so
             // 3 pixels. The width leaves room for the scrollbar unless a native game is running.
-            progressBar.Size = new Size(actualWidth, (int)(5f / DPIHelper.GetDPIScale(this)));
-            progressBar.MarqueeAnimationSpeed = 1;
+            progressBar.Size = new Size(actualWidth, (int)(MarqueeHeight / DPIHelper.GetDPIScale(this)));
+            progressBar.MarqueeAnimationSpeed = MarqueeSpeed;
             progressBar.Show();
             progressBar.BringToFront();
         }
@@ -898,7 +898,7 @@ namespace AlveVik
                 // Each message carries one character. A value of 94 arriving while something is
                 // buffered ends the sequence and dispatches the buffer; 94 arriving with an empty
                 // buffer is appended like any other character.
-                if (wndProcArcadeScheme.Length > 0 && m.WParam.ToInt32() == 94)
+                if (wndProcArcadeScheme.Length > 0 && m.WParam.ToInt32() == NativeHelpers.EndOfSequence)
                 {
                     // we have recvd our last message
                     HandleWndProcArcadeScheme(wndProcArcadeScheme);
@@ -915,7 +915,7 @@ namespace AlveVik
                 // The same scheme is used here. The finished buffer is split on '%' into game id
                 // and source, so "123%abc" gives ("123", "abc"). Any other shape gives null, and
                 // nulls are then passed on for logging and the current-game check.
-                if (wndProcGameId.Length > 0 && m.WParam.ToInt32() == 94)
+                if (wndProcGameId.Length > 0 && m.WParam.ToInt32() == NativeHelpers.EndOfSequence)
                 {
                     // we have recvd our last message
                     var gameIdAndSource = GetGameIdAndSourceFromWndProcMessage(wndProcGameId);

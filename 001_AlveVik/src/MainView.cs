@@ -71,7 +71,7 @@ namespace AlveVik
         public void Initialize(JSBridgeManager jsBridge, string startupUrl, MainForm mainForm)
         {
             MainForm = mainForm;
-            GameEngine = GameEngine = new Lazy<GameEngineManager>(CreateGameEngineManager);
+            GameEngine = new Lazy<GameEngineManager>(CreateGameEngineManager);
             this.navigationJsBridgeManager = jsBridge.NavigationJSBridgeManager;
             gameManagementJsBridgeManager = jsBridge.GameManagementJSBridgeManager;
             this.navigationJsBridgeManager.HideSplashScreen += HideSplashScreen;

@@ -28,7 +28,7 @@ namespace AlveVik
         public const int WM_LOADGAME = WM_APP + 2;
         public const int WM_NOTIFTRAY = WM_APP + 3;
 
-        private const int EndOfSequence = 94;
+        public const int EndOfSequence = 94;
 
         private static readonly IntPtr HWND_BROADCAST = new IntPtr(0xffff);
 

@@ -89,7 +89,6 @@ namespace AlveVik
             var premiumProductId = data.GetValue<string>("premium_product_id");
             var isUnityEngine = data.GetValue<string>("engine") == "unity";
             var type = data.GetValue<string>("type");
-            var name = data.GetValue<string>("app_name");
 
             PlayStandaloneGame?.Invoke(this, new PlayStandaloneGameEventArgs(gameId, version, downloadUrl, premiumProductId, type, isUnityEngine));    
         }

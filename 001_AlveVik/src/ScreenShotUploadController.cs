@@ -68,9 +68,9 @@ namespace AlveVik
                     AppId = GameEnvironment.CurrentGameId,
                     PhotoId = photoId
                 };
-                PipePacketResponse response = new GameShareResponse();
+                var response = new GameShareResponse();
                 pluginDialog.DialogDisplayed += OnShareDialogDisplayed;
-                pluginDialog.GameShare(mainForm, gameShare, (GameShareResponse) response);                
+                pluginDialog.GameShare(mainForm, gameShare, response);                
             }
             else
             {

@@ -16,7 +16,7 @@ namespace AlveVik
 
         #endregion
 
-        #region Contructor
+        #region Constructor
 
         public ScreenshotUploadQueue(MainForm mainForm)
         {

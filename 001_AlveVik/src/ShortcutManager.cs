@@ -84,9 +84,7 @@ namespace AlveVik
         {
             char[] invalidFileChars = Path.GetInvalidFileNameChars();
 
-            string validS = new string(s.Where(x => !invalidFileChars.Contains(x)).ToArray());
-
-            return validS;
+            return new string(s.Where(x => !invalidFileChars.Contains(x)).ToArray());
         }
 
         private static string MakeIcon(GameInformation game)

@@ -146,7 +146,6 @@ namespace AlveVik
 
         private void HandleLogin(object sender, AddressChangedEventArgs e)
         {
-            _ = (LoginRequest)this._request;
             LoginResponse loginResponse = (LoginResponse)this.response;
 
             Dictionary<string, string> parsedInfo = UriHelper.GetUrlParamsFromFragment(e.Address);

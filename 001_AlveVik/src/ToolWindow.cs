@@ -13,7 +13,7 @@ namespace AlveVik
             get
             {
                 var cp = base.CreateParams;
-                cp.ExStyle |= unchecked((int)(NativeHelpers.WindowStylesEx.WS_EX_NOACTIVATE | NativeHelpers.WindowStylesEx.WS_EX_TOOLWINDOW));
+                cp.ExStyle |= (int)(NativeHelpers.WindowStylesEx.WS_EX_NOACTIVATE | NativeHelpers.WindowStylesEx.WS_EX_TOOLWINDOW);
                 return cp;
             }
         }

@@ -24,7 +24,7 @@ namespace AlveVik
         private bool HandleRequestUrl(string requestUrl)
         {
             // If request url from a whitelisted request
-            if (whitelistedEndpoints.Exists(endpoint => requestUrl.ToString().StartsWith(RequestHelper.SandboxifyUrl(endpoint))))
+            if (whitelistedEndpoints.Exists(endpoint => requestUrl.StartsWith(RequestHelper.SandboxifyUrl(endpoint))))
             {
                 return false;
             }
