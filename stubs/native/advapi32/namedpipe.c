@@ -1,4 +1,4 @@
-/* Stand-in for the advapi32.dll function that NamedPipeServer (001_AlveVik/src/NamedPipeServer.cs)
+/* Stand-in for the advapi32.dll function that NamedPipeServer (AlveVik/src/NamedPipeServer.cs)
    calls to label the game's pipe for low-integrity clients:
    - SetSecurityInfo: ERROR_SUCCESS (0). Pipes here are Unix sockets, which have no integrity
      levels, so there is nothing to label. */

@@ -1,5 +1,5 @@
 /* Stand-in for the advapi32.dll token and process calls of LowIntegrityHelper and
-   UserSandboxHelper (001_AlveVik/src/LowIntegrity/), which start a game with a changed copy of the
+   UserSandboxHelper (AlveVik/src/LowIntegrity/), which start a game with a changed copy of the
    client's token. There are no Windows tokens or integrity levels here, so the game simply runs
    as this user:
    - OpenProcessToken, DuplicateTokenEx, CreateRestrictedToken: 1 and a non-NULL pseudo token

@@ -1,4 +1,4 @@
-/* Stand-in for the kernel32.dll functions that NativeHelpers (001_AlveVik/src/NativeHelpers.cs)
+/* Stand-in for the kernel32.dll functions that NativeHelpers (AlveVik/src/NativeHelpers.cs)
    declares:
    - GetCurrentThreadId: the calling thread's real Linux thread id (gettid).
    - OpenThread: a non-NULL pseudo handle (the thread id); CloseHandle: 1.

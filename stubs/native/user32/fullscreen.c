@@ -1,4 +1,4 @@
-/* Stand-in for the user32.dll call of WindowFullscreenHandler (001_AlveVik/src/
+/* Stand-in for the user32.dll call of WindowFullscreenHandler (AlveVik/src/
    WindowFullscreenHandler.cs), which stretches a game window over its screen and puts it back.
    As in nativehelpers.c, there are no Win32 windows to place here: SetWindowPos answers 1
    (success) and moves nothing. */

@@ -1,4 +1,4 @@
-/* Stand-in for the user32.dll functions that NativeHelpers (001_AlveVik/src/NativeHelpers.cs)
+/* Stand-in for the user32.dll functions that NativeHelpers (AlveVik/src/NativeHelpers.cs)
    declares. Under Mono, WinForms windows are X11 windows and a Control.Handle is the X11 window
    id, so there are no Win32 windows to move, re-parent, enumerate or post to. Each function
    answers plainly so the code goes on:

@@ -1,5 +1,5 @@
 /* Stand-in for wintrust.dll's WinVerifyTrust, called by WinTrust.VerifyEmbeddedSignature
-   (001_AlveVik/src/WinTrust.cs) to check the signature of a plug-in DLL. There is no Authenticode
+   (AlveVik/src/WinTrust.cs) to check the signature of a plug-in DLL. There is no Authenticode
    trust store here, so only the first half of the check is real: a file whose PE header carries
    no embedded signature (an empty certificate table) answers TRUST_E_NOSIGNATURE, as Windows does;
    a file with one answers 0 (trusted). The closing call (state action 2) answers 0. */
