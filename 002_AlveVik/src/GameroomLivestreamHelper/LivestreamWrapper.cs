@@ -33,11 +33,11 @@ namespace GameroomLivestreamHelper
             streamUrl = args[0];
             gameroomProcess = Process.GetProcessById(Int32.Parse(args[1]));
             AlveVik.SingleInstanceProgramHelper.RunSingleInstanceProgram("91347095-451E-46D0-923B-DC266B57F0C2",
-                                                                               OnInstanceNotRunnning,
+                                                                               OnInstanceNotRunning,
                                                                                OnInstanceAlreadyRunning);
         }
 
-        private static void OnInstanceNotRunnning()
+        private static void OnInstanceNotRunning()
         {
             if (HasGameroomExited()) return;
             configureStreamSettings(FrameRate, BitRate, FlushCycleStart, FlushCycleAfter);
