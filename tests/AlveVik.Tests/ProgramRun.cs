@@ -29,6 +29,11 @@ namespace AlveVik.Tests
         public ProgramRun(LocalServer server)
         {
             Environment.SetEnvironmentVariable("ALVEVIK_SERVER_URL", server.Url);
+            // Mono's file dialog remembers the folder it last showed in ~/.mono/mwf_config; when that
+            // folder has gone (an earlier run's deleted clone), its Open returns no file, so each run
+            // starts without it.
+            string mwfConfig = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".mono", "mwf_config");
+            if (File.Exists(mwfConfig)) File.Delete(mwfConfig);
             domain = AppDomain.CreateDomain("AlveVik" + Interlocked.Increment(ref runs), null,
                 new AppDomainSetup { ApplicationBase = Output, ConfigurationFile = Path.Combine(Output, "AlveVik.exe.config") });
             main = new Thread(() => domain.ExecuteAssembly(Path.Combine(Output, "AlveVik.exe")));
