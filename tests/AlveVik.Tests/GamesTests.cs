@@ -307,8 +307,9 @@ static class Game {
 
                     using (var run = new ProgramRun(server))
                     {
-                        Driver.Until(() => File.Exists(Path.Combine(Games, "7253", "8", "game.exe")), "the running job's game unpacked", 30000);
-                        Assert.False(File.Exists(Path.Combine(Games, "7253", "8", "7253.zip")));
+                        // game.exe is unpacked first; the zip goes only once its 20 MB of data is out.
+                        Driver.Until(() => File.Exists(Path.Combine(Games, "7253", "8", "game.exe")) && !File.Exists(Path.Combine(Games, "7253", "8", "7253.zip")),
+                            "the running job's game unpacked and its zip deleted", 30000);
                         Assert.DoesNotContain("7251", File.ReadAllText(state));
                         Assert.True(File.Exists(Path.Combine(Games, "7252", "4", "7252.zip")));
 
